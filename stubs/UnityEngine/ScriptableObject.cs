@@ -1,0 +1,11 @@
+// Stand-in for Unity's ScriptableObject: a data asset, created in code with CreateInstance.
+namespace UnityEngine
+{
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new()
+        {
+            return new T();
+        }
+    }
+}
