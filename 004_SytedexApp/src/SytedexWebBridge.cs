@@ -12,6 +12,10 @@ namespace Sytedex.App
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Boot()
         {
+            // The page calls the bridge by its object's name, so it lives once, across scene loads.
+            var host = new GameObject(nameof(SytedexWebBridge));
+            DontDestroyOnLoad(host);
+            host.AddComponent<SytedexWebBridge>();
         }
 
         public void SetLanguage(string language) { SytedexLanguage.Set(language); }
@@ -31,6 +35,7 @@ namespace Sytedex.App
             var logger = FindFirstObjectByType<SytedexBootstrap>()?.Telemetry;
             if (logger == null) return;
             string csv = string.Join("\n", logger.SessionEvents.Select(e => Newtonsoft.Json.JsonConvert.SerializeObject(e))) + "\n";
+            Debug.Log("[Sytedex] SESSION:" + csv);
         }
 
         public void ReadStatus()
