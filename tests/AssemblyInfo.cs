@@ -1,2 +1,2 @@
-// The Unity stand-in keeps static state, so tests run one at a time.
+// The engine stand-in is static state, so tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
