@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Sytedex.Core;
 using Sytedex.Debrief;
+using Sytedex.Dialogue;
 using Sytedex.Telemetry;
 using Xunit;
 
@@ -55,7 +56,7 @@ namespace Sytedex.Tests
             logger.Log(new CommandEvaluationEvent { commandId = "c1", accepted = false, rejectionCode = "duplicate" });
             logger.Log(new DomainEventRecord { domainEventId = "e1", visibility = "Public" });
             logger.Log(consequence);
-            logger.Log(new DialogueExchangeEvent { locationId = "argument-challenge", dialogue = new { request = new { requestId = "r1" }, response = new { spokenText = "Why?" } } });
+            logger.Log(new DialogueExchangeEvent { locationId = "argument-challenge", dialogue = new DialogueExchangeRecord { request = new DialogueRequest { agentId = "city-ombudsperson" }, response = new DialogueResponse { spokenText = "Why?" } } });
             new ReasoningTraceRecorder(logger, "scenario.appeal-queue.02").Record("Review", "arcade-completed", "player", "signal-sort", "game-ui",
                 response: "completed", outcomeEcdState: new { score = 3, hits = 4, misses = 1 });
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Sytedex.Dialogue;
 
 namespace Sytedex.Telemetry
 {
@@ -146,11 +147,7 @@ namespace Sytedex.Telemetry
     {
         /// <summary>The agent id, or "argument-challenge".</summary>
         public string locationId;
-        /// <summary>
-        /// A DialogueExchangeRecord when logged. Typed object because the record's request and
-        /// response take several runtime types; a decoded event holds it as a JObject.
-        /// </summary>
-        public object dialogue;
+        public DialogueExchangeRecord dialogue;
     }
 
     [Serializable]
