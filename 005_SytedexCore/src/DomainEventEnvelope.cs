@@ -12,7 +12,11 @@ namespace Sytedex.Core
         Private,
         SameZone,
         Public,
-        OrganizationOnly
+        OrganizationOnly,
+        // Learner artefacts that only feed the learning state and simulation projections.
+        ProjectionOnly,
+        // Commitments kept as the scenario's accountability record.
+        AccountabilityRecord
     }
 
     [Serializable]

@@ -132,7 +132,7 @@ namespace Sytedex.Scenario
             if (command.NextPhase == ScenarioPhase.Debrief && !Learning.HasOperationalRedressChain) return RejectEnvelope(command, "redress_required", "Assign owner, appeal contact, response deadline, and test the appeal route.");
             // previousPhase is read here, before Apply changes Phases.Current, so the event
             // records the phase being left.
-            return Envelope(command, new ScenarioPhaseChangedDomainEvent { eventId = eventId, previousPhase = Phases.Current, nextPhase = command.NextPhase }, EventVisibility.Internal);
+            return Envelope(command, new ScenarioPhaseChangedDomainEvent { eventId = eventId, previousPhase = Phases.Current, nextPhase = command.NextPhase }, EventVisibility.SystemOnly);
         }
 
         private DomainEventEnvelope ValidateProblemFrame(DefineProblemFrameCommand command, string eventId)
