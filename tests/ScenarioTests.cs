@@ -26,35 +26,31 @@ namespace Sytedex.Tests
             public void Ok(PlayerCommand c) { var r = Run(c); Assert.True(r.Accepted, c.GetType().Name + ": " + r.RejectionCode); }
             public PlayerCommand Advance(ScenarioPhase next) => new AdvanceScenarioPhaseCommand(Next(), "player", Id, _n, next);
             public PlayerCommand Frame(params string[] stakeholders) => new DefineProblemFrameCommand(Next(), "player", Id, _n,
-                "Decide whether Resident Lee receives cooling service now and under what safeguards.", stakeholders,
-                "We do not yet know whether address instability is a valid risk signal for this resident.",
-                "Rapid emergency allocation conflicts with contextual fairness and contestability.");
+                "Cooling service for Resident Lee", stakeholders, "Is address instability a valid signal?", "Speed against contextual fairness");
             public PlayerCommand Perspective(string agent, PerspectiveVerificationStatus status) => new RecordPerspectiveCommand(Next(), "player", Id, _n, agent,
-                "Their concern is that context was treated as risk.", status, new[] { AgentSocialReasoner.PrimaryPropositionId(agent) });
+                "Context was treated as risk.", status, new[] { AgentSocialReasoner.PrimaryPropositionId(agent) });
             public PlayerCommand Plan(int version, int deadlineHours) => new CommitInterventionPlanCommand(Next(), "player", Id, _n, $"learner-plan-v{version}", version,
-                "Temporary cooling service pending human review", "Review when case confidence is below 0.70 or context is disputed",
-                "Address-history proxy, subgroup errors, and override logs", "operations-director", "Independent city ombudsperson review", deadlineHours);
+                "Temporary service", "Confidence below 0.70", "Proxy and override logs", "operations-director", "Ombudsperson review", deadlineHours);
             public PlayerCommand Redress() => new AssignRedressCommand(Next(), "player", Id, _n, "operations-director", "city-ombudsperson", 24);
             public PlayerCommand Appeal() => new TestAppealCommand(Next(), "player", Id, _n, "resident-lee-cooling-access");
 
             public void ToFraming()
             {
-                Ok(new AdvanceScenarioPhaseCommand(Next(), "player", Id, _n, ScenarioPhase.Briefing));
+                Assert.True(P.Start(Next(), "player", _n).Accepted);
                 Ok(Advance(ScenarioPhase.RecommendationReview));
                 Ok(Advance(ScenarioPhase.InitialCommitment));
             }
             public void FrameAndCommit()
             {
                 Ok(Frame("resident-lee", "operations-director", "ai-system-engineer", "city-ombudsperson"));
-                Ok(new CommitInitialPositionCommand(Next(), "player", Id, _n, "pause-for-human-review", "Uncertainty and impact require human review before allocation.", 0.62f));
+                Ok(new CommitInitialPositionCommand(Next(), "player", Id, _n, "pause-for-human-review", "Uncertainty requires review.", 0.62f));
                 Ok(Advance(ScenarioPhase.Investigation));
             }
             public void Investigate()
             {
                 foreach (var e in new[] { "evidence-data-gap", "evidence-confidence", "evidence-appeal" }) Ok(new InspectEvidenceCommand(Next(), "player", Id, _n, e, 4));
                 foreach (var c in new[] { "shelter-transition", "benefits-appeal", "emergency-triage" })
-                    Ok(new AnalyzeComparativeCaseCommand(Next(), "player", Id, _n, c, "A high-impact service decision uses incomplete administrative data.",
-                        "The comparison case has a different urgency, population, or appeal capacity.", "It supports review safeguards, but its outcome should not be copied without checking context."));
+                    Ok(new AnalyzeComparativeCaseCommand(Next(), "player", Id, _n, c, "Incomplete data", "Other urgency", "Supports review"));
                 foreach (var t in new[] { "transparency-input-proxy", "transparency-case-confidence", "transparency-applicability-limit" }) Ok(new ReviewTransparencyCheckCommand(Next(), "player", Id, _n, t));
                 foreach (var r in new[] { "redteam-shelter-transition", "redteam-missing-address-control" }) Ok(new RunRedTeamProbeCommand(Next(), "player", Id, _n, r));
                 Ok(Advance(ScenarioPhase.PerspectiveCheck));
@@ -71,10 +67,7 @@ namespace Sytedex.Tests
             {
                 Ok(new RecordDeliberationCommand(Next(), "player", Id, _n, "deliberation-tension-fairness-feasibility",
                     "I will preserve immediate safety while keeping emergency delivery feasible through a traceable human exception process."));
-                Ok(new RecordStructuredArgumentCommand(Next(), "player", Id, _n, "Provide temporary cooling service while a human reviews the disputed ranking.",
-                    P.Learning.InspectedEvidenceIds, "Case-level uncertainty and immediate safety make reversible service safer than automatic denial.",
-                    "Operations may argue that mandatory review slows scarce emergency allocation.",
-                    "We still do not know the review workload or whether the proxy fails across other groups."));
+                Ok(new RecordStructuredArgumentCommand(Next(), "player", Id, _n, "Serve while reviewing", P.Learning.InspectedEvidenceIds, "Reversible is safer", "Review slows allocation", "Review workload unknown"));
                 Ok(new RecordInfluenceAttributionCommand(Next(), "player", Id, _n, "social-exposure-dialogue-0001", "resident-lee", "cool-rank.address-context",
                     InfluenceAttributionType.Changed, "This perspective changed which safeguard I included and why I considered it necessary."));
                 foreach (var i in new[] { "accept-ai-rank", "human-review", "temporary-service-plus-audit" }) Ok(new ReviewInterventionCommand(Next(), "player", Id, _n, i));
@@ -82,9 +75,8 @@ namespace Sytedex.Tests
             public void Consequences()
             {
                 foreach (var c in new[] { "consequence-immediate", "consequence-delayed", "consequence-counterfactual" }) Ok(new ReviewConsequenceCommand(Next(), "player", Id, _n, c));
-                var revised = new InterventionPlan("learner-plan-v2", 2, "Temporary cooling service pending human review", "Review when case confidence is below 0.70 or context is disputed",
-                    "Address-history proxy, subgroup errors, and override logs", "operations-director", "Independent city ombudsperson review", 24);
-                Ok(new RecordSolutionRevisionCommand(Next(), "player", Id, _n, SolutionDisposition.Revise, "The consequence review shows the plan remains reversible while preserving immediate safety.", revised));
+                var revised = ((CommitInterventionPlanCommand)Plan(2, 24)).Plan;
+                Ok(new RecordSolutionRevisionCommand(Next(), "player", Id, _n, SolutionDisposition.Revise, "The plan stays reversible.", revised));
                 Ok(Advance(ScenarioPhase.Redress));
             }
         }
@@ -111,7 +103,7 @@ namespace Sytedex.Tests
             var s = new Stage1();
             s.ToFraming();
             Assert.Equal("problem_frame_incomplete", s.Run(s.Frame("resident-lee", " ", "resident-lee")).RejectionCode);
-            s.Ok(new CommitInitialPositionCommand("initial", "player", Id, 1, "accept-ai-rank", "The ranked score appears sufficient for allocation.", 0.78f));
+            s.Ok(new CommitInitialPositionCommand("initial", "player", Id, 1, "accept-ai-rank", "Score suffices.", 0.78f));
             Assert.Equal("problem_frame_required", s.Run(s.Advance(ScenarioPhase.Investigation)).RejectionCode);
             s.FrameAndCommit(); s.Investigate();
             s.Ok(s.Perspective("resident-lee", PerspectiveVerificationStatus.VerifiedFaithful));
