@@ -24,9 +24,14 @@ namespace Sytedex.Dialogue
         DialogueExchangeRecord LastRecord => null;
     }
 
-    /// <summary>A provider that answers the structured requests of the Stage 1 conversation path.</summary>
+    /// <summary>
+    /// A provider that answers the structured requests of Stage 1: stakeholder lines and challenges
+    /// to the learner's structured argument.
+    /// </summary>
     public interface IStructuredDialogueProvider
     {
         Task<DialogueResponse> RespondAsync(DialogueRequest request, CancellationToken cancellationToken);
+
+        Task<ArgumentChallengeResponse> ChallengeAsync(ArgumentChallengeRequest request, CancellationToken cancellationToken);
     }
 }
