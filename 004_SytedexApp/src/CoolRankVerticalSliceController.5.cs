@@ -244,7 +244,7 @@ namespace Sytedex.App
             _lastPerspectiveSummaryByAgent.TryGetValue(_pendingAgentId, out var previousSummary);
             Execute(_commands.Execute(new RecordPerspectiveCommand(
                 NextCommandId("perspective"), "player", ScenarioId, Now, _pendingAgentId, summary,
-                accurate ? PerspectiveVerificationStatus.VerifiedFaithful : PerspectiveVerificationStatus.Reductionist,
+                accurate ? PerspectiveVerificationStatus.Verified : PerspectiveVerificationStatus.Reductionist,
                 new[] { PropositionId(_pendingAgentId) })));
             LogDecision("perspective-summary", accurate ? "verified" : "rejected", summary, accurate ? 0.8f : 0.4f, new[] { "perspective-taking", "fairness" });
             // It counts as a revision only when an earlier non-blank summary exists for this agent

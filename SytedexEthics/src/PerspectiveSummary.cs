@@ -4,14 +4,12 @@ using System.Collections.Generic;
 namespace Sytedex.Ethics
 {
     /// <summary>
-    /// Stored as an int in checkpoints. A faithful paraphrase is the verified state itself, so
-    /// VerifiedFaithful counts wherever Verified is counted.
+    /// Stored as an int in checkpoints. A faithful paraphrase is the verified state.
     /// </summary>
     public enum PerspectiveVerificationStatus
     {
         Unverified = 0,
         Verified = 1,
-        VerifiedFaithful = Verified,
         Reductionist = 2,
     }
 
