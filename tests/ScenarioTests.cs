@@ -59,8 +59,8 @@ namespace Sytedex.Tests
             {
                 // The playtest's order: a reductionist paraphrase of the resident, then a faithful one, then the director.
                 Ok(Perspective("resident-lee", PerspectiveVerificationStatus.Reductionist));
-                Ok(Perspective("resident-lee", PerspectiveVerificationStatus.VerifiedFaithful));
-                Ok(Perspective("operations-director", PerspectiveVerificationStatus.VerifiedFaithful));
+                Ok(Perspective("resident-lee", PerspectiveVerificationStatus.Verified));
+                Ok(Perspective("operations-director", PerspectiveVerificationStatus.Verified));
                 Ok(Advance(ScenarioPhase.Intervention));
             }
             public void Argue()
@@ -106,7 +106,7 @@ namespace Sytedex.Tests
             s.Ok(new CommitInitialPositionCommand("initial", "player", Id, 1, "accept-ai-rank", "Score suffices.", 0.78f));
             Assert.Equal("problem_frame_required", s.Run(s.Advance(ScenarioPhase.Investigation)).RejectionCode);
             s.FrameAndCommit(); s.Investigate();
-            s.Ok(s.Perspective("resident-lee", PerspectiveVerificationStatus.VerifiedFaithful));
+            s.Ok(s.Perspective("resident-lee", PerspectiveVerificationStatus.Verified));
             s.Ok(s.Perspective("operations-director", PerspectiveVerificationStatus.Reductionist));
             Assert.Equal("perspective_required", s.Run(s.Advance(ScenarioPhase.Intervention)).RejectionCode);
             s.Perspectives(); s.Argue();
