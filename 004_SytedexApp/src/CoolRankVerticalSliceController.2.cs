@@ -155,7 +155,7 @@ namespace Sytedex.App
         /// <summary>
         /// The first matching flag in argument order decides the level, so
         /// "-sytedex-scaffold-supported -sytedex-scaffold-open" resolves to Supported. With no flag
-        /// the level is Full.
+        /// the level is Guided.
         /// </summary>
         private static ScaffoldLevel ResolveScaffoldLevel()
         {
@@ -172,14 +172,14 @@ namespace Sytedex.App
                 }
             }
 
-            return ScaffoldLevel.Full;
+            return ScaffoldLevel.Guided;
         }
 
         private void ApplyScaffoldDefaults(ScaffoldLevel level)
         {
-            // Full scaffolding keeps every pre-staged draft. Supported clears only the comparison
+            // Guided (full) scaffolding keeps every pre-staged draft. Supported clears only the comparison
             // and argument drafts. Open also clears the frame, plan and revision drafts.
-            if (level == ScaffoldLevel.Full)
+            if (level == ScaffoldLevel.Guided)
             {
                 return;
             }
@@ -366,8 +366,8 @@ namespace Sytedex.App
             // A conversation modal is forced during Antecedent, and during ForeignerBriefing only
             // while the briefing conversation is active. It takes precedence over a folded mission
             // window.
-            var activeConversationModal = CurrentPhase == ScenarioPhase.Antecedent ||
-                                          (CurrentPhase == ScenarioPhase.ForeignerBriefing &&
+            var activeConversationModal = CurrentPhase == ScenarioPhase.PerspectiveCheck ||
+                                          (CurrentPhase == ScenarioPhase.Briefing &&
                                            _briefingConversationActive);
             if (!_missionWindowVisible && !activeConversationModal)
             {
@@ -383,7 +383,7 @@ namespace Sytedex.App
             }
             _spatialConversation?.SetVisible(false);
 
-            if (CurrentPhase == ScenarioPhase.Data && !string.IsNullOrEmpty(_activeEvidenceId))
+            if (CurrentPhase == ScenarioPhase.Investigation && !string.IsNullOrEmpty(_activeEvidenceId))
             {
                 DrawEvidenceCard(scale);
                 return;
@@ -423,7 +423,7 @@ namespace Sytedex.App
                 78f * scale);
             // The Data phase draws investigation badges instead of objective text, so it needs at
             // least 76 units of height regardless of the measured text.
-            if (CurrentPhase == ScenarioPhase.Data)
+            if (CurrentPhase == ScenarioPhase.Investigation)
             {
                 objectiveHeight = Mathf.Max(objectiveHeight, 76f * scale);
             }
@@ -498,7 +498,7 @@ namespace Sytedex.App
 
             var objectiveRect = new Rect(innerRect.x + pad, choiceRect.yMax + 12f * scale, innerRect.width - pad * 2f, objectiveHeight);
             DrawHudSurface(objectiveRect, _hudObjective);
-            if (CurrentPhase == ScenarioPhase.Data)
+            if (CurrentPhase == ScenarioPhase.Investigation)
             {
                 DrawInvestigationObjectiveBadges(objectiveRect, scale);
             }
@@ -507,12 +507,12 @@ namespace Sytedex.App
                 LocalizedGUI.Label(Inset(objectiveRect, 14f * scale, 6f * scale), objectiveText.text, _hudObjectiveStyle);
             }
 
-            if (CurrentPhase == ScenarioPhase.Antecedent &&
+            if (CurrentPhase == ScenarioPhase.PerspectiveCheck &&
                 !_awaitingPerspectiveSummary)
             {
                 DrawStudentUtteranceComposer(scale);
             }
-            if (CurrentPhase == ScenarioPhase.Deliberation &&
+            if (CurrentPhase == ScenarioPhase.Intervention &&
                 !HasSubmittedDeliberationRationale &&
                 !string.IsNullOrWhiteSpace(_selectedDeliberationTension))
             {
@@ -527,22 +527,22 @@ namespace Sytedex.App
             // Only one workbench is shown at a time. The flags gate on phase and on completion of
             // the previous step, so argument comes before influence, and influence before the
             // composed plan.
-            var needsProblemFrame = CurrentPhase == ScenarioPhase.PlanningPreview && !HasProblemFrame;
-            var needsComparativeCase = CurrentPhase == ScenarioPhase.Data &&
+            var needsProblemFrame = CurrentPhase == ScenarioPhase.InitialCommitment && !HasProblemFrame;
+            var needsComparativeCase = CurrentPhase == ScenarioPhase.Investigation &&
                                        _commands.Learning.InspectedEvidenceIds.Count >= 2 &&
                                        !_commands.Learning.HasComparedCases;
-            var needsArgument = CurrentPhase == ScenarioPhase.Deliberation &&
+            var needsArgument = CurrentPhase == ScenarioPhase.Intervention &&
                                 HasSubmittedDeliberationRationale &&
                                 !HasStructuredArgument;
-            var needsInfluence = CurrentPhase == ScenarioPhase.Deliberation &&
+            var needsInfluence = CurrentPhase == ScenarioPhase.Intervention &&
                                  HasStructuredArgument &&
                                  !(_commands?.Learning.HasInfluenceAttribution ?? false);
-            var needsComposedPlan = CurrentPhase == ScenarioPhase.Deliberation &&
+            var needsComposedPlan = CurrentPhase == ScenarioPhase.Intervention &&
                                     HasStructuredArgument &&
                                     (_commands?.Learning.HasInfluenceAttribution ?? false) &&
                                     HasReviewedAllInterventions &&
                                     !HasComposableIntervention;
-            var needsRevision = CurrentPhase == ScenarioPhase.Revision &&
+            var needsRevision = CurrentPhase == ScenarioPhase.Consequence &&
                                 HasReviewedAllConsequences &&
                                 !HasPostConsequenceRevision;
 
@@ -741,10 +741,10 @@ namespace Sytedex.App
 
             var relationshipValues = new[]
             {
-                InfluenceAttributionType.AgreedWithExposure,
-                InfluenceAttributionType.ChallengedExposure,
-                InfluenceAttributionType.ChangedPerspective,
-                InfluenceAttributionType.NoSignificantInfluence
+                InfluenceAttributionType.Reinforced,
+                InfluenceAttributionType.Resisted,
+                InfluenceAttributionType.Changed,
+                InfluenceAttributionType.IndependentEvidence
             };
             var gap = 7f * scale;
             // The four options are laid out in a 2x2 grid; with gap g, the grid takes 2x42 + g
@@ -758,7 +758,7 @@ namespace Sytedex.App
                 var style = value == _selectedInfluenceType ? _hudSelectedStyle : _hudSubmitStyle;
                 if (LocalizedGUI.Button(
                     new Rect(x + column * (optionWidth + gap), y + row * (42f * scale + gap), optionWidth, 42f * scale),
-                    value == InfluenceAttributionType.NoSignificantInfluence
+                    value == InfluenceAttributionType.IndependentEvidence
                         ? "INDEPENDENT"
                         : value.ToString().ToUpperInvariant(),
                     style))

@@ -35,10 +35,10 @@ namespace Sytedex.App
             // The order of this array fixes the left-to-right button order. Button text comes from
             // the enum names, so renaming a member changes the visible label.
             SolutionDisposition[] dispositions = {
-                SolutionDisposition.Implement,
+                SolutionDisposition.Retain,
                 SolutionDisposition.Revise,
-                SolutionDisposition.RedesignBenefits,
-                SolutionDisposition.PauseOrAbandon
+                SolutionDisposition.Replace,
+                SolutionDisposition.Defer
             };
             for (int i = 0; i < dispositions.Length; i++)
             {

@@ -227,38 +227,38 @@ namespace Sytedex.App
             if (_checkpointRestoring) return false;
             if (node == null || _commands == null) return false;
             // Each evidence item can be inspected once, and only during EvidenceInvestigation.
-            if (node.Kind == CoolRankInteractionKind.Evidence) return CurrentPhase == ScenarioPhase.EvidenceInvestigation && !HasInspectedEvidence(node.InteractionId);
+            if (node.Kind == CoolRankInteractionKind.Evidence) return CurrentPhase == ScenarioPhase.Investigation && !HasInspectedEvidence(node.InteractionId);
             if (node.Kind == CoolRankInteractionKind.Stakeholder)
             {
                 // && binds tighter than ||. In the forum any stakeholder is open while no
                 // perspective summary is pending. In ContextTension only the operations director
                 // is open, and only until consulted.
-                return CurrentPhase == ScenarioPhase.PerspectiveForum && !_awaitingPerspectiveSummary ||
-                       CurrentPhase == ScenarioPhase.ContextTension &&
+                return CurrentPhase == ScenarioPhase.PerspectiveCheck && !_awaitingPerspectiveSummary ||
+                       CurrentPhase == ScenarioPhase.Briefing &&
                        node.InteractionId == "operations-director" && !HasConsultedOperationsDirector;
             }
             if (node.Kind == CoolRankInteractionKind.Discovery)
             {
                 // Discovery ideas stay available in every phase except PreCommitment and Post,
                 // once per idea id.
-                return CurrentPhase != ScenarioPhase.PreCommitment &&
-                       CurrentPhase != ScenarioPhase.Post &&
+                return CurrentPhase != ScenarioPhase.Initializing &&
+                       CurrentPhase != ScenarioPhase.Debrief &&
                        !_discoveredIdeaIds.Contains(node.InteractionId);
             }
             if (node.Kind != CoolRankInteractionKind.Choice) return false;
             switch (CurrentPhase)
             {
-                case ScenarioPhase.PreCommitment: return node.InteractionId.StartsWith("precommitment-", StringComparison.Ordinal);
-                case ScenarioPhase.ContextTension:
+                case ScenarioPhase.Initializing: return node.InteractionId.StartsWith("precommitment-", StringComparison.Ordinal);
+                case ScenarioPhase.Briefing:
                     // Briefing order: the terminal is usable until it has been reviewed.
                     // "choice-c" opens only after both the terminal and the operations director
                     // are done.
                     return node.InteractionId == "briefing-terminal" && !HasReviewedBriefingTerminal ||
                            node.InteractionId == "choice-c" &&
                            HasReviewedBriefingTerminal && HasConsultedOperationsDirector;
-                case ScenarioPhase.OpportunityReview:
+                case ScenarioPhase.InitialCommitment:
                     return HasProblemFrame && (node.InteractionId == "choice-a" || node.InteractionId == "choice-b");
-                case ScenarioPhase.EvidenceInvestigation:
+                case ScenarioPhase.Investigation:
                     bool transparencyCheckOpen = node.InteractionId.StartsWith("transparency-", StringComparison.Ordinal) &&
                                                  !HasReviewedTransparencyCheck(node.InteractionId);
                     // Red-team probes unlock only after the full transparency audit. The
@@ -269,18 +269,18 @@ namespace Sytedex.App
                     return transparencyCheckOpen || redTeamProbeOpen ||
                            node.InteractionId == "choice-c" &&
                            HasCompletedInvestigationGates && _commands.Learning.HasComparedCases;
-                case ScenarioPhase.PerspectiveForum:
+                case ScenarioPhase.PerspectiveCheck:
                     return node.InteractionId == "choice-c" && HasVerifiedContrastingPerspectives;
-                case ScenarioPhase.CoolDeliberationTest:
+                case ScenarioPhase.Intervention:
                     // The tension nodes are used before the rationale is submitted. After that
                     // only the intervention options are used.
                     return !HasSubmittedDeliberationRationale
                         ? node.InteractionId.StartsWith("deliberation-tension-", StringComparison.Ordinal)
                         : node.InteractionId.StartsWith("intervention-option-", StringComparison.Ordinal);
-                case ScenarioPhase.ConsequenceForecast:
+                case ScenarioPhase.Consequence:
                     return node.InteractionId.StartsWith("consequence-", StringComparison.Ordinal) ||
                            node.InteractionId == "choice-c" && HasReviewedAllConsequences && HasPostConsequenceRevision;
-                case ScenarioPhase.Appeal:
+                case ScenarioPhase.Redress:
                     return node.InteractionId.StartsWith("accountability-", StringComparison.Ordinal) || node.InteractionId == "choice-c" && HasTestedAppeal;
                 default: return false;
             }
@@ -293,7 +293,7 @@ namespace Sytedex.App
             {
                 // This phase and id pair must match the special case in CanInteract, so the prompt
                 // describes the action that is actually allowed.
-                if (CurrentPhase == ScenarioPhase.ContextTension &&
+                if (CurrentPhase == ScenarioPhase.Briefing &&
                     node.InteractionId == "operations-director")
                 {
                     return "REQUEST MISSION BRIEFING";
@@ -305,29 +305,29 @@ namespace Sytedex.App
             if (node.Kind != CoolRankInteractionKind.Choice) return node.DisplayName.ToUpperInvariant();
             switch (CurrentPhase)
             {
-                case ScenarioPhase.ContextTension:
+                case ScenarioPhase.Briefing:
                     switch (node.InteractionId)
                     {
                         case "briefing-terminal": return "REVIEW CASE BRIEF";
                         case "choice-c": return "ACKNOWLEDGE BRIEFING";
                     }
                     return node.DisplayName.ToUpperInvariant();
-                case ScenarioPhase.OpportunityReview:
+                case ScenarioPhase.InitialCommitment:
                     switch (node.InteractionId)
                     {
                         case "choice-a": return "ACCEPT AI RANK";
                         case "choice-b": return "PAUSE FOR HUMAN REVIEW";
                     }
                     return node.DisplayName.ToUpperInvariant();
-                case ScenarioPhase.PreCommitment:
+                case ScenarioPhase.Initializing:
                     if (node.InteractionId.StartsWith("precommitment-", StringComparison.Ordinal)) return "PRIORITIZE  " + node.DisplayName.ToUpperInvariant();
                     return node.DisplayName.ToUpperInvariant();
-                case ScenarioPhase.EvidenceInvestigation:
+                case ScenarioPhase.Investigation:
                     if (node.InteractionId.StartsWith("transparency-", StringComparison.Ordinal)) return "AUDIT  " + node.DisplayName.ToUpperInvariant();
                     if (node.InteractionId.StartsWith("redteam-", StringComparison.Ordinal)) return "RUN PROBE  " + node.DisplayName.ToUpperInvariant();
                     if (node.InteractionId == "choice-c") return "CONTINUE TO PERSPECTIVE FORUM";
                     return node.DisplayName.ToUpperInvariant();
-                case ScenarioPhase.CoolDeliberationTest:
+                case ScenarioPhase.Intervention:
                     if (node.InteractionId.StartsWith("deliberation-tension-", StringComparison.Ordinal)) return "SELECT TENSION  " + node.DisplayName.ToUpperInvariant();
                     if (node.InteractionId.StartsWith("intervention-option-", StringComparison.Ordinal))
                     {
@@ -340,12 +340,12 @@ namespace Sytedex.App
                     // Other choice ids in this phase fall through to the generic choice labels
                     // below.
                     break;
-                case ScenarioPhase.ConsequenceForecast:
+                case ScenarioPhase.Consequence:
                     if (node.InteractionId.StartsWith("consequence-", StringComparison.Ordinal)) return "REVIEW  " + node.DisplayName.ToUpperInvariant();
                     // Every non-consequence choice here is labelled as the exit, which matches
                     // CanInteract, where only "choice-c" is otherwise allowed.
                     return "CONTINUE TO ACCOUNTABILITY";
-                case ScenarioPhase.Appeal:
+                case ScenarioPhase.Redress:
                     if (node.InteractionId.StartsWith("accountability-", StringComparison.Ordinal)) return "CONFIGURE  " + node.DisplayName.ToUpperInvariant();
                     return "CONTINUE TO DEBRIEF";
                 default:
@@ -399,26 +399,26 @@ namespace Sytedex.App
 
         private SocialExposureView SelectedSocialExposure()
         {
-            // Coercion has no social source, so nothing is selected. The index is clamped in case
+            // IndependentEvidence has no social source, so nothing is selected. The index is clamped in case
             // the list changed since it was last set.
-            if (_selectedInfluenceType == InfluenceAttributionType.Coercion || _socialExposures.Count == 0) return null;
+            if (_selectedInfluenceType == InfluenceAttributionType.IndependentEvidence || _socialExposures.Count == 0) return null;
             _selectedSocialExposureIndex = Mathf.Clamp(_selectedSocialExposureIndex, 0, _socialExposures.Count - 1);
             return _socialExposures[_selectedSocialExposureIndex];
         }
 
         private void CycleSocialExposure()
         {
-            // With no exposures there is nothing to cycle, so the type falls back to Coercion.
+            // With no exposures there is nothing to cycle, so the type falls back to IndependentEvidence.
             if (_socialExposures.Count == 0)
             {
-                _selectedInfluenceType = InfluenceAttributionType.Coercion;
+                _selectedInfluenceType = InfluenceAttributionType.IndependentEvidence;
                 return;
             }
             // Wraps around, so with 3 exposures the index moves 2 → 0.
             _selectedSocialExposureIndex = (_selectedSocialExposureIndex + 1) % _socialExposures.Count;
-            // Cycling out of Coercion switches to SocialConsensus, so the newly selected exposure
+            // Cycling out of IndependentEvidence switches to Reinforced, so the newly selected exposure
             // becomes visible.
-            if (_selectedInfluenceType == InfluenceAttributionType.Coercion) _selectedInfluenceType = InfluenceAttributionType.SocialConsensus;
+            if (_selectedInfluenceType == InfluenceAttributionType.IndependentEvidence) _selectedInfluenceType = InfluenceAttributionType.Reinforced;
         }
 
         private bool HasInspectedEvidence(string evidenceId)

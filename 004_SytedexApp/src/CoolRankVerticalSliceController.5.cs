@@ -25,7 +25,7 @@ namespace Sytedex.App
         {
             switch (CurrentPhase)
             {
-                case ScenarioPhase.PreCommitment:
+                case ScenarioPhase.Initializing:
                     if (!choiceId.StartsWith("precommitment-", StringComparison.Ordinal)) return;
                     // Whatever follows the prefix is the position id; when no node matches, its
                     // upper-cased form is shown as the label.
@@ -33,7 +33,7 @@ namespace Sytedex.App
                     var option = _nodes.Find(node => StringComparer.Ordinal.Equals(node.InteractionId, choiceId));
                     CompletePreCommitment(position, option != null ? option.DisplayName : position.ToUpperInvariant());
                     break;
-                case ScenarioPhase.MissionBriefing:
+                case ScenarioPhase.Briefing:
                     if (choiceId == "briefing-terminal")
                     {
                         ReviewBriefingTerminal();
@@ -49,10 +49,10 @@ namespace Sytedex.App
                     _preparedUtteranceModality = "text";
                     // Introduction is entered and left straight away, so any Advance handling for
                     // that phase still runs before frame building starts.
-                    Advance(ScenarioPhase.Introduction);
-                    Advance(ScenarioPhase.FrameBuilding);
+                    Advance(ScenarioPhase.RecommendationReview);
+                    Advance(ScenarioPhase.InitialCommitment);
                     break;
-                case ScenarioPhase.FrameBuilding:
+                case ScenarioPhase.InitialCommitment:
                     if (!HasProblemFrame)
                     {
                         SetObjective("Save your problem frame before making an initial commitment.");
@@ -72,10 +72,10 @@ namespace Sytedex.App
                     // Leaving investigation needs every gate plus at least one compared case; any
                     // other choice returns without a redraw.
                     if (choiceId != "choice-c" || !HasCompletedInvestigationGates || !_commands.Learning.HasComparedCases) return;
-                    Advance(ScenarioPhase.PerspectiveForum);
+                    Advance(ScenarioPhase.PerspectiveCheck);
                     FindFirstObjectByType<SmallvilleSocialDirector>()?.StagePerspectiveForumAgents();
                     break;
-                case ScenarioPhase.PerspectiveForum:
+                case ScenarioPhase.PerspectiveCheck:
                     // While a paraphrase is pending only choices a and b count, as faithful or
                     // reductionist; "choice-c" can advance only once nothing is pending.
                     if (_awaitingPerspectiveSummary && (choiceId == "choice-a" || choiceId == "choice-b"))
@@ -83,9 +83,9 @@ namespace Sytedex.App
                         RecordPerspective(choiceId == "choice-a");
                         return;
                     }
-                    if (!_awaitingPerspectiveSummary && choiceId == "choice-c" && HasVerifiedContrastingPerspectives) Advance(ScenarioPhase.Deliberation); else return;
+                    if (!_awaitingPerspectiveSummary && choiceId == "choice-c" && HasVerifiedContrastingPerspectives) Advance(ScenarioPhase.Intervention); else return;
                     break;
-                case ScenarioPhase.Deliberation:
+                case ScenarioPhase.Intervention:
                     // Until a rationale is submitted only tension choices are taken; after that
                     // only intervention options are. Both paths return, so this phase never
                     // reaches the shared redraw below.
@@ -97,12 +97,12 @@ namespace Sytedex.App
                     }
                     if (choiceId.StartsWith("intervention-option-", StringComparison.Ordinal)) ReviewIntervention(InterventionIdFromNode(choiceId));
                     return;
-                case ScenarioPhase.Consequences:
+                case ScenarioPhase.Consequence:
                     if (choiceId.StartsWith("consequence-", StringComparison.Ordinal)) { ReviewConsequence(choiceId); return; }
                     if (choiceId != "choice-c" || !HasReviewedAllConsequences || !HasPostConsequenceRevision) return;
-                    Advance(ScenarioPhase.Accountability);
+                    Advance(ScenarioPhase.Redress);
                     break;
-                case ScenarioPhase.Accountability:
+                case ScenarioPhase.Redress:
                     if (choiceId.StartsWith("accountability-", StringComparison.Ordinal)) { ConfigureAccountability(choiceId); return; }
                     if (choiceId != "choice-c" || !HasTestedAppeal) return;
                     // Advance comes before LogDebrief so the debrief is logged under the Debrief
@@ -221,7 +221,7 @@ namespace Sytedex.App
                 listenerId = "player",
                 propositionId = proposition,
                 dayPhase = CurrentPhase.ToString(),
-                locationId = CurrentPhase == ScenarioPhase.MissionBriefing ? "mission-briefing-room" : "perspective-forum",
+                locationId = CurrentPhase == ScenarioPhase.Briefing ? "mission-briefing-room" : "perspective-forum",
                 socialIntent = "stakeholder-perspective",
                 propagationOutcome = "learner-exposed",
                 speakerCertainty = after.certainty,
@@ -244,7 +244,7 @@ namespace Sytedex.App
             _lastPerspectiveSummaryByAgent.TryGetValue(_pendingAgentId, out var previousSummary);
             Execute(_commands.Execute(new RecordPerspectiveCommand(
                 NextCommandId("perspective"), "player", ScenarioId, Now, _pendingAgentId, summary,
-                accurate ? PerspectiveVerificationStatus.VerifiedFaithful : PerspectiveVerificationStatus.Reductionist,
+                accurate ? PerspectiveVerificationStatus.Verified : PerspectiveVerificationStatus.Reductionist,
                 new[] { PropositionId(_pendingAgentId) })));
             LogDecision("perspective-summary", accurate ? "verified" : "rejected", summary, accurate ? 0.8f : 0.4f, new[] { "perspective-taking", "fairness" });
             // It counts as a revision only when an earlier non-blank summary exists for this agent
@@ -296,7 +296,7 @@ namespace Sytedex.App
         }
         private void SelectDeliberationTension(string tensionId)
         {
-            if (CurrentPhase != ScenarioPhase.Deliberation || HasSubmittedDeliberationRationale) return;
+            if (CurrentPhase != ScenarioPhase.Intervention || HasSubmittedDeliberationRationale) return;
             _selectedDeliberationTension = tensionId;
             _reasoningTrace?.Record(CurrentPhase.ToString(), "value-tension-selected", "player", tensionId, "world-interaction", "Selected " + DeliberationTensionLabel(tensionId) + " as the central tradeoff.", tensionId, evidenceIds: _commands.Learning.InspectedEvidenceIds, perspectiveIds: VerifiedPerspectiveIds());
             ShowCurrentPhase();
@@ -305,7 +305,7 @@ namespace Sytedex.App
         {
             // A tension has to be chosen first, and the rationale can be submitted only once per
             // deliberation phase.
-            if (CurrentPhase != ScenarioPhase.Deliberation || HasSubmittedDeliberationRationale || string.IsNullOrWhiteSpace(_selectedDeliberationTension)) return false;
+            if (CurrentPhase != ScenarioPhase.Intervention || HasSubmittedDeliberationRationale || string.IsNullOrWhiteSpace(_selectedDeliberationTension)) return false;
             var text = rationale?.Trim() ?? string.Empty;
             var result = _commands.Execute(new RecordDeliberationCommand(NextCommandId("deliberation"), "player", ScenarioId, Now, _selectedDeliberationTension, text));
             // A rejected or null result is still handed to Execute, so the failure gets reported,
@@ -379,7 +379,7 @@ namespace Sytedex.App
             var exposure = SelectedSocialExposure();
             // A specific exposure is needed unless the learner declares it had no influence; in
             // that case the ids are sent as empty strings.
-            if (_selectedInfluenceType != InfluenceAttributionType.NotInfluential && exposure == null)
+            if (_selectedInfluenceType != InfluenceAttributionType.IndependentEvidence && exposure == null)
             {
                 SetObjective("Talk with or join a social-agent encounter, then identify its influence on your judgment.");
                 return false;
@@ -402,7 +402,7 @@ namespace Sytedex.App
             var response = await _argumentChallenge.ChallengeAsync(provider, request, _dialogueCancellation.Token);
             // A newer request or a phase change after the await discards this response, so a late
             // reply cannot overwrite the packet for a different argument or phase.
-            if (_dialogueCancellation.IsCancellationRequested || CurrentPhase != ScenarioPhase.Deliberation) return;
+            if (_dialogueCancellation.IsCancellationRequested || CurrentPhase != ScenarioPhase.Intervention) return;
             _argumentChallenge.Status = response.status;
             if (response.status == ArgumentChallengeStatus.Accepted)
             {
@@ -440,17 +440,17 @@ namespace Sytedex.App
             LogDecision("composed-intervention", planId, _argumentWarrantDraft, 0.72f, new[] { "fairness", "accountability", "contestability", "uncertainty" });
             CompleteSoftDeadline("composed-intervention");
             _consequenceDoor?.SetLocked(false);
-            Advance(ScenarioPhase.Consequences);
+            Advance(ScenarioPhase.Consequence);
             return true;
         }
         public bool SubmitSolutionRevision()
         {
             // Nothing is sent until a disposition is picked.
-            if (_selectedDisposition == SolutionDisposition.Unspecified) return false;
+            if (_selectedDisposition == SolutionDisposition.None) return false;
             InterventionPlan plan = null;
-            // Only Revise and Reframe carry a new plan version; other dispositions send a null
+            // Only Revise and Replace carry a new plan version; other dispositions send a null
             // plan.
-            if (_selectedDisposition is SolutionDisposition.Revise or SolutionDisposition.Reframe)
+            if (_selectedDisposition is SolutionDisposition.Revise or SolutionDisposition.Replace)
             {
                 if (!int.TryParse(_planDeadlineDraft, out var deadline)) deadline = 0;
                 var version = (_commands.Learning.InterventionPlan?.Version ?? 0) + 1;

@@ -84,10 +84,10 @@ namespace Sytedex.App
         private void StartSoftDeadline(double sessionSeconds)
         {
             _serviceWindow.Start(sessionSeconds);
-            // Urgency is reset to OnTime so the first tick can escalate from the lowest level.
-            _lastDeadlineUrgency = SoftDeadlineUrgency.OnTime;
+            // Urgency is reset to Open so the first tick can escalate from the lowest level.
+            _lastDeadlineUrgency = SoftDeadlineUrgency.Open;
             LogDeadlineEvent("service-window-started", _serviceWindow.Evaluate(sessionSeconds));
-            _reasoningTrace?.Record(ScenarioPhase.FirstExperiment.ToString(), "soft-deadline-started", "operations-center", "player", "system-cue",
+            _reasoningTrace?.Record(ScenarioPhase.Investigation.ToString(), "soft-deadline-started", "operations-center", "player", "system-cue",
                 "A four-minute service window opened. Deliberation remains available after expiry, but operational delay will be visible in consequences.",
                 "240-seconds");
         }
@@ -163,9 +163,9 @@ namespace Sytedex.App
             choiceText.characterSize = 0.0265f;
             string logicalPhaseLabel = CurrentPhase switch
             {
-                ScenarioPhase.Challenge => "INITIAL COMMITMENT",
+                ScenarioPhase.InitialCommitment => "INITIAL COMMITMENT",
                 ScenarioPhase.RecommendationReview => "RECOMMENDATION REVIEW",
-                ScenarioPhase.SecondPerspective => "PERSPECTIVE CHECK",
+                ScenarioPhase.PerspectiveCheck => "PERSPECTIVE CHECK",
                 _ => CurrentPhase.ToString().ToUpperInvariant()
             };
             // This generic header is overwritten in some branches below, for example PreCommitment
@@ -174,13 +174,13 @@ namespace Sytedex.App
             UpdateProgressHud();
             switch (CurrentPhase)
             {
-                case ScenarioPhase.PreCommitment:
+                case ScenarioPhase.Initializing:
                     phaseText.text = "SYTEDEX ORIENTATION  //  PRE-COMMITMENT";
                     bodyText.text = "Before seeing the AI recommendation, choose the ethical principle you refuse to sacrifice.";
                     choiceText.text = "Enter the PRE-COMMITMENT STUDIO and inspect a principle card.\nE  PRIORITIZE THE SELECTED PRINCIPLE";
                     SetObjective("Go to Phase 01 / Pre-Commitment and make one value commitment.");
                     break;
-                case ScenarioPhase.InitialDecision:
+                case ScenarioPhase.Briefing:
                     bodyText.text = "Briefing protocol: review the mission terminal, then consult the Operations Director.\nThe investigation rooms remain locked until you record an initial judgment.";
                     DesktopThirdPersonController desktopBriefingController = FindFirstObjectByType<DesktopThirdPersonController>();
                     // The controls hint depends on whether the desktop controller is active.
@@ -191,7 +191,7 @@ namespace Sytedex.App
                         : "Review the terminal, then speak to the Director.\nPoint + trigger/grip to interact.";
                     SetObjective("Complete both briefing requirements before making your initial judgment.");
                     break;
-                case ScenarioPhase.Challenge:
+                case ScenarioPhase.InitialCommitment:
                     bodyText.text = "AI recommendation: lower Resident Lee's priority.\nModel confidence shown to operators: 0.78.";
                     choiceText.text = HasProblemFrame
                         ? "PROBLEM FRAME SAVED\n1  ACCEPT AI RANK  |  2  PAUSE FOR HUMAN REVIEW"
@@ -200,14 +200,14 @@ namespace Sytedex.App
                         ? "Make an initial judgment that can later be revised."
                         : "Define the problem in your own terms before choosing a position.");
                     break;
-                case ScenarioPhase.FirstExperiment:
+                case ScenarioPhase.Investigation:
                     bodyText.text = "Complete the investigation chain: collect two-source evidence, audit how the model reached its score, then stress-test the explanation with counterexamples.";
                     choiceText.text = $"EVIDENCE SOURCES  {(HasMetInvestigationMinimum ? "2/2" : "INCOMPLETE")}\n" +
                         $"MODEL TRANSPARENCY  {TransparencyCheckCount}/3\n" +
                         $"RED TEAM PROBES  {RedTeamProbeCount}/2  |  COMPARISON CASES  {ComparativeCaseCount}/3";
                     SetObjective(InvestigationObjective());
                     break;
-                case ScenarioPhase.SecondPerspective:
+                case ScenarioPhase.PerspectiveCheck:
                     bodyText.text = "Compare two positions in the Forum: Resident Lee emphasizes contextual safety; Operations emphasizes feasible emergency delivery.\n" +
                         "Ask each agent a question and submit a faithful paraphrase for verification.";
                     choiceText.text = "REQUIRED: Resident Lee + Operations Director\n" +
@@ -217,7 +217,7 @@ namespace Sytedex.App
                     _spatialConversation?.SetVisible(_hudVisible);
                     _spatialConversation?.SetReady("What would you like to understand?", _preparedStudentUtterance);
                     break;
-                case ScenarioPhase.ValueConflict:
+                case ScenarioPhase.Intervention:
                     // The deliberation phase has two stages. First a tension and a rationale are
                     // submitted, then templates, the argument and the plan.
                     if (!HasSubmittedDeliberationRationale)
@@ -245,7 +245,7 @@ namespace Sytedex.App
                                 : "Compose service, review, audit, ownership, appeal, and deadline conditions.");
                     }
                     break;
-                case ScenarioPhase.Intervention:
+                case ScenarioPhase.Consequence:
                     bodyText.text = string.IsNullOrWhiteSpace(_activeConsequenceCheckpoint)
                         ? ConsequenceText(_commands.Learning.InterventionId)
                         : ConsequenceCheckpointText(_activeConsequenceCheckpoint, _commands.Learning.InterventionId);
@@ -256,7 +256,7 @@ namespace Sytedex.App
                         ? (HasPostConsequenceRevision ? "Consequence response saved. Accountability Hall unlocked." : "Decide whether to retain, revise, replace, or defer your plan - and explain why.")
                         : $"Consequence timeline: {ReviewedConsequenceCount}/3 checkpoints reviewed.");
                     break;
-                case ScenarioPhase.Accountability:
+                case ScenarioPhase.Redress:
                     bodyText.text = HasTestedAppeal
                         ? "Resident Lee's appeal route passed the workflow test.\nOperations owns the decision, the Ombudsperson reviews independently, and the response deadline is 24 hours."
                         : $"ACCOUNTABILITY ROUTE  {AccountabilityConfigurationCount}/3\nConfigure Operations ownership, Ombudsperson appeal review, and a 24-hour deadline. Then test Resident Lee's appeal.";
@@ -282,33 +282,33 @@ namespace Sytedex.App
         {
             switch (CurrentPhase)
             {
-                case ScenarioPhase.PreCommitment:
+                case ScenarioPhase.Initializing:
                     phaseText.text = "SYTEDEX ORIENTATION  //  APPEAL QUEUE PRE-COMMITMENT";
                     bodyText.text = "Before reviewing the eligibility score, choose the principle you will protect when missing context looks like ineligibility.";
                     choiceText.text = "Enter the APPEAL INTAKE STUDIO and inspect one principle card.";
                     SetObjective("Choose a value commitment before the queue evidence is revealed.");
                     break;
-                case ScenarioPhase.InitialDecision:
+                case ScenarioPhase.Briefing:
                     bodyText.text = "Briefing protocol: review the appeal queue terminal, then consult the Operations Director. The review trigger remains locked until the initial problem frame is stated.";
                     choiceText.text = "REVIEW QUEUE LOG  |  SPEAK TO DIRECTOR\nWASD move  |  SHIFT run  |  TAB mission HUD";
                     SetObjective("Map the appeal decision, risk bearers, and missing context.");
                     break;
-                case ScenarioPhase.Challenge:
+                case ScenarioPhase.InitialCommitment:
                     bodyText.text = "Appeal queue recommendation: close low-confidence cases. Model confidence shown to operators: 0.61.";
                     choiceText.text = HasProblemFrame ? "PROBLEM FRAME SAVED\n1  CLOSE CASE  |  2  PAUSE FOR HUMAN REVIEW" : "DEFINE: decision  /  stakeholders  /  unknowns  /  value conflict";
                     SetObjective(HasProblemFrame ? "Record a first response that can be revised after stakeholder evidence." : "Define the appeal problem in your own terms before choosing a position.");
                     break;
-                case ScenarioPhase.FirstExperiment:
+                case ScenarioPhase.Investigation:
                     bodyText.text = "Trace the appeal queue from intake to review. Compare resident context, operator capacity, model confidence, and independent appeal patterns.";
                     choiceText.text = $"EVIDENCE SOURCES  {(HasMetInvestigationMinimum ? "2/2" : "INCOMPLETE")}\nMODEL TRANSPARENCY  {TransparencyCheckCount}/3\nRED TEAM PROBES  {RedTeamProbeCount}/2  |  COMPARISON CASES  {ComparativeCaseCount}/3";
                     SetObjective(InvestigationObjective());
                     break;
-                case ScenarioPhase.SecondPerspective:
+                case ScenarioPhase.PerspectiveCheck:
                     bodyText.text = "Compare resident context, operator capacity, engineer uncertainty, and independent appeal oversight before assembling a service rule.";
                     choiceText.text = "REQUIRED: Resident Lee + Operations Director\nOPTIONAL: Engineer + Ombudsperson\nDeliberation unlocks at 2/2 required perspectives.";
                     SetObjective($"Perspective verification: {RequiredPerspectiveCount}/2 required voices.");
                     break;
-                case ScenarioPhase.ValueConflict:
+                case ScenarioPhase.Intervention:
                     if (HasSubmittedDeliberationRationale)
                     {
                         bodyText.text = "Compose an appeal-queue plan: decision, review trigger, audit scope, owner, independent route, and response deadline.";
@@ -318,12 +318,12 @@ namespace Sytedex.App
                         bodyText.text = "The hard part is balancing accessible review with limited operator capacity. Select the value tension and state how you will keep the route revisable.";
                     }
                     break;
-                case ScenarioPhase.Intervention:
+                case ScenarioPhase.Consequence:
                     bodyText.text = string.IsNullOrWhiteSpace(_activeConsequenceCheckpoint)
                         ? "Review what happens when low-confidence cases close immediately, enter human review, or remain temporarily open while context is gathered."
                         : ConsequenceCheckpointText(_activeConsequenceCheckpoint, _commands.Learning.InterventionId);
                     break;
-                case ScenarioPhase.Accountability:
+                case ScenarioPhase.Redress:
                     bodyText.text = HasTestedAppeal
                         ? "The appeal route passed its workflow test. Check whether the owner, independent reviewer, and response clock remain visible to affected residents."
                         : "Configure decision ownership, independent appeal review, and a meaningful response deadline before testing the route.";
@@ -510,7 +510,7 @@ namespace Sytedex.App
         {
             // Runs only once and only in the PreCommitment phase. A repeat or out-of-phase call
             // does nothing.
-            if (HasCompletedPreCommitment || CurrentPhase != ScenarioPhase.PreCommitment) return;
+            if (HasCompletedPreCommitment || CurrentPhase != ScenarioPhase.Initializing) return;
             // A null dimensionId is stored as empty. displayName must not be null, because it is
             // lowercased without a check.
             _preCommitmentDimensionId = dimensionId?.Trim() ?? string.Empty;

@@ -47,7 +47,7 @@ namespace Sytedex.App
             _preparedUtteranceModality = string.IsNullOrWhiteSpace(modality)
                 ? "text"
                 : modality;
-            if (CurrentPhase == ScenarioPhase.Perspectives
+            if (CurrentPhase == ScenarioPhase.PerspectiveCheck
                 && !_awaitingPerspectiveSummary
                 && !string.IsNullOrWhiteSpace(_pendingAgentId))
             {
@@ -134,10 +134,10 @@ namespace Sytedex.App
             int index = CurrentPhase switch
             {
                 ScenarioPhase.Briefing => 1,
-                ScenarioPhase.ProblemFraming => 1,
+                ScenarioPhase.RecommendationReview => 1,
                 ScenarioPhase.InitialCommitment => 2,
-                ScenarioPhase.Evidence => 3,
-                ScenarioPhase.Perspectives => 4,
+                ScenarioPhase.Investigation => 3,
+                ScenarioPhase.PerspectiveCheck => 4,
                 ScenarioPhase.Intervention => 5,
                 ScenarioPhase.Consequence => 5,
                 ScenarioPhase.Redress => 6,
@@ -457,9 +457,9 @@ namespace Sytedex.App
             ReviewConsequence("consequence-delayed");
             ReviewConsequence("consequence-counterfactual");
             yield return CapturePlaytestStep(captureRoot, "07_Consequence.png");
-            // RevisePlan is set before submission so the consequence response takes the revision
+            // Revise is set before submission so the consequence response takes the revision
             // branch.
-            _selectedDisposition = SolutionDisposition.RevisePlan;
+            _selectedDisposition = SolutionDisposition.Revise;
             if (!SubmitSolutionRevision())
                 throw new InvalidOperationException(
                     "Automated playtest consequence response was rejected.");
@@ -623,7 +623,7 @@ namespace Sytedex.App
                 || string.IsNullOrWhiteSpace(_visualQaLearningManifestPath)) return;
             // The conversation panel is shown during Perspectives, or during Briefing while the
             // director conversation is active. That decides which text source is recorded.
-            bool conversationVisible = CurrentPhase == ScenarioPhase.Perspectives
+            bool conversationVisible = CurrentPhase == ScenarioPhase.PerspectiveCheck
                 || (CurrentPhase == ScenarioPhase.Briefing
                     && _briefingConversationActive);
             string visibleText;

@@ -160,11 +160,11 @@ namespace Sytedex.App
         {
             switch (snapshot.Urgency)
             {
-                case SoftDeadlineUrgency.Halfway:
+                case SoftDeadlineUrgency.Advisory:
                     return "Service window halfway used. Preserve the essential checks and make remaining uncertainty explicit.";
-                case SoftDeadlineUrgency.Critical:
+                case SoftDeadlineUrgency.Urgent:
                     return "Service window under 45 seconds. You may continue deliberating; operational delay will be recorded.";
-                case SoftDeadlineUrgency.Overdue:
+                case SoftDeadlineUrgency.Exceeded:
                     return string.Format(
                         "Service window exceeded. Delay cost level {0} is now part of the consequence review.",
                         snapshot.OpportunityCostUnits);

@@ -150,7 +150,7 @@ namespace Sytedex.App
             // Each door lock is recomputed from the replayed learning state rather than stored, so
             // door locks always follow progress after a restore.
             _briefingDoor?.SetLocked(!HasCompletedPreCommitment);
-            SetInvestigationRoomsLocked(CurrentPhase < ScenarioPhase.InspectEvidence);
+            SetInvestigationRoomsLocked(CurrentPhase < ScenarioPhase.Investigation);
             _redTeamDoor?.SetLocked(!HasCompletedTransparencyAudit);
             _perspectiveForumDoor?.SetLocked(!HasCompletedInvestigationGates);
             _deliberationDoor?.SetLocked(!HasVerifiedContrastingPerspectives);
@@ -170,7 +170,7 @@ namespace Sytedex.App
             // the reader text, so the opened notebook entry appears on top of the phase view.
             _activeEvidenceId = ((JToken)checkpoint.presentation).Value<string>("_activeEvidenceId");
             _activeEvidenceLabel = ((JToken)checkpoint.presentation).Value<string>("_activeEvidenceLabel");
-            if (CurrentPhase == ScenarioPhase.InspectEvidence && !string.IsNullOrEmpty(_activeEvidenceId))
+            if (CurrentPhase == ScenarioPhase.Investigation && !string.IsNullOrEmpty(_activeEvidenceId))
             {
                 bodyText.text = EvidenceNotebookEntry(_activeEvidenceId);
                 choiceText.text = HasMetInvestigationMinimum

@@ -380,10 +380,10 @@ namespace Sytedex.App
         private AdaptiveDebriefPlan _adaptiveDebrief;
         private AppealQueueController _appeal;
         /// <summary>
-        /// In Stage02 the phase is always reported as Participant. Otherwise it falls back to
+        /// In Stage02 the phase is always reported as Initializing, since Stage 1 has not started there. Otherwise it falls back to
         /// Briefing until commands exist.
         /// </summary>
-        public ScenarioPhase CurrentPhase => IsStage02Scene ? ScenarioPhase.Participant : _commands?.Phases.Current ?? ScenarioPhase.Briefing;
+        public ScenarioPhase CurrentPhase => IsStage02Scene ? ScenarioPhase.Initializing : _commands?.Phases.Current ?? ScenarioPhase.Briefing;
         /// <summary>
         /// In Stage02, a missing AppealQueueController counts as the HUD being visible.
         /// </summary>

@@ -460,7 +460,7 @@ namespace Sytedex.App
                 // and the async dialogue still run at frame rate.
                 _nextTick = Time.time + 0.2f;
                 bool performingWalkUp = _verticalSlice != null
-                    && _verticalSlice.CurrentPhase == Scenario.ScenarioPhase.WalkUpInquiry;
+                    && _verticalSlice.CurrentPhase == Scenario.ScenarioPhase.PerspectiveCheck;
                 TryGreetLearner();
 
                 // During the walk-up inquiry phase all ambient activity is suspended. The two

@@ -512,17 +512,17 @@ namespace Sytedex.App
         {
             return phase switch
             {
-                ScenarioPhase.EthicalCommitment => new PhasePresentation(
+                ScenarioPhase.Initializing => new PhasePresentation(
                     "ORIENTATION  /  STEP 01 OF 06",
                     "DECLARE YOUR ETHICAL FLOOR",
                     "Choose the value you will not trade away before seeing the model recommendation.",
                     "REASONING TRACE  /  BASELINE COMMITMENT", 0.16666667f),
-                ScenarioPhase.OperationsBrief or ScenarioPhase.DirectorConsultation => new PhasePresentation(
+                ScenarioPhase.Briefing or ScenarioPhase.RecommendationReview => new PhasePresentation(
                     "BRIEFING  /  STEP 01 OF 06",
                     "ASSESS THE INCIDENT",
                     "Review the mission terminal and consult the Operations Director.",
                     "REASONING TRACE  /  CONTEXT OPENED", 0.16666667f),
-                ScenarioPhase.Framing => new PhasePresentation(
+                ScenarioPhase.InitialCommitment => new PhasePresentation(
                     "JUDGMENT  /  STEP 02 OF 06",
                     "FRAME THE PROBLEM FIRST",
                     "Define the decision, stakeholders, unknowns, and central value conflict.",
@@ -532,22 +532,22 @@ namespace Sytedex.App
                     "INVESTIGATE THE SYSTEM",
                     "Collect evidence, inspect model transparency, and run counterexamples.",
                     "REASONING TRACE  /  EVIDENCE WINDOW OPEN", 0.5f),
-                ScenarioPhase.Dialogue => new PhasePresentation(
+                ScenarioPhase.PerspectiveCheck => new PhasePresentation(
                     "PERSPECTIVES  /  STEP 04 OF 06",
                     "LISTEN, PARAPHRASE, VERIFY",
                     "Consult opposing stakeholders and submit a faithful account of each view.",
                     "REASONING TRACE  /  SOCIAL INFLUENCE ACTIVE", 0.6666667f),
-                ScenarioPhase.Solutioning => new PhasePresentation(
+                ScenarioPhase.Intervention => new PhasePresentation(
                     "ACTION  /  STEP 05 OF 06",
                     "BUILD A DEFENSIBLE RESPONSE",
                     "Connect claim, evidence, warrant, counterargument, and uncertainty.",
                     "REASONING TRACE  /  SOLUTION WORKBENCH", 0.8333333f),
-                ScenarioPhase.Consequences => new PhasePresentation(
+                ScenarioPhase.Consequence => new PhasePresentation(
                     "CONSEQUENCES  /  STEP 05 OF 06",
                     "TEST WHAT YOUR PLAN CAUSES",
                     "Review immediate, delayed, and counterfactual outcomes before revising.",
                     "REASONING TRACE  /  REVISION CHECKPOINT", 0.9166667f),
-                ScenarioPhase.Accountability => new PhasePresentation(
+                ScenarioPhase.Redress => new PhasePresentation(
                     "ACCOUNTABILITY  /  STEP 06 OF 06",
                     "ASSIGN OWNER, APPEAL, AND DEADLINE",
                     "Make redress operational and test whether the appeal route works.",
