@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Sytedex.AIAdapters;
 using Sytedex.Core;
-using Sytedex.Core.Localization;
 using Sytedex.Ethics;
 using Sytedex.Scenario;
 using Sytedex.Telemetry;

@@ -128,7 +128,7 @@ namespace Sytedex.App
             {
                 Scenarios.Initialize(initialScenario);
                 Commands = new ScenarioCommandProcessor(World, Telemetry, initialScenario.scenarioId);
-                Commands.Start("session-start", actor: "player", _clock.SessionSeconds);
+                Commands.Start("session-start", actorId: "player", _clock.SessionSeconds);
             }
         }
 

@@ -7,11 +7,12 @@ namespace Sytedex.App
     public enum SytedexControlIcon
     {
         /// <summary>
-        /// Values index the 4x4 atlas row-major from 0; a 17th entry, Viewpoint, falls outside the
-        /// 16 cells.
+        /// Values index the 4x4 atlas row-major from 0; entries from the 17th, Viewpoint, on fall
+        /// outside the 16 cells.
         /// </summary>
         Arcade = 0, Back, Check, Collapse, Compare, Expand, History, Info,
-        Investigate, Latency, Map, Mission, People, Play, Save, Scale, Viewpoint
+        Investigate, Latency, Map, Mission, People, Play, Save, Scale, Viewpoint,
+        Close, Help, Language, Intake, Review, Appeal
     }
 
     public static class SytedexControlIcons
