@@ -1185,7 +1185,7 @@ namespace Sytedex.App
                 BeliefHolding applied = null;
                 bool transferred = _socialReasoner != null
                     && _socialReasoner.Apply(_encounterInfluencePlan,
-                        UnityEngine.Time.timeAsDouble, ref applied);
+                        UnityEngine.Time.timeAsDouble, out applied);
                 if (transferred)
                 {
                     SuccessfulBeliefTransferCount++;
