@@ -171,6 +171,8 @@ namespace Sytedex.App
             var readableResponse = StudentFacingText(response.Utterance);
             var socialExposureId = RecordStakeholderExposure(agentId, agentName, readableResponse);
             AppendDialogueHistory(agentId, agentName.ToUpperInvariant() + ": " + readableResponse);
+            // The briefing consultation with the Director ends here; there is no paraphrase to verify.
+            if (CurrentPhase == ScenarioPhase.Briefing) { CompleteBriefingDirectorConversation(agentName, readableResponse); return; }
             _pendingAgentId = agentId;
             _pendingAgentName = agentName;
             // A reply that mentions "perspective" is kept as the faithful paraphrase; any other
