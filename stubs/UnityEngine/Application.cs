@@ -1,0 +1,77 @@
+// Stand-in for Unity's Application: the data folder, platform, version and quitting.
+namespace UnityEngine
+{
+    public class Application
+    {
+        static string s_persistentDataPath = ".";
+
+        internal static bool QuitPending;
+        internal static int QuitCode;
+
+        public static string persistentDataPath => s_persistentDataPath;
+        public static RuntimePlatform platform => EngineHost.Platform;
+        public static bool isEditor => false;
+        public static bool isPlaying => true;
+        public static bool runInBackground { get; set; }
+        public static int targetFrameRate { get; set; } = -1;
+
+        public static string version
+        {
+            get
+            {
+                var v = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version;
+                return v == null ? "1.0" : v.Major + "." + v.Minor;
+            }
+        }
+
+        // Quitting happens at the end of the frame, after the scripts' OnApplicationQuit.
+        public static void Quit() => Quit(0);
+
+        public static void Quit(int exitCode)
+        {
+            QuitPending = true;
+            QuitCode = exitCode;
+        }
+
+        internal static void Reset(string persistentDataPath)
+        {
+            s_persistentDataPath = persistentDataPath;
+            QuitPending = false;
+            QuitCode = 0;
+            runInBackground = false;
+            targetFrameRate = -1;
+        }
+    }
+
+    public class Screen
+    {
+        public static int width => EngineHost.ScreenWidth;
+        public static int height => EngineHost.ScreenHeight;
+    }
+
+    public class Cursor
+    {
+        public static CursorLockMode lockState { get; set; }
+        public static bool visible { get; set; } = true;
+
+        internal static void Reset()
+        {
+            lockState = CursorLockMode.None;
+            visible = true;
+        }
+    }
+
+    public sealed class QualitySettings : Object
+    {
+        static int s_level;
+
+        public static string[] names => new[] { "Default" };
+
+        public static int GetQualityLevel() => s_level;
+
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges)
+        {
+            s_level = System.Math.Clamp(index, 0, names.Length - 1);
+        }
+    }
+}

@@ -1,0 +1,38 @@
+// Stand-in for Unity's Debug: log messages to the console.
+using System;
+
+namespace UnityEngine
+{
+    public class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+
+        public static void Log(object message, Object context) => Console.WriteLine(message);
+
+        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
+
+        public static void LogWarning(object message, Object context) => Console.WriteLine("Warning: " + message);
+
+        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
+
+        public static void LogError(object message, Object context) => Console.Error.WriteLine("Error: " + message);
+
+        public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
+
+        public static void Assert(bool condition)
+        {
+            if (!condition)
+            {
+                Console.Error.WriteLine("Assertion failed");
+            }
+        }
+
+        public static void Assert(bool condition, object message)
+        {
+            if (!condition)
+            {
+                Console.Error.WriteLine("Assertion failed: " + message);
+            }
+        }
+    }
+}
