@@ -52,11 +52,14 @@ namespace UnityEngine
             Random.InitState(Environment.TickCount);
             QuitRequested = false;
             ExitCode = 0;
-            InitializeParts();
+            ResetScreenState();
+            ResetWorldState();
         }
 
-        // Lets the other parts of the stand-in reset their state too.
-        static partial void InitializeParts();
+        // Resets of the other parts of the stand-in, each in its own file: input, IMGUI and the
+        // frame renderer; navigation, localization and XR.
+        static partial void ResetScreenState();
+        static partial void ResetWorldState();
 
         // Loads a scene at once (as the player does for its first scene).
         public static void LoadScene(string sceneName)

@@ -31,8 +31,8 @@ namespace UnityEngine
         static readonly List<Object> s_pendingDestroy = new List<Object>();
         static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
         static readonly Dictionary<Type, int> s_executionOrder = new Dictionary<Type, int>();
-        static MainThreadContext s_context;
-        internal static Thread MainThread;
+        static MainThreadContext s_context = new MainThreadContext();
+        internal static Thread MainThread = Thread.CurrentThread;
 
         internal static void Reset()
         {
