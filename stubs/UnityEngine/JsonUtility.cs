@@ -60,6 +60,8 @@ namespace UnityEngine
                 var members = new List<MemberInfo>();
                 for (Type t = objectType; t != null && t != typeof(object) && t != typeof(Object); t = t.BaseType)
                 {
+                    // Base-class fields come first, each class in declaration order.
+                    int at = 0;
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         if (f.IsDefined(typeof(NonSerializedAttribute), false) || f.IsInitOnly)
@@ -68,11 +70,10 @@ namespace UnityEngine
                         }
                         if (f.IsPublic || f.IsDefined(typeof(SerializeField), false))
                         {
-                            members.Add(f);
+                            members.Insert(at++, f);
                         }
                     }
                 }
-                members.Reverse();
                 return members;
             }
 
