@@ -1,8 +1,10 @@
 // Stand-in for Unity's NavMeshAgent: each frame it moves straight toward its destination at its
 // speed, until it is within its stopping distance. Paths are computed at once (never pending).
+// It derives from MonoBehaviour (a Behaviour, as in Unity) because the stand-in frame loop calls
+// Update on MonoBehaviours only.
 namespace UnityEngine.AI
 {
-    public sealed class NavMeshAgent : Behaviour
+    public sealed class NavMeshAgent : MonoBehaviour
     {
         Vector3 _destination;
         bool _hasPath;
@@ -82,7 +84,6 @@ namespace UnityEngine.AI
             return true;
         }
 
-        // Called by the frame loop like a MonoBehaviour's Update.
         void Update()
         {
             float deltaTime = Time.deltaTime;
