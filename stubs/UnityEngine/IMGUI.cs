@@ -1,5 +1,5 @@
 // Stand-in for Unity's immediate-mode GUI (GUI, GUIStyle, GUIStyleState, GUIContent, GUIUtility,
-// GUISkin, Event, EventType, KeyCode, Font, FontStyle, TextAnchor, TextClipping, ScaleMode,
+// GUISkin, Event, EventType, Font, FontStyle, TextAnchor, TextClipping, ScaleMode,
 // RectOffset). Controls answer the queued mouse and keyboard events as the game expects: a button is
 // true on a click (down, then up) inside its rect through GUI.matrix, a text field takes typed text,
 // a toggle flips. Text is measured with a plain fixed-width metric from fontSize. During Repaint
@@ -19,14 +19,6 @@ namespace UnityEngine
         Repaint,
         Layout,
         Used
-    }
-
-    public enum KeyCode
-    {
-        None,
-        Backspace,
-        Return,
-        KeypadEnter
     }
 
     public enum FontStyle
@@ -524,7 +516,7 @@ namespace UnityEngine
                 else if (e.type == EventType.KeyDown && GUIUtility.keyboardControl == id)
                 {
                     bool newline = e.character == '\n' || e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter;
-                    if (e.keyCode == KeyCode.Backspace)
+                    if (e.character == '\b')
                     {
                         if (text.Length > 0) text = text.Substring(0, text.Length - 1);
                         e.Use();

@@ -238,6 +238,28 @@ namespace UnityEngine.InputSystem
             s_mouse.MakeCurrent();
         }
 
+        // Engine start: only the machine's keyboard and mouse, enabled, current and at rest.
+        internal static void Reset()
+        {
+            lock (s_queue)
+            {
+                s_queue.Clear();
+            }
+            foreach (var device in s_devices.ToArray())
+            {
+                if (device != s_keyboard && device != s_mouse) RemoveDevice(device);
+            }
+            foreach (var device in s_devices)
+            {
+                device.enabled = true;
+                device.ResetState();
+                device.EndFrame();
+            }
+            s_mouse._position = Vector2.zero;
+            s_keyboard.MakeCurrent();
+            s_mouse.MakeCurrent();
+        }
+
         public static ReadOnlyArray<InputDevice> devices => new ReadOnlyArray<InputDevice>(s_devices.ToArray());
 
         public static TDevice AddDevice<TDevice>(string name = null) where TDevice : InputDevice, new()

@@ -78,7 +78,6 @@ namespace UnityEngine
             foreach (char c in text ?? "")
             {
                 var e = c == '\n' ? new Event { type = EventType.KeyDown, keyCode = KeyCode.Return, character = '\n' }
-                    : c == '\b' ? new Event { type = EventType.KeyDown, keyCode = KeyCode.Backspace }
                     : new Event { type = EventType.KeyDown, character = c };
                 InputSystem.InputSystem.Queue(() => EngineLoop.QueueGuiEvent(e), Keys);
             }
