@@ -14,10 +14,6 @@ namespace Sytedex.Dialogue
         public string warrant;
         public string counterargument;
         public string uncertainty;
-
-        public ArgumentChallengeRequest()
-        {
-        }
     }
 
     public enum ArgumentChallengeStatus
@@ -28,7 +24,7 @@ namespace Sytedex.Dialogue
     }
 
     /// <summary>A provider's structured challenge; rubricScore runs from 0 to 100.</summary>
-    public class ArgumentChallengeResponse
+    public sealed class ArgumentChallengeResponse
     {
         public ArgumentChallengeStatus status;
         public bool meaningChanged;
