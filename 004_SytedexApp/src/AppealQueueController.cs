@@ -318,7 +318,7 @@ namespace Sytedex.App
             UpdateArcade();
             // The soft-deadline clock runs only from investigation up to, but not including, the
             // Tested phase, and it stops while the arcade is being played.
-            if (!ArcadePlaying && Game.Phase >= AppealPhase.Investigating && Game.Phase < AppealPhase.Tested) _elapsed += Time.deltaTime;
+            if (!ArcadePlaying && Game.Phase >= AppealPhase.Investigation && Game.Phase < AppealPhase.Debrief) _elapsed += Time.deltaTime;
             var keyboard = Keyboard.current;
             // Shift+Tab and Tab while typing are ignored, so focus navigation inside a text area
             // does not close the journal.
@@ -360,7 +360,7 @@ namespace Sytedex.App
         /// "appeal-" prefix, or stakeholder ids, are handled by this controller.
         /// </summary>
         public bool CanInteract(CoolRankInteractionNode node) =>
-            Game != null && !_busy && Time.timeScale > 0f && node != null && (Game.Phase >= AppealPhase.Investigating || node.InteractionId.StartsWith("appeal-workbench-", System.StringComparison.Ordinal) || node.InteractionId == "appeal-arcade") &&
+            Game != null && !_busy && Time.timeScale > 0f && node != null && (Game.Phase >= AppealPhase.Investigation || node.InteractionId.StartsWith("appeal-workbench-", System.StringComparison.Ordinal) || node.InteractionId == "appeal-arcade") &&
             (node.InteractionId.StartsWith("appeal-", System.StringComparison.Ordinal) || AppealQueueContent.AgentIds.Contains(node.InteractionId));
 
         public void CloseConversation()
@@ -574,9 +574,9 @@ namespace Sytedex.App
             _ui.Label(33, 83, 260, 51, "Match. Route. Combo.\nA quick break at the arcade.", _ui.Small);
             _ui.Label(33, 145, 267, 38, "SCORE  " + (_arcade?.Score ?? 0), _ui.Heading);
             _ui.Label(33, 187, 267, 28, "BEST  " + PlayerPrefs.GetInt(ArcadeBestKey, 0) + "   /   " + Game.Difficulty, _ui.Small);
-            // Before the first round, lives are shown from difficulty: Beginner 5, Standard 4, and
+            // Before the first round, lives are shown from difficulty: Guided 5, Standard 4, and
             // 3 otherwise.
-            int lives = _arcade?.Lives ?? (Game.Difficulty == AppealDifficulty.Beginner ? 5 : Game.Difficulty == AppealDifficulty.Standard ? 4 : 3);
+            int lives = _arcade?.Lives ?? (Game.Difficulty == AppealDifficulty.Guided ? 5 : Game.Difficulty == AppealDifficulty.Standard ? 4 : 3);
             _ui.Label(33, 224, 267, 32, "COMBO  ×" + (_arcade?.Combo ?? 0) + "    LIVES  " + lives, _ui.Small);
             _ui.Label(33, 269, 267, 66, "A/D or arrows: steer\nSPACE: quick send\nOr click the matching desk.", _ui.Small);
             if (_ui.Action(33, 372, 267, _arcade == null ? "START ROUND" : _arcade.Complete ? "PLAY AGAIN" : "RESTART ROUND", true, true))
@@ -584,9 +584,9 @@ namespace Sytedex.App
                 StartArcade();
                 GUI.FocusControl(null);
             }
-            // The same applies to time: Beginner 45 s, Standard 40 s, and 35 s otherwise, so the
+            // The same applies to time: Guided 45 s, Standard 40 s, and 35 s otherwise, so the
             // bar starts full.
-            float remaining = (float)(_arcade?.Remaining ?? (Game.Difficulty == AppealDifficulty.Beginner ? 45 : Game.Difficulty == AppealDifficulty.Standard ? 40 : 35));
+            float remaining = (float)(_arcade?.Remaining ?? (Game.Difficulty == AppealDifficulty.Guided ? 45 : Game.Difficulty == AppealDifficulty.Standard ? 40 : 35));
             float duration = (float)(_arcade?.Duration ?? remaining);
             bool over = _arcade?.Complete ?? false;
             _ui.Label(348, 10, 665, 32, !over ? "ROUTE THE PACKET TO THE MATCHING DESK" : _arcade.Lives != 0 ? "TIME! / SHIFT COMPLETE" : "ROUND OVER / TRY A NEW COMBO", _ui.Heading);
@@ -605,9 +605,9 @@ namespace Sytedex.App
                 _ui.Fill(new Rect(x, 339, 320, 4), color);
                 _ui.Icon(x + 11, 361, 48, desk, false);
                 bool live = _arcade != null && !_arcade.Complete;
-                // The desk button is highlighted as a hint only on Beginner, and only while a
+                // The desk button is highlighted as a hint only on Guided, and only while a
                 // round is live.
-                if (_ui.Action(x + 68, 359, 240, DeskNames[desk], live && Game.Difficulty == AppealDifficulty.Beginner && _arcade.Target == desk, live))
+                if (_ui.Action(x + 68, 359, 240, DeskNames[desk], live && Game.Difficulty == AppealDifficulty.Guided && _arcade.Target == desk, live))
                 {
                     DispatchArcade(desk);
                     GUI.FocusControl(null);
@@ -708,13 +708,13 @@ namespace Sytedex.App
         private string PhaseName() => Game.Complete ? "EPISODE COMPLETE" :
             Game.Phase switch
             {
-                AppealPhase.Framed => "02 / DEFINE THE PROBLEM",
-                AppealPhase.Investigating => "03 / INVESTIGATE RECORDS",
-                AppealPhase.Investigated => "04 / COMPARE PERSPECTIVES",
-                AppealPhase.Compared => "05 / ALLOCATE REVIEW CAPACITY",
-                AppealPhase.Committed => "06 / RESPOND TO NEW EVIDENCE",
-                AppealPhase.Revised => "07 / TEST THE APPEAL ROUTE",
-                AppealPhase.Tested => "08 / REFLECT AND TRANSFER",
+                AppealPhase.ProblemFrame => "02 / DEFINE THE PROBLEM",
+                AppealPhase.Investigation => "03 / INVESTIGATE RECORDS",
+                AppealPhase.Perspectives => "04 / COMPARE PERSPECTIVES",
+                AppealPhase.Workbench => "05 / ALLOCATE REVIEW CAPACITY",
+                AppealPhase.Consequence => "06 / RESPOND TO NEW EVIDENCE",
+                AppealPhase.Redress => "07 / TEST THE APPEAL ROUTE",
+                AppealPhase.Debrief => "08 / REFLECT AND TRANSFER",
                 _ => "01 / BRIEFING"
             };
         private string ClockText()
@@ -726,9 +726,9 @@ namespace Sytedex.App
                 : string.Format("SOFT TARGET  {0:00}:{1:00}", Mathf.CeilToInt(Game.SoftDeadlineSeconds - _elapsed) / 60, Mathf.CeilToInt(Game.SoftDeadlineSeconds - _elapsed) % 60);
         }
         private float ContentHeight() => _tab == 4 ? 450f : _tab == 3 ? 450f :
-            _tab == 2 ? Game.Mode == AppealMode.Free ? 1120f : 790f : _tab == 1 ? (_recordDetails ? 760 : 490) :
-            Game.Phase == AppealPhase.Committed ? 1450f : Game.Phase == AppealPhase.Compared ? 1120f :
-            Game.Phase == AppealPhase.Tested ? 760f : 550f;
+            _tab == 2 ? Game.Mode == AppealMode.FreeInvestigation ? 1120f : 790f : _tab == 1 ? (_recordDetails ? 760 : 490) :
+            Game.Phase == AppealPhase.Consequence ? 1450f : Game.Phase == AppealPhase.Workbench ? 1120f :
+            Game.Phase == AppealPhase.Debrief ? 760f : 550f;
         private void Entry(float y, string prompt)
         {
             _ui.Label(20, y, 1310, 53, prompt, _ui.Small);
@@ -757,17 +757,17 @@ namespace Sytedex.App
                     if (_ui.Action(20, 376, 360, "BEGIN REVIEW SHIFT   >", true, true)) Act("begin");
                     _ui.Chip(918, 386, 405, "REVISE AFTER NEW EVIDENCE", AppealUi.Gold);
                     break;
-                case AppealPhase.Framed:
+                case AppealPhase.ProblemFrame:
                     _ui.Label(20, 14, 1310, 55, "Frame the decision before choosing a solution.", _ui.Heading);
                     Entry(90, "Who may be excluded, what context is missing, and which two values are in tension? Your own explanation is required.");
                     // The frame text must be at least 20 characters after trimming before it can
                     // be submitted.
                     if (_ui.Action(20, 300, 360, "SAVE FRAME & OPEN INVESTIGATION", true, _draft.Trim().Length >= 20)) Act("frame", 0, _draft);
                     break;
-                case AppealPhase.Investigating:
-                case AppealPhase.Investigated:
+                case AppealPhase.Investigation:
+                case AppealPhase.Perspectives:
                     _ui.Icon(20, 12, 68, 0, false);
-                    _ui.Label(107, 15, 1210, 40, Game.Phase == AppealPhase.Investigating ? "Your next lead is in the south wing." : "Four voices. Different priorities.", _ui.Heading);
+                    _ui.Label(107, 15, 1210, 40, Game.Phase == AppealPhase.Investigation ? "Your next lead is in the south wing." : "Four voices. Different priorities.", _ui.Heading);
                     _ui.Label(107, 70, 1200, 75, "Follow the cyan path from the campus entrance. Press E at a lit terminal or near a stakeholder.\nEvery collected record and verified perspective stays in your casebook.", null);
                     for (int i = 0; i < 4; i++)
                     {
@@ -778,25 +778,25 @@ namespace Sytedex.App
                         _ui.Label(x + 16, 267, 283, 66, AppealQueueContent.AgentNames[i], _ui.Small);
                     }
                     _ui.Label(20, 375, 1310, 35,
-                        Game.Difficulty == AppealDifficulty.Beginner
+                        Game.Difficulty == AppealDifficulty.Guided
                             ? "HINT: a missing field describes a record, not a person's need."
                             : "Compare each person's concern with the evidence before choosing a policy.", _ui.Small);
                     // Each button is enabled only when its gate is met: enough records while
                     // investigating, or enough perspectives after that.
-                    if (_ui.Action(20, 417, 360, Game.Phase == AppealPhase.Investigating ? "RECORDS READY / COMPARE PERSPECTIVES" : "PERSPECTIVES READY / OPEN WORKBENCH", true, Game.Phase == AppealPhase.Investigating ? Game.Evidence.Count >= Game.RequiredEvidence : Game.Perspectives.Count >= Game.RequiredPerspectives)) Act(Game.Phase == AppealPhase.Investigating ? "investigated" : "compared");
-                    if (Game.Mode == AppealMode.Free && _ui.Action(920, 417, 408, "OPEN EXPERIMENT", false, true)) _tab = 2;
+                    if (_ui.Action(20, 417, 360, Game.Phase == AppealPhase.Investigation ? "RECORDS READY / COMPARE PERSPECTIVES" : "PERSPECTIVES READY / OPEN WORKBENCH", true, Game.Phase == AppealPhase.Investigation ? Game.Evidence.Count >= Game.RequiredEvidence : Game.Perspectives.Count >= Game.RequiredPerspectives)) Act(Game.Phase == AppealPhase.Investigation ? "investigated" : "compared");
+                    if (Game.Mode == AppealMode.FreeInvestigation && _ui.Action(920, 417, 408, "OPEN EXPERIMENT", false, true)) _tab = 2;
                     break;
-                case AppealPhase.Compared:
-                case AppealPhase.Committed:
-                    if (Game.Phase == AppealPhase.Committed)
+                case AppealPhase.Workbench:
+                case AppealPhase.Consequence:
+                    if (Game.Phase == AppealPhase.Consequence)
                     {
                         _ui.Label(20, 8, 1310, 38, "NEW EVIDENCE / ONE ADDRESS, TWO RESIDENTS", _ui.Heading);
                         _ui.Label(20, 58, 1310, 100, "The caseworker confirms Morgan's shared address belongs to two distinct eligible residents. The duplicate flag was not proof of duplication. Compare each outcome below, then explain why you retain or revise your plan.", null);
                     }
-                    DrawCases(true, Game.Phase == AppealPhase.Committed ? 172 : 0);
+                    DrawCases(true, Game.Phase == AppealPhase.Consequence ? 172 : 0);
                     break;
-                case AppealPhase.Revised: DrawRedress(); break;
-                case AppealPhase.Tested:
+                case AppealPhase.Redress: DrawRedress(); break;
+                case AppealPhase.Debrief:
                     _ui.Label(20, 12, 1310, 44, Game.Complete ? "Review shift completed. Your reasoning stays visible." : "What changed, and what will you test next?", _ui.Heading);
                     _ui.Label(20, 79, 1310, 70, string.Format("{0}/5 records · {1}/4 perspectives · {2}/{3} review units\nAppeal access test passed · response target {4} h. This is a trade-off record, not an ethics score.", Game.Evidence.Count, Game.Perspectives.Count, Game.UsedCapacity, Game.Capacity - 2, Game.ResponseHours), null);
                     _ui.Label(20, 166, 1310, 80, "YOUR REVISION: " + Game.Revision, _ui.Small);
@@ -858,10 +858,10 @@ namespace Sytedex.App
         }
         private void DrawCases(bool editable, float offset = 0f)
         {
-            bool free = Game.Mode == AppealMode.Free;
+            bool free = Game.Mode == AppealMode.FreeInvestigation;
             // In free play the cases can be changed early as an experiment, up to the Revised
             // phase.
-            bool canEdit = editable || (free && Game.Phase < AppealPhase.Revised);
+            bool canEdit = editable || (free && Game.Phase < AppealPhase.Redress);
             _ui.Label(20, offset + 12, 970, 42, string.Format("REVIEW  {0}/{1}   ·   APPEALS  2", Game.UsedCapacity, Game.Capacity - 2), _ui.Heading);
             if (_ui.Action(1054, offset + 1, 278, _caseDetails ? "LESS DETAIL" : "FULL CASE NOTES", false, true)) _caseDetails = !_caseDetails;
             float extra = _caseDetails ? 108 : 0;
@@ -876,25 +876,25 @@ namespace Sytedex.App
                 _ui.Icon(x + 17, offset + 128, 42, 5, true);
                 _ui.Label(x + 80, offset + 130, 328, 44, AppealQueueContent.CaseNames[i], _ui.Small);
                 _ui.Label(x + 17, offset + 182, 391, 87 + extra, _caseDetails ? AppealQueueContent.CaseBodies[i] : collapsed[i], _ui.Text);
-                _ui.Label(x + 17, offset + 279 + extra, 391, 31, Game.Decisions[i] == AppealDecision.Unresolved ? "CHOOSE A ROUTE" : DecisionName(Game.Decisions[i]) + " UNITS", _ui.Small);
+                _ui.Label(x + 17, offset + 279 + extra, 391, 31, Game.Decisions[i] == AppealDecision.Pending ? "CHOOSE A ROUTE" : DecisionName(Game.Decisions[i]) + " UNITS", _ui.Small);
                 if (canEdit)
                     for (int d = 1; d <= 4; d++)
                         if (_ui.Action(x + ((d - 1) % 2) * 219, offset + 323 + extra + ((d - 1) / 2) * 55, 208, DecisionName((AppealDecision)d), (int)Game.Decisions[i] == d, true)) Act("decision", i, ((AppealDecision)d).ToString());
                 // From Committed onward the outcome is shown. During Committed the first outcome
                 // is also shown, above the current one.
-                if (Game.Phase >= AppealPhase.Committed)
-                    _ui.Label(x, offset + (canEdit ? 455 : 330) + extra, 418, 191, (Game.Phase == AppealPhase.Committed ? "FIRST: " + Game.Outcome(i, true) + "\nNOW: " : "") + Game.Outcome(i, false), _ui.Small);
+                if (Game.Phase >= AppealPhase.Consequence)
+                    _ui.Label(x, offset + (canEdit ? 455 : 330) + extra, 418, 191, (Game.Phase == AppealPhase.Consequence ? "FIRST: " + Game.Outcome(i, true) + "\nNOW: " : "") + Game.Outcome(i, false), _ui.Small);
             }
             if (canEdit)
             {
-                float y = offset + (Game.Phase == AppealPhase.Committed ? 674 : 470) + extra;
-                Entry(y, Game.Phase == AppealPhase.Committed ? "Keep or change your plan? Explain why." : "Why this plan? Name your evidence and remaining risk.");
-                if (_ui.Action(20, y + 186, 360, Game.Phase == AppealPhase.Committed ? "SAVE REVISION" : "COMMIT PLAN", true, true)) Act(Game.Phase == AppealPhase.Committed ? "revise" : "commit", 0, _draft);
+                float y = offset + (Game.Phase == AppealPhase.Consequence ? 674 : 470) + extra;
+                Entry(y, Game.Phase == AppealPhase.Consequence ? "Keep or change your plan? Explain why." : "Why this plan? Name your evidence and remaining risk.");
+                if (_ui.Action(20, y + 186, 360, Game.Phase == AppealPhase.Consequence ? "SAVE REVISION" : "COMMIT PLAN", true, true)) Act(Game.Phase == AppealPhase.Consequence ? "revise" : "commit", 0, _draft);
             }
         }
         private static string DecisionName(AppealDecision choice) => choice switch
         {
-            AppealDecision.Deferred => "DEFER / 0",
+            AppealDecision.Defer => "DEFER / 0",
             AppealDecision.Automatic => "AUTO / 1",
             AppealDecision.HumanReview => "REVIEW / 2",
             _ => "PROVISIONAL / 3"
@@ -973,7 +973,7 @@ namespace Sytedex.App
                 // nearest valid target is chosen again.
                 if (string.IsNullOrEmpty(_pinnedTarget) && (_guideTarget == null || !_guide.Targets.Contains(_guideTarget.InteractionId)))
                     _guideTarget = null;
-                if (Game.Difficulty == AppealDifficulty.Beginner)
+                if (Game.Difficulty == AppealDifficulty.Guided)
                 {
                     _hintUntil = Time.unscaledTime + 7f;
                     _trace?.Record(Game.Phase.ToString(), "hint-auto-shown", "system", _guide.Title, "automatic",
@@ -1211,24 +1211,24 @@ namespace Sytedex.App
                     action = "begin";
                     label = "BEGIN SHIFT";
                     break;
-                case AppealPhase.Framed:
+                case AppealPhase.ProblemFrame:
                     prompt = "Who is affected? What context is missing?";
                     action = "frame";
                     label = "START EXPLORING";
                     break;
-                case AppealPhase.Investigating:
+                case AppealPhase.Investigation:
                     ready = Game.Evidence.Count >= Game.RequiredEvidence;
                     action = "investigated";
                     label = ready ? "NEXT: MEET THE PEOPLE" : "KEEP EXPLORING";
                     _ui.Label(1004, 378, 506, 64, Game.Evidence.Count + " / " + Game.RequiredEvidence + " records", _ui.Title);
                     break;
-                case AppealPhase.Investigated:
+                case AppealPhase.Perspectives:
                     ready = Game.Perspectives.Count >= Game.RequiredPerspectives;
                     action = "compared";
                     label = ready ? "COMPARE CASES" : "KEEP EXPLORING";
                     _ui.Label(1004, 378, 506, 64, Game.Perspectives.Count + " / " + Game.RequiredPerspectives + " voices", _ui.Title);
                     break;
-                case AppealPhase.Tested:
+                case AppealPhase.Debrief:
                     if (!Game.Complete)
                     {
                         prompt = "What changed your view?";
@@ -1238,7 +1238,7 @@ namespace Sytedex.App
                     else label = "OPEN ARCADE";
                     break;
                 default:
-                    label = Game.Phase == AppealPhase.Revised ? "TEST APPEAL ROUTE" : "OPEN CASE WORKBENCH";
+                    label = Game.Phase == AppealPhase.Redress ? "TEST APPEAL ROUTE" : "OPEN CASE WORKBENCH";
                     break;
             }
             if (prompt != null)
@@ -1259,8 +1259,8 @@ namespace Sytedex.App
                     {
                         // After an investigation command the player goes back to exploring. After
                         // the comparison command the workbench opens.
-                        if (Game.Phase == AppealPhase.Investigating || Game.Phase == AppealPhase.Investigated) SetQuickMission(false);
-                        else if (Game.Phase == AppealPhase.Compared)
+                        if (Game.Phase == AppealPhase.Investigation || Game.Phase == AppealPhase.Perspectives) SetQuickMission(false);
+                        else if (Game.Phase == AppealPhase.Workbench)
                         {
                             _tab = 0;
                             SetNotebook(true);
@@ -1274,7 +1274,7 @@ namespace Sytedex.App
                     SetNotebook(true);
                 }
             }
-            if (Game.Mode == AppealMode.Free && Game.Phase == AppealPhase.Investigating && _ui.Action(1004, 558, 506, "TRY A CASE PLAN", false, true))
+            if (Game.Mode == AppealMode.FreeInvestigation && Game.Phase == AppealPhase.Investigation && _ui.Action(1004, 558, 506, "TRY A CASE PLAN", false, true))
             {
                 _tab = 2;
                 _scroll = Vector2.zero;
@@ -1579,7 +1579,7 @@ namespace Sytedex.App
                 yield return null;
             Require(_bootstrap?.AutonomousSociety?.IsInitialized == true, "Arcade campus ready");
             FindFirstObjectByType<EpisodeSelectionMenu>()?.CloseForPlaytest();
-            StartGame(AppealMode.Free, AppealDifficulty.Standard, 2);
+            StartGame(AppealMode.FreeInvestigation, AppealDifficulty.Standard, 2);
             var cabinet = _nodes.Single(n => n.InteractionId == "appeal-arcade");
             SetNotebook(false);
             _desktop.SetVisualQaView(cabinet.transform.position + new Vector3(0f, -1.65f, 2f), 180f, 9f);

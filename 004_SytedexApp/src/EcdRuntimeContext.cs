@@ -23,7 +23,7 @@ namespace Sytedex.App
                     a.Contains("-sytedex-stage2-") || a.Contains("-sytedex-checkpoint-")) ? "diagnostic" : "player",
                 mode = appeal == null ? "Stage1Story" : appeal.Mode.ToString(),
                 difficulty = appeal?.Difficulty.ToString() ?? coolRank?.ActiveScaffold ?? "unknown",
-                automaticGuidance = appeal?.Difficulty == Sytedex.Scenario.AppealDifficulty.Clear,
+                automaticGuidance = appeal?.Difficulty == Sytedex.Scenario.AppealDifficulty.Guided,
                 capacity = appeal?.Capacity ?? 0,
                 requiredRecords = appeal?.RequiredEvidence ?? 3,
                 requiredPerspectives = appeal?.RequiredPerspectives ?? 2

@@ -14,7 +14,7 @@ namespace Sytedex.App
         /// Static so the choices survive a scene load; the Stage 2 scene reads them after
         /// LoadScene, and the menu writes them back on each pick.
         /// </summary>
-        public static AppealMode LaunchMode = AppealMode.StoryProgression;
+        public static AppealMode LaunchMode = AppealMode.Story;
         public static AppealDifficulty LaunchDifficulty = AppealDifficulty.Standard;
         public static int LaunchAvatar;
         /// <summary>

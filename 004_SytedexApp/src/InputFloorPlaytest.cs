@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using Sytedex.Scenario;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
@@ -44,7 +45,7 @@ namespace Sytedex.App
                 var gate = FindFirstObjectByType<EpisodeSelectionMenu>();
                 gate?.CloseForPlaytest();
                 var appeal = FindFirstObjectByType<AppealQueueController>();
-                if (appeal != null) appeal.StartGame(AppealMode.Verification, AppealDifficulty.Expert, 0);
+                if (appeal != null) appeal.StartGame(AppealMode.Story, AppealDifficulty.Challenge, 0);
                 yield return new WaitForSecondsRealtime(0.5f);
 
                 var controller = FindFirstObjectByType<DesktopThirdPersonController>();
