@@ -36,7 +36,8 @@ namespace Sytedex.App
 
         /// <summary>
         /// Moves the phase machine one step through the processor. A rejection is shown as the
-        /// objective and nothing else changes. Entering Investigation opens the service window.
+        /// objective and nothing else changes. Entering Investigation opens the service window,
+        /// and the new phase is drawn (SubmitInterventionPlan relies on this redraw).
         /// </summary>
         private void Advance(ScenarioPhase next)
         {
@@ -47,6 +48,7 @@ namespace Sytedex.App
                 elapsedMs: (long)((Now - _phaseEnteredAt) * 1000d));
             _phaseEnteredAt = Now;
             if (next == ScenarioPhase.Investigation) StartSoftDeadline(Now);
+            ShowCurrentPhase();
         }
 
         /// <summary>Stops the dialogue or challenge request in flight; its await then drops the reply.</summary>
