@@ -36,6 +36,15 @@ namespace UnityEngine
 
         internal static void Reset()
         {
+            // Objects of an earlier run turn to null without any message.
+            foreach (var go in s_objects)
+            {
+                foreach (var c in go._components)
+                {
+                    c.MarkDestroyed();
+                }
+                go.MarkDestroyed();
+            }
             s_objects.Clear();
             s_behaviours.Clear();
             s_coroutines.Clear();

@@ -70,6 +70,11 @@ namespace UnityEngine
         public CollisionFlags Move(Vector3 motion)
         {
             var flags = CollisionFlags.None;
+            if (!enabled || !gameObject.activeInHierarchy)
+            {
+                Debug.LogError("CharacterController.Move called on inactive controller");
+                return flags;
+            }
             Transform t = transform;
             Vector3 start = t.position;
             Bounds box = bounds;
@@ -80,7 +85,7 @@ namespace UnityEngine
                 var moved = new Bounds(box.center + horizontal, box.size);
                 foreach (var other in Physics.Colliders(~0, QueryTriggerInteraction.Ignore))
                 {
-                    if (other == this)
+                    if (Own(other))
                     {
                         continue;
                     }
@@ -100,7 +105,7 @@ namespace UnityEngine
             var footprint = new Bounds(box.center + horizontal, box.size);
             foreach (var other in Physics.Colliders(~0, QueryTriggerInteraction.Ignore))
             {
-                if (other == this)
+                if (Own(other))
                 {
                     continue;
                 }
@@ -122,6 +127,9 @@ namespace UnityEngine
             return flags;
         }
 
+        // The controller's own body: colliders on it and its children do not stop it.
+        bool Own(Collider other) => other.transform.IsChildOf(transform);
+
         static bool Overlaps2D(Bounds a, Bounds b)
         {
             return a.min.x < b.max.x && a.max.x > b.min.x && a.min.z < b.max.z && a.max.z > b.min.z;
@@ -139,8 +147,22 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        // The stand-in keeps every object on the default layer; named layers have no members.
-        public static int GetMask(params string[] layerNames) => 0;
+        static readonly string[] s_builtIn = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
+
+        // The built-in layers; every object of the stand-in sits on Default.
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (var n in layerNames)
+            {
+                int index = System.Array.IndexOf(s_builtIn, n);
+                if (index >= 0)
+                {
+                    mask |= 1 << index;
+                }
+            }
+            return mask;
+        }
     }
 
     public class Physics
