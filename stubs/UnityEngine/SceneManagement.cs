@@ -89,7 +89,18 @@ namespace UnityEngine.SceneManagement
             {
                 Debug.LogError("Scene '" + name + "' couldn't be loaded because it has not been added to the build settings.");
             }
-            sceneLoaded?.Invoke(s_active, LoadSceneMode.Single);
+            // A failing handler is logged and the others still run, as in Unity.
+            foreach (var handler in sceneLoaded?.GetInvocationList() ?? Array.Empty<Delegate>())
+            {
+                try
+                {
+                    ((Action<Scene, LoadSceneMode>)handler)(s_active, LoadSceneMode.Single);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
             if (!s_firstLoadDone)
             {
                 s_firstLoadDone = true;
