@@ -39,6 +39,7 @@ namespace UnityEngine
             GUIUtility.keyboardControl = 0;
             InputSystem.InputSystem.Reset();
             StandInRenderer.Reset();
+            PrimitiveCreated = StandInRenderer.FinishPrimitive;
         }
 
         static partial void BeforeUpdate()
@@ -133,7 +134,7 @@ namespace UnityEngine
         // The frame as the stand-in renderer draws it, written as a PNG file.
         public static void CaptureFrame(string path) => ScreenCapture.CaptureScreenshot(path);
 
-        static partial void InitializeParts()
+        static partial void ResetScreenState()
         {
             EngineLoop.ResetGui();
         }

@@ -69,6 +69,11 @@ namespace UnityEngine
 
         public bool activeSelf => _activeSelf;
 
+        // Camera.main is the enabled camera tagged "MainCamera".
+        public string tag { get; set; } = "Untagged";
+
+        public bool CompareTag(string tag) => this.tag == tag;
+
         public bool activeInHierarchy
         {
             get

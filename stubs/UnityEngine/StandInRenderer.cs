@@ -13,6 +13,25 @@ namespace UnityEngine
     {
         static List<GUI.Drawn> s_shown = new List<GUI.Drawn>();
 
+        static readonly Dictionary<PrimitiveType, Mesh> s_primitiveMeshes = new Dictionary<PrimitiveType, Mesh>();
+        static Material s_defaultMaterial;
+
+        // A primitive gets its shared mesh (the bounds of its shape) and the default material.
+        internal static void FinishPrimitive(GameObject go, PrimitiveType type)
+        {
+            if (!s_primitiveMeshes.TryGetValue(type, out var mesh) || mesh == null)
+            {
+                var size = type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder ? new Vector3(1f, 2f, 1f) : Vector3.one;
+                mesh = new Mesh { name = type.ToString(), bounds = new Bounds(Vector3.zero, size) };
+                s_primitiveMeshes[type] = mesh;
+            }
+            if (s_defaultMaterial == null) s_defaultMaterial = new Material((Shader)null) { name = "Default-Material" };
+            var filter = go.GetComponent<MeshFilter>();
+            if (filter != null) filter.sharedMesh = mesh;
+            var renderer = go.GetComponent<MeshRenderer>();
+            if (renderer != null) renderer.sharedMaterial = s_defaultMaterial;
+        }
+
         // End of the frame's GUI: what the Repaint drew becomes the shown frame.
         internal static void Publish()
         {
