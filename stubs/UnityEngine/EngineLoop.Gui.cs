@@ -127,7 +127,7 @@ namespace UnityEngine
     public static partial class EngineHost
     {
         // The text the last frame showed: IMGUI labels, buttons, boxes and fields drawn in its
-        // Repaint, then enabled uGUI texts; each with its screen rect (pixels, origin top left,
+        // Repaint, then enabled uGUI texts and world texts (TextMesh) in view; each with its screen rect (pixels, origin top left,
         // the coordinates StandInInput takes).
         public static IReadOnlyList<(Rect rect, string text)> ScreenText() => StandInRenderer.ScreenText();
 

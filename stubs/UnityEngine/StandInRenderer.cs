@@ -55,7 +55,25 @@ namespace UnityEngine
                 if (!text.isActiveAndEnabled || string.IsNullOrEmpty(text.text)) continue;
                 if (TextRect(text, out var rect)) lines.Add((rect, text.text));
             }
+            // World text (TextMesh) shows where its point is in view and its renderer is on.
+            foreach (TextMesh mesh in Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None))
+            {
+                var renderer = mesh.GetComponent<MeshRenderer>();
+                if (string.IsNullOrEmpty(mesh.text) || (renderer != null && !renderer.enabled)) continue;
+                if (InView(mesh.transform.position, out var rect)) lines.Add((rect, mesh.text));
+            }
             return lines;
+        }
+
+        static bool InView(Vector3 world, out Rect rect)
+        {
+            rect = Rect.zero;
+            var camera = Camera.main;
+            if (camera == null) return false;
+            var p = camera.WorldToScreenPoint(world);
+            if (p.z <= 0f || p.x < 0f || p.y < 0f || p.x > Screen.width || p.y > Screen.height) return false;
+            rect = new Rect(p.x, Screen.height - p.y, 0f, 0f);
+            return true;
         }
 
         // A uGUI text on an overlay canvas is placed by its rect transforms; on a world-space
@@ -64,15 +82,7 @@ namespace UnityEngine
         {
             rect = Rect.zero;
             var canvas = text.GetComponentInParent<Canvas>();
-            if (canvas != null && canvas.renderMode == RenderMode.WorldSpace)
-            {
-                var camera = Camera.main;
-                if (camera == null) return false;
-                var p = camera.WorldToScreenPoint(text.transform.position);
-                if (p.z <= 0f || p.x < 0f || p.y < 0f || p.x > Screen.width || p.y > Screen.height) return false;
-                rect = new Rect(p.x, Screen.height - p.y, 0f, 0f);
-                return true;
-            }
+            if (canvas != null && canvas.renderMode == RenderMode.WorldSpace) return InView(text.transform.position, out rect);
             var r = LayoutRect(text.transform);
             rect = new Rect(r.x, Screen.height - r.yMax, r.width, r.height);
             return true;
