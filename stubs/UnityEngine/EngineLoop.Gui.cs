@@ -39,6 +39,7 @@ namespace UnityEngine
             GUIUtility.keyboardControl = 0;
             InputSystem.InputSystem.Reset();
             StandInRenderer.Reset();
+            PrimitiveCreated = StandInRenderer.FinishPrimitive;
         }
 
         static partial void BeforeUpdate()
@@ -126,14 +127,14 @@ namespace UnityEngine
     public static partial class EngineHost
     {
         // The text the last frame showed: IMGUI labels, buttons, boxes and fields drawn in its
-        // Repaint, then enabled uGUI texts; each with its screen rect (pixels, origin top left,
+        // Repaint, then enabled uGUI texts and world texts (TextMesh) in view; each with its screen rect (pixels, origin top left,
         // the coordinates StandInInput takes).
         public static IReadOnlyList<(Rect rect, string text)> ScreenText() => StandInRenderer.ScreenText();
 
         // The frame as the stand-in renderer draws it, written as a PNG file.
         public static void CaptureFrame(string path) => ScreenCapture.CaptureScreenshot(path);
 
-        static partial void InitializeParts()
+        static partial void ResetScreenState()
         {
             EngineLoop.ResetGui();
         }
