@@ -25,6 +25,8 @@ namespace Sytedex.App
         private Font _font;
         private float _previousScale = 1f;
         private bool _visualQaVisible;
+        private DesktopThirdPersonController _player;
+        private bool _playerWasInDialogue;
 
         public bool IsPaused { get; private set; }
 
@@ -66,10 +68,16 @@ namespace Sytedex.App
             var keyboard = Keyboard.current;
             if (keyboard == null || !keyboard.escapeKey.wasPressedThisFrame) return;
             // Esc belongs to the episode menu while it is open, and ends a conversation first.
-            if (FindFirstObjectByType<EpisodeSelectionMenu>()?.Visible == true) return;
-            var player = FindFirstObjectByType<DesktopThirdPersonController>();
-            if (player != null && player.IsDialogueFocused) return;
+            // The focus is read as it stood before this frame, since the player may already have
+            // released it on the same key press.
+            if (FindFirstObjectByType<EpisodeSelectionMenu>()?.Visible == true || _playerWasInDialogue) return;
             SetPaused(!IsPaused);
+        }
+
+        private void LateUpdate()
+        {
+            if (_player == null) _player = FindFirstObjectByType<DesktopThirdPersonController>();
+            _playerWasInDialogue = _player != null && _player.IsDialogueFocused;
         }
 
         private void OnGUI()
