@@ -13,7 +13,6 @@ namespace UnityEngine
         public static bool isEditor => false;
         public static bool isPlaying => true;
         public static bool runInBackground { get; set; }
-        public static int targetFrameRate { get; set; } = -1;
 
         public static string version
         {
@@ -39,7 +38,6 @@ namespace UnityEngine
             QuitPending = false;
             QuitCode = 0;
             runInBackground = false;
-            targetFrameRate = -1;
         }
     }
 

@@ -17,10 +17,10 @@ namespace UnityEngine
         public Vector3 center { get => _center; set => _center = value; }
         public Vector3 extents { get => _extents; set => _extents = value; }
         public Vector3 size { get => _extents * 2f; set => _extents = value * 0.5f; }
-        public Vector3 min { get => _center - _extents; set => SetMinMax(value, max); }
-        public Vector3 max { get => _center + _extents; set => SetMinMax(min, value); }
+        public Vector3 min => _center - _extents;
+        public Vector3 max => _center + _extents;
 
-        public void SetMinMax(Vector3 min, Vector3 max)
+        void SetMinMax(Vector3 min, Vector3 max)
         {
             _extents = (max - min) * 0.5f;
             _center = min + _extents;

@@ -29,7 +29,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
@@ -73,7 +72,5 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
 
         public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutine(routine);
-
-        public void StopAllCoroutines() => EngineLoop.StopAllCoroutines(this);
     }
 }

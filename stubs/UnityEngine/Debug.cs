@@ -15,24 +15,7 @@ namespace UnityEngine
 
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
 
-        public static void LogError(object message, Object context) => Console.Error.WriteLine("Error: " + message);
-
         public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
 
-        public static void Assert(bool condition)
-        {
-            if (!condition)
-            {
-                Console.Error.WriteLine("Assertion failed");
-            }
-        }
-
-        public static void Assert(bool condition, object message)
-        {
-            if (!condition)
-            {
-                Console.Error.WriteLine("Assertion failed: " + message);
-            }
-        }
     }
 }

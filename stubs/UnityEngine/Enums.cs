@@ -17,21 +17,18 @@ namespace UnityEngine
     public enum CursorLockMode
     {
         None = 0,
-        Locked = 1,
-        Confined = 2
+        Locked = 1
     }
 
     public enum QueryTriggerInteraction
     {
         UseGlobal = 0,
-        Ignore = 1,
-        Collide = 2
+        Ignore = 1
     }
 
     public enum RuntimeInitializeLoadType
     {
-        AfterSceneLoad = 0,
-        BeforeSceneLoad = 1
+        AfterSceneLoad = 0
     }
 
     [System.Flags]
@@ -39,7 +36,6 @@ namespace UnityEngine
     {
         None = 0,
         Sides = 1,
-        Above = 2,
         Below = 4
     }
 }

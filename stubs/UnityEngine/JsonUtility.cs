@@ -17,8 +17,6 @@ namespace UnityEngine
             ObjectCreationHandling = ObjectCreationHandling.Replace
         };
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-
         public static string ToJson(object obj, bool prettyPrint)
         {
             if (obj == null)
@@ -37,20 +35,13 @@ namespace UnityEngine
             return writer.ToString();
         }
 
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-
-        public static object FromJson(string json, Type type)
+        public static T FromJson<T>(string json)
         {
             if (string.IsNullOrEmpty(json))
             {
-                return null;
+                return default;
             }
-            return JsonConvert.DeserializeObject(json, type, s_settings);
-        }
-
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            JsonConvert.PopulateObject(json, objectToOverwrite, s_settings);
+            return JsonConvert.DeserializeObject<T>(json, s_settings);
         }
 
         sealed class UnityFieldResolver : DefaultContractResolver

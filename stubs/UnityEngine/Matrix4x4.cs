@@ -11,9 +11,8 @@ namespace UnityEngine
         public float m30, m31, m32, m33;
 
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-        public static Matrix4x4 zero => default;
 
-        public float this[int row, int column]
+        internal float this[int row, int column]
         {
             get
             {
@@ -80,85 +79,12 @@ namespace UnityEngine
             return new Vector3(x, y, z);
         }
 
-        public Vector3 MultiplyPoint3x4(Vector3 p)
-        {
-            return new Vector3(
-                m00 * p.x + m01 * p.y + m02 * p.z + m03,
-                m10 * p.x + m11 * p.y + m12 * p.z + m13,
-                m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        }
-
         public Vector3 MultiplyVector(Vector3 v)
         {
             return new Vector3(
                 m00 * v.x + m01 * v.y + m02 * v.z,
                 m10 * v.x + m11 * v.y + m12 * v.z,
                 m20 * v.x + m21 * v.y + m22 * v.z);
-        }
-
-        public Matrix4x4 inverse
-        {
-            get
-            {
-                // Gauss-Jordan elimination with partial pivoting.
-                var a = new double[4, 8];
-                for (int r = 0; r < 4; r++)
-                {
-                    for (int c = 0; c < 4; c++)
-                    {
-                        a[r, c] = this[r, c];
-                    }
-                    a[r, r + 4] = 1.0;
-                }
-                for (int col = 0; col < 4; col++)
-                {
-                    int pivot = col;
-                    for (int r = col + 1; r < 4; r++)
-                    {
-                        if (Math.Abs(a[r, col]) > Math.Abs(a[pivot, col]))
-                        {
-                            pivot = r;
-                        }
-                    }
-                    if (Math.Abs(a[pivot, col]) < 1e-12)
-                    {
-                        return zero;
-                    }
-                    if (pivot != col)
-                    {
-                        for (int c = 0; c < 8; c++)
-                        {
-                            (a[col, c], a[pivot, c]) = (a[pivot, c], a[col, c]);
-                        }
-                    }
-                    double d = a[col, col];
-                    for (int c = 0; c < 8; c++)
-                    {
-                        a[col, c] /= d;
-                    }
-                    for (int r = 0; r < 4; r++)
-                    {
-                        if (r == col)
-                        {
-                            continue;
-                        }
-                        double f = a[r, col];
-                        for (int c = 0; c < 8; c++)
-                        {
-                            a[r, c] -= f * a[col, c];
-                        }
-                    }
-                }
-                var m = new Matrix4x4();
-                for (int r = 0; r < 4; r++)
-                {
-                    for (int c = 0; c < 4; c++)
-                    {
-                        m[r, c] = (float)a[r, c + 4];
-                    }
-                }
-                return m;
-            }
         }
 
         public bool Equals(Matrix4x4 o)

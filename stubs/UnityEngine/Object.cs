@@ -110,8 +110,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
             return FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
@@ -124,16 +122,7 @@ namespace UnityEngine
             {
                 list.Add((T)o);
             }
-            if (sortMode == FindObjectsSortMode.InstanceID)
-            {
-                list.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
-            }
             return list.ToArray();
-        }
-
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return (T)EngineLoop.Clone(original, null, null, null);
         }
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
@@ -155,7 +144,6 @@ namespace UnityEngine
 
     public enum FindObjectsSortMode
     {
-        None = 0,
-        InstanceID = 1
+        None = 0
     }
 }

@@ -39,24 +39,11 @@ namespace UnityEngine
             File.WriteAllText(FilePath, JsonConvert.SerializeObject(s_values, Formatting.Indented));
         }
 
-        public static bool HasKey(string key) => s_values.ContainsKey(key);
-
-        public static void DeleteKey(string key) => s_values.Remove(key);
-
         public static void SetInt(string key, int value) => s_values[key] = (long)value;
 
         public static int GetInt(string key, int defaultValue)
         {
             return s_values.TryGetValue(key, out var v) && v is long l ? (int)l : defaultValue;
-        }
-
-        public static int GetInt(string key) => GetInt(key, 0);
-
-        public static void SetFloat(string key, float value) => s_values[key] = (double)value;
-
-        public static float GetFloat(string key, float defaultValue)
-        {
-            return s_values.TryGetValue(key, out var v) && v is double d ? (float)d : defaultValue;
         }
 
         public static void SetString(string key, string value) => s_values[key] = value;
@@ -65,7 +52,5 @@ namespace UnityEngine
         {
             return s_values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
         }
-
-        public static string GetString(string key) => GetString(key, string.Empty);
     }
 }

@@ -10,7 +10,7 @@ namespace UnityEngine
     {
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
 
-        public static Object Load(string path, Type type)
+        static Object Load(string path, Type type)
         {
             var provided = EngineHost.ResourceProvider?.Invoke(path, type);
             if (provided != null)

@@ -15,22 +15,16 @@ namespace UnityEngine.SceneManagement
         }
 
         public string name { get; }
-        public int handle { get; }
-        public bool isLoaded => handle != 0;
-
-        public bool IsValid() => handle != 0;
+        internal int handle { get; }
 
         public bool Equals(Scene other) => handle == other.handle;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => handle;
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
     }
 
     public enum LoadSceneMode
     {
-        Single = 0,
-        Additive = 1
+        Single = 0
     }
 
     public class SceneManager
@@ -106,7 +100,10 @@ namespace UnityEngine.SceneManagement
                 s_firstLoadDone = true;
                 RunInitializeMethods(RuntimeInitializeLoadType.AfterSceneLoad);
             }
-            operation?.Complete();
+            if (operation != null)
+            {
+                operation.isDone = true;
+            }
         }
 
         // The game's [RuntimeInitializeOnLoadMethod] statics, found in every assembly that uses

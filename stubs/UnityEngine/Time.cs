@@ -17,12 +17,12 @@ namespace UnityEngine
         public static double timeAsDouble => s_time;
         public static float deltaTime => s_deltaTime;
         public static float unscaledTime => (float)s_unscaledTime;
-        public static double unscaledTimeAsDouble => s_unscaledTime;
         public static float unscaledDeltaTime => s_unscaledDeltaTime;
         public static float timeScale { get; set; } = 1f;
         public static float captureDeltaTime { get; set; }
         public static int frameCount { get; private set; }
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+        // Unity caps a real-clock frame delta at a third of a second.
+        const float MaximumDeltaTime = 1f / 3f;
 
         // Real time, or frame time when the host fixes the frame delta (deterministic runs).
         public static double realtimeSinceStartupAsDouble => EngineHost.FixedDeltaTime > 0f ? s_virtualRealtime : s_clock.Elapsed.TotalSeconds;
@@ -56,7 +56,7 @@ namespace UnityEngine
             }
             else
             {
-                dt = (float)System.Math.Min(real - s_lastRealtime, maximumDeltaTime);
+                dt = (float)System.Math.Min(real - s_lastRealtime, MaximumDeltaTime);
             }
             s_lastRealtime = real;
             s_virtualRealtime += EngineHost.FixedDeltaTime > 0f ? EngineHost.FixedDeltaTime : dt;

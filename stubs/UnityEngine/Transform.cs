@@ -35,10 +35,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount => _children.Count;
-
-        public Transform GetChild(int index) => _children[index];
-
         public Vector3 localPosition
         {
             get => _localPosition;
@@ -55,12 +51,6 @@ namespace UnityEngine
         {
             get => _localScale;
             set => _localScale = value;
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get => _localRotation.eulerAngles;
-            set => _localRotation = Quaternion.Euler(value);
         }
 
         public Vector3 position
@@ -83,25 +73,10 @@ namespace UnityEngine
 
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
 
-        public Vector3 forward
-        {
-            get => rotation * Vector3.forward;
-            set => rotation = Quaternion.LookRotation(value);
-        }
+        public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-
-        public Matrix4x4 localToWorldMatrix
-        {
-            get
-            {
-                Matrix4x4 local = Matrix4x4.TRS(_localPosition, _localRotation, _localScale);
-                return _parent == null ? local : _parent.localToWorldMatrix * local;
-            }
-        }
-
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -154,10 +129,6 @@ namespace UnityEngine
             return new Vector3(Div(v.x, _localScale.x), Div(v.y, _localScale.y), Div(v.z, _localScale.z));
         }
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
         public bool IsChildOf(Transform parent)
         {
             for (Transform t = this; t != null; t = t._parent)
@@ -194,18 +165,14 @@ namespace UnityEngine
             return current;
         }
 
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        public void LookAt(Vector3 worldPosition)
         {
             Vector3 dir = worldPosition - position;
             if (dir.sqrMagnitude > 1e-12f)
             {
-                rotation = Quaternion.LookRotation(dir, worldUp);
+                rotation = Quaternion.LookRotation(dir, Vector3.up);
             }
         }
-
-        public void LookAt(Transform target) => LookAt(target.position);
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
         {
@@ -217,11 +184,6 @@ namespace UnityEngine
             {
                 rotation = Quaternion.AngleAxis(angle, axis) * rotation;
             }
-        }
-
-        public void Translate(Vector3 translation, Space relativeTo)
-        {
-            position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
         }
 
         internal void DetachFromParent()
