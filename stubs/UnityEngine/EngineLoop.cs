@@ -251,7 +251,8 @@ namespace UnityEngine
             if (b.gameObject.activeInHierarchy)
             {
                 Awake(b);
-                if (b.enabled && !b.IsDestroyed)
+                // Awake may have disabled the behaviour or deactivated its object.
+                if (b.enabled && !b.IsDestroyed && b.gameObject.activeInHierarchy)
                 {
                     Enable(b);
                 }
@@ -327,7 +328,7 @@ namespace UnityEngine
                     if (now)
                     {
                         Awake(b);
-                        if (b.enabled && !b.IsDestroyed)
+                        if (b.enabled && !b.IsDestroyed && node.activeInHierarchy)
                         {
                             Enable(b);
                         }
