@@ -14,7 +14,8 @@ namespace UnityEngine
         // Creates the root objects of the named scene; false when the scene is unknown.
         public static Func<string, bool> SceneBuilder { get; set; }
 
-        // Supplies an asset for Resources.Load (path, type); null falls back to a blank placeholder.
+        // Supplies an asset for Resources.Load (path, type). When it gives null, engine types get a
+        // blank placeholder and the game's own data assets (palette, locale tables) come back null.
         public static Func<string, Type, Object> ResourceProvider { get; set; }
 
         // Seconds each frame advances every clock by when Time.captureDeltaTime is 0; 0 = real clock.
