@@ -7,20 +7,16 @@ namespace UnityEngine
 {
     public enum AnimatorCullingMode
     {
-        AlwaysAnimate,
-        CullUpdateTransforms,
-        CullCompletely
+        AlwaysAnimate
     }
 
     public enum AnimatorUpdateMode
     {
-        Normal,
-        UnscaledTime
+        Normal
     }
 
     public enum HumanBodyBones
     {
-        Hips,
         LeftUpperLeg,
         RightUpperLeg,
         LeftLowerLeg,
@@ -70,7 +66,7 @@ namespace UnityEngine
             }
         }
 
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public RuntimeAnimatorController runtimeAnimatorController => null;
         public AnimatorControllerParameter[] parameters => new AnimatorControllerParameter[0];
         public bool isHuman => false;
         public bool applyRootMotion { get; set; }

@@ -5,7 +5,6 @@ namespace UnityEngine
     public enum RenderMode
     {
         ScreenSpaceOverlay,
-        ScreenSpaceCamera,
         WorldSpace
     }
 

@@ -3,16 +3,12 @@ namespace UnityEngine
 {
     public enum LightType
     {
-        Spot,
-        Directional,
         Point
     }
 
     public enum LightShadows
     {
-        None,
-        Hard,
-        Soft
+        None
     }
 
     public class Light : Behaviour

@@ -3,14 +3,12 @@ namespace UnityEngine
 {
     public enum LineAlignment
     {
-        View,
-        TransformZ
+        View
     }
 
     public enum LineTextureMode
     {
-        Stretch,
-        Tile
+        Stretch
     }
 
     public class LineRenderer : Renderer

@@ -6,8 +6,7 @@ namespace UnityEngine
     public enum TextAlignment
     {
         Left,
-        Center,
-        Right
+        Center
     }
 
     [RequireComponent(typeof(MeshRenderer))]

@@ -1,29 +1,14 @@
-// Stand-in for Unity's UnityEngine.Events: callbacks a component exposes (UnityAction) and the
-// events that hold them (UnityEvent). Invoke calls the listeners in the order they were added.
+// Stand-in for Unity's UnityEngine.Events as the game uses it: an event with one argument
+// (UnityEvent<T0>) holding callbacks (UnityAction<T0>). Invoke calls the listeners in the order they
+// were added.
 using System.Collections.Generic;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-
     public delegate void UnityAction<T0>(T0 arg0);
 
     public abstract class UnityEventBase
     {
-    }
-
-    public class UnityEvent : UnityEventBase
-    {
-        readonly List<UnityAction> _listeners = new List<UnityAction>();
-
-        public void AddListener(UnityAction call) => _listeners.Add(call);
-
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-
-        public void Invoke()
-        {
-            foreach (var call in _listeners.ToArray()) call?.Invoke();
-        }
     }
 
     public class UnityEvent<T0> : UnityEventBase

@@ -6,14 +6,12 @@ namespace UnityEngine
 {
     public enum HorizontalWrapMode
     {
-        Wrap,
-        Overflow
+        Wrap
     }
 
     public enum VerticalWrapMode
     {
-        Truncate,
-        Overflow
+        Truncate
     }
 }
 

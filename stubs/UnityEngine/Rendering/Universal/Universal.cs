@@ -15,7 +15,6 @@ namespace UnityEngine.Rendering.Universal
     public enum CameraOverrideOption
     {
         Off,
-        On,
         UsePipelineSettings
     }
 
