@@ -123,7 +123,7 @@ namespace Sytedex.Player
                 var filter = go.GetComponent<MeshFilter>();
                 if (rounded == null)
                 {
-                    rounded = Object.Instantiate(filter.sharedMesh);
+                    rounded = Object.Instantiate(filter.sharedMesh, null);
                     rounded.name = "RoundedBlock";
                 }
                 filter.sharedMesh = rounded;

@@ -1,0 +1,37 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace Sytedex.Tests
+{
+    // Starts the built player on a scene, in a fresh data folder, as a person or a QA run starts it.
+    static class PlayerProcess
+    {
+        public static int Run(string scene, string input, out string output, out string dataDir, params string[] flags)
+        {
+            dataDir = Path.Combine(Path.GetTempPath(), "sytedex-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dataDir);
+            string inputPath = Path.Combine(dataDir, "input.txt");
+            File.WriteAllText(inputPath, input ?? string.Empty);
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var arg in new[] { PlayerDll(), scene, "--data-dir", dataDir, "--input", inputPath }.Concat(flags))
+                start.ArgumentList.Add(arg);
+            start.Environment["SYTEDEX_DIALOGUE_MODE"] = "offline";
+            using var process = Process.Start(start);
+            var error = process.StandardError.ReadToEndAsync();
+            output = process.StandardOutput.ReadToEnd() + error.Result;
+            process.WaitForExit();
+            return process.ExitCode;
+        }
+
+        static string PlayerDll()
+        {
+            // tests/bin/<Configuration>/net10.0 -> player/bin/<Configuration>/net10.0
+            var testOutput = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            string configuration = testOutput.Parent.Name;
+            string root = testOutput.Parent.Parent.Parent.Parent.FullName;
+            return Path.Combine(root, "player", "bin", configuration, testOutput.Name, "Sytedex.Player.dll");
+        }
+    }
+}
