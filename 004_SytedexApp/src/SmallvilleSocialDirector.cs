@@ -2088,7 +2088,7 @@ namespace Sytedex.App
         /// </summary>
         public bool TryStageDiagnosticEncounter(string firstAgentId, string secondAgentId)
         {
-            if (!IsInitialized || _encounterRunning)
+            if (!IsInitialized)
             {
                 return false;
             }
@@ -2098,6 +2098,13 @@ namespace Sytedex.App
             if (first == null || second == null)
             {
                 return false;
+            }
+
+            // The same pair already meeting on its own counts as staged; another pair blocks it.
+            if (_encounterRunning)
+            {
+                return (_encounterFirst == first && _encounterSecond == second)
+                    || (_encounterFirst == second && _encounterSecond == first);
             }
 
             EnsureStanding(first);
