@@ -149,6 +149,14 @@ namespace Sytedex.Player
                 texts[i] = text.AddComponent<TextMesh>();
             }
             scenario.ConfigureDisplay(texts[0], texts[1], texts[2], texts[3], texts[4]);
+            // The spatial interaction line is a serialized field with no setter: set as the scene
+            // file sets it.
+            var interaction = new GameObject("Spatial Interaction Text");
+            interaction.transform.SetParent(display.transform, false);
+            interaction.transform.localPosition = new Vector3(0f, -1.5f, 0f);
+            typeof(CoolRankVerticalSliceController).GetField("spatialInteractionText",
+                    System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(scenario, interaction.AddComponent<TextMesh>());
 
             var player = Root(new GameObject("Desktop Player"), new Vector3(0f, 0f, -4.5f));
             var body = player.AddComponent<CharacterController>();
