@@ -1,6 +1,6 @@
 // Stand-in for Unity's rendering of a frame (no Unity counterpart by this name): a plain flat
 // renderer. It draws only when a capture asks for a frame: the main camera's clear colour, then each
-// enabled mesh renderer's world bounds as a box through the camera's perspective, filled flat in its
+// enabled mesh renderer's triangles (or, for a mesh without them, its world bounds as a box) through the camera's perspective, filled flat in its
 // material's colour with a depth buffer (nearer over farther), then the IMGUI boxes and textures of
 // the last Repaint. No lighting, no glyphs. It also keeps the text the last frame showed.
 using System;
@@ -144,10 +144,21 @@ namespace UnityEngine
                 }
                 if (!anyInFront) continue;
                 Color32 color = Opaque(renderer.FlatColor);
-                for (int f = 0; f < s_faces.Length; f += 3)
+                // A mesh built with triangles (ridges, batches) is drawn by its triangles, as Unity
+                // draws it; its bounds box would wall the camera in. Other meshes are their box.
+                var mesh = renderer.GetComponent<MeshFilter>()?.sharedMesh;
+                var points = corners;
+                var faces = s_faces;
+                if (renderer is MeshRenderer && mesh != null && mesh.vertexCount > 0 && mesh.triangles.Length > 0)
+                {
+                    points = mesh.vertices;
+                    for (int i = 0; i < points.Length; i++) points[i] = camera.ToView(renderer.transform.TransformPoint(points[i]));
+                    faces = mesh.triangles;
+                }
+                for (int f = 0; f + 2 < faces.Length; f += 3)
                 {
                     polygon.Clear();
-                    ClipNear(corners[s_faces[f]], corners[s_faces[f + 1]], corners[s_faces[f + 2]], near, polygon);
+                    ClipNear(points[faces[f]], points[faces[f + 1]], points[faces[f + 2]], near, polygon);
                     for (int k = 1; k + 1 < polygon.Count; k++)
                     {
                         Triangle(Project(polygon[0], tan, aspect, width, height), Project(polygon[k], tan, aspect, width, height),
