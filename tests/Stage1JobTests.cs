@@ -1,0 +1,65 @@
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Sytedex.Tests
+{
+    // Stage 1 jobs as the player runs them: the game's own QA playtest and checkpoint round-trip
+    // (jobs 7-17, 29, 30, 36, 37, 47), and a person at the keyboard from the episode menu to the
+    // pre-commitment card and the first autosave (jobs 1, 7, 18).
+    public class Stage1JobTests
+    {
+        [Fact]
+        public void QaPlaytestWritesItsEvidenceAndTheCheckpointReadRestoresIt()
+        {
+            int code = PlayerProcess.Run("CoolRankOperationsVR", "", out string output, out string dataDir,
+                "-sytedex-playtest", "-sytedex-checkpoint-write", "-sytedex-visual-qa", "-sytedex-locale-audit");
+
+            Assert.True(code == 0, output);
+            string captures = Path.Combine(dataDir, "PlaytestCaptures");
+            // Each capture passed the game's blank-frame check and left one manifest line.
+            int pngs = Directory.GetFiles(captures, "*.png").Length;
+            Assert.True(pngs >= 30, pngs + " captures");
+            Assert.Equal(pngs, File.ReadAllLines(Path.Combine(captures, "visual-qa-learning.jsonl")).Length);
+            var complete = JObject.Parse(File.ReadAllText(Path.Combine(captures, "playtest-complete.json")));
+            Assert.Equal("Debrief", (string)complete["phase"]);
+            Assert.True((bool)complete["verifiedPerspective"] && (bool)complete["redressComplete"] && (bool)complete["reflectionSaved"]);
+            var trace = JArray.Parse(File.ReadAllText(Path.Combine(captures, "reasoning-trace.json")));
+            Assert.Contains(trace, entry => (string)entry["action"] == "pre-commitment");
+            Assert.Contains(trace, entry => (string)entry["action"] == "briefing-acknowledged");
+            // The locale audit: three passes per capture, and the missing-text diagnostics at quit.
+            Assert.Equal(3 * pngs, Directory.GetFiles(Path.Combine(captures, "language-audit"), "*.json").Length);
+            Assert.Single(Directory.GetFiles(Path.Combine(dataDir, "LocaleDiagnostics"), "*.json"));
+            Assert.True(File.Exists(Path.Combine(dataDir, "DiagnosticSaves", "scenario.cool-rank.01.investigation.json")));
+
+            // The read restores the mid-investigation checkpoint in the same data folder (the later
+            // --data-dir wins), verifies it and quits 0 only on a pass.
+            code = PlayerProcess.Run("CoolRankOperationsVR", "", out output, out _,
+                "--data-dir", dataDir, "-sytedex-checkpoint-read", "-sytedex-checkpoint-investigation");
+
+            Assert.True(code == 0, output);
+            var report = JObject.Parse(File.ReadAllText(Path.Combine(dataDir, "checkpoint-restore-report.json")));
+            Assert.True((bool)report["passed"]);
+            Assert.Equal("Investigation", (string)report["phase"]);
+            Assert.True(File.Exists(Path.Combine(dataDir, "checkpoint-restored.png")));
+        }
+
+        [Fact]
+        public void PersonCommitsAtThePreCommitmentCardAndTheSessionAutosaves()
+        {
+            // Menu: COOL-RANK, then start; walk to the accountability card, E, then 31 s of play.
+            const string input = "wait 30\nclick 504 379\nwait 5\nclick 1281 904\nwait 60\n"
+                + "hold w 60\nwait 10\nprint\nkey e\nwait 90\nprint\nwait 1800\n";
+
+            int code = PlayerProcess.Run("CoolRankOperationsVR", input, out string output, out string dataDir);
+
+            Assert.True(code == 0, output);
+            Assert.Contains("[ E ]   PRIORITIZE  ACCOUNTABILITY", output);
+            Assert.Contains("Complete both briefing requirements", output);
+            var save = JObject.Parse(File.ReadAllText(Path.Combine(dataDir, "Saves", "scenario.cool-rank.01.json")));
+            var start = save["commands"].Single();
+            Assert.Equal("AdvanceScenarioPhaseCommand", (string)start["kind"]);
+        }
+    }
+}
