@@ -48,7 +48,12 @@ namespace Sytedex.App
         public bool IsTransitionVisible => _group != null && _group.alpha > 0.01f;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
-        private static void InstallAfterSceneLoad() => EnsureInstalled();
+        private static void InstallAfterSceneLoad()
+        {
+            EnsureInstalled();
+            // The director is a scene object: each later load (menu start, restart) needs its own.
+            SceneManager.sceneLoaded += (scene, mode) => EnsureInstalled();
+        }
 
         public static SytedexPhaseTransitionController EnsureInstalled()
         {
