@@ -155,7 +155,10 @@ namespace Sytedex.App
                 case "RESUME SESSION": SetPaused(false); break;
                 case "RESTART":
                     SetPaused(false);
-                    SceneManager.LoadScene(SceneManager.GetActiveScene().name);
+                    // The transition director shows the RESTARTING INCIDENT card, then reloads.
+                    var transition = SytedexPhaseTransitionController.EnsureInstalled();
+                    if (transition != null) transition.ReloadScenario();
+                    else SceneManager.LoadScene(SceneManager.GetActiveScene().name);
                     break;
                 case "HELP": ShowControls(); break;
                 case "DATA": ShowPrivacy(); break;
