@@ -7,7 +7,7 @@ namespace Sytedex.Tests
 {
     // Stage 1 jobs as the player runs them: the game's own QA playtest and checkpoint round-trip
     // (jobs 7-17, 29, 30, 36, 37, 47), and a person at the keyboard from the episode menu to the
-    // pre-commitment card and the first autosave (jobs 1, 7, 18).
+    // pre-commitment card, the first autosave and a restart (jobs 1, 7, 18, 29, 30).
     public class Stage1JobTests
     {
         [Fact]
@@ -46,20 +46,25 @@ namespace Sytedex.Tests
         }
 
         [Fact]
-        public void PersonCommitsAtThePreCommitmentCardAndTheSessionAutosaves()
+        public void PersonCommitsAtTheCardTheSessionAutosavesAndRestartShowsItsCard()
         {
-            // Menu: COOL-RANK, then start; walk to the accountability card, E, then 31 s of play.
+            // Menu: COOL-RANK, then start; walk to the accountability card, E, 31 s of play, then
+            // Esc and RESTART.
             const string input = "wait 30\nclick 504 379\nwait 5\nclick 1281 904\nwait 60\n"
-                + "hold w 60\nwait 10\nprint\nkey e\nwait 90\nprint\nwait 1800\n";
+                + "hold w 60\nwait 10\nprint\nkey e\nwait 30\nprint\nwait 1800\n"
+                + "key escape\nwait 5\nclick 260 263\nwait 8\nprint\nwait 120\nprint\n";
 
             int code = PlayerProcess.Run("CoolRankOperationsVR", input, out string output, out string dataDir);
 
             Assert.True(code == 0, output);
             Assert.Contains("[ E ]   PRIORITIZE  ACCOUNTABILITY", output);
-            Assert.Contains("Complete both briefing requirements", output);
+            Assert.Contains("BRIEFING  /  STEP 01 OF 06", output);
             var save = JObject.Parse(File.ReadAllText(Path.Combine(dataDir, "Saves", "scenario.cool-rank.01.json")));
-            var start = save["commands"].Single();
-            Assert.Equal("AdvanceScenarioPhaseCommand", (string)start["kind"]);
+            Assert.Equal("AdvanceScenarioPhaseCommand", (string)save["commands"].Single()["kind"]);
+            // The restart card, then the reloaded incident back at pre-commitment.
+            int restart = output.IndexOf("RESTARTING INCIDENT");
+            Assert.True(restart > 0, output);
+            Assert.Contains("Go to Phase 01 / Pre-Commitment", output.Substring(restart));
         }
     }
 }
