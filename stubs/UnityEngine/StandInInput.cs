@@ -9,22 +9,22 @@ namespace UnityEngine
 {
     public static class StandInInput
     {
-        static Keyboard Keys => InputSystem.InputSystem.s_keyboard;
-        static Mouse Pointer => InputSystem.InputSystem.s_mouse;
+        static Keyboard KeyboardDevice => InputSystem.InputSystem.s_keyboard;
+        static Mouse MouseDevice => InputSystem.InputSystem.s_mouse;
 
         public static void PressKey(Key key)
         {
             InputSystem.InputSystem.Queue(() =>
             {
-                Keys[key].Set(true);
+                KeyboardDevice[key].Set(true);
                 // Enter is also a Return key event for IMGUI, as the one-line fields expect.
                 if (key == Key.Enter) EngineLoop.QueueGuiEvent(new Event { type = EventType.KeyDown, keyCode = KeyCode.Return });
-            }, Keys);
+            }, KeyboardDevice);
         }
 
         public static void ReleaseKey(Key key)
         {
-            InputSystem.InputSystem.Queue(() => Keys[key].Set(false), Keys);
+            InputSystem.InputSystem.Queue(() => KeyboardDevice[key].Set(false), KeyboardDevice);
         }
 
         // Moves the pointer; the move is also the mouse delta of that frame (mouse look).
@@ -32,10 +32,10 @@ namespace UnityEngine
         {
             InputSystem.InputSystem.Queue(() =>
             {
-                var from = Pointer._position;
-                Pointer.delta._value += new Vector2(screenPoint.x - from.x, from.y - screenPoint.y);
-                Pointer._position = screenPoint;
-            }, Pointer);
+                var from = MouseDevice._position;
+                MouseDevice.delta._value += new Vector2(screenPoint.x - from.x, from.y - screenPoint.y);
+                MouseDevice._position = screenPoint;
+            }, MouseDevice);
         }
 
         // Buttons: 0 left, 1 right, 2 middle.
@@ -43,18 +43,18 @@ namespace UnityEngine
         {
             InputSystem.InputSystem.Queue(() =>
             {
-                Pointer.buttons[button].Set(true);
+                MouseDevice.buttons[button].Set(true);
                 EngineLoop.QueueGuiEvent(new Event { type = EventType.MouseDown, button = button });
-            }, Pointer);
+            }, MouseDevice);
         }
 
         public static void ReleaseMouseButton(int button = 0)
         {
             InputSystem.InputSystem.Queue(() =>
             {
-                Pointer.buttons[button].Set(false);
+                MouseDevice.buttons[button].Set(false);
                 EngineLoop.QueueGuiEvent(new Event { type = EventType.MouseUp, button = button });
-            }, Pointer);
+            }, MouseDevice);
         }
 
         // Move, press and release in one frame: an IMGUI button under the point returns true.
@@ -68,7 +68,7 @@ namespace UnityEngine
         // Positive lines scroll a scroll view down.
         public static void Scroll(float lines)
         {
-            InputSystem.InputSystem.Queue(() => EngineLoop.QueueGuiEvent(new Event { type = EventType.ScrollWheel, delta = new Vector2(0f, lines) }), Pointer);
+            InputSystem.InputSystem.Queue(() => EngineLoop.QueueGuiEvent(new Event { type = EventType.ScrollWheel, delta = new Vector2(0f, lines) }), MouseDevice);
         }
 
         // Each character reaches the focused IMGUI text field as a KeyDown event; '\n' is Return
@@ -79,7 +79,7 @@ namespace UnityEngine
             {
                 var e = c == '\n' ? new Event { type = EventType.KeyDown, keyCode = KeyCode.Return, character = '\n' }
                     : new Event { type = EventType.KeyDown, character = c };
-                InputSystem.InputSystem.Queue(() => EngineLoop.QueueGuiEvent(e), Keys);
+                InputSystem.InputSystem.Queue(() => EngineLoop.QueueGuiEvent(e), KeyboardDevice);
             }
         }
     }

@@ -189,31 +189,45 @@ namespace UnityEngine
             return new Vector3((v.x / (v.z * tan * aspect) * 0.5f + 0.5f) * width, (v.y / (v.z * tan) * 0.5f + 0.5f) * height, 1f / v.z);
         }
 
+        // Each row is filled over the span where all three barycentric weights are positive.
         static void Triangle(Vector3 a, Vector3 b, Vector3 c, Color32 color, Color32[] pixels, float[] depth, int width, int height)
         {
             float area = (b.x - a.x) * (c.y - a.y) - (b.y - a.y) * (c.x - a.x);
             if (Mathf.Abs(area) < 1e-6f) return;
-            int x0 = Math.Max(0, (int)Math.Floor(Math.Min(a.x, Math.Min(b.x, c.x))));
-            int x1 = Math.Min(width - 1, (int)Math.Ceiling(Math.Max(a.x, Math.Max(b.x, c.x))));
             int y0 = Math.Max(0, (int)Math.Floor(Math.Min(a.y, Math.Min(b.y, c.y))));
             int y1 = Math.Min(height - 1, (int)Math.Ceiling(Math.Max(a.y, Math.Max(b.y, c.y))));
+            float b0 = (b.y - c.y) / area, b1 = (c.y - a.y) / area, b2 = -b0 - b1;
             for (int y = y0; y <= y1; y++)
             {
                 float py = y + 0.5f;
+                float a0 = (b.x * (c.y - py) - (b.y - py) * c.x) / area;
+                float a1 = (c.x * (a.y - py) - (c.y - py) * a.x) / area;
+                float a2 = 1f - a0 - a1;
+                float lo = 0f, hi = width;
+                if (!Span(a0, b0, ref lo, ref hi) || !Span(a1, b1, ref lo, ref hi) || !Span(a2, b2, ref lo, ref hi)) continue;
+                int x0 = Math.Max(0, (int)Math.Ceiling(lo - 0.5f)), x1 = Math.Min(width - 1, (int)Math.Floor(hi - 0.5f));
+                int row = y * width;
                 for (int x = x0; x <= x1; x++)
                 {
                     float px = x + 0.5f;
-                    float w0 = ((b.x - px) * (c.y - py) - (b.y - py) * (c.x - px)) / area;
-                    float w1 = ((c.x - px) * (a.y - py) - (c.y - py) * (a.x - px)) / area;
-                    float w2 = 1f - w0 - w1;
-                    if (w0 < 0f || w1 < 0f || w2 < 0f) continue;
-                    float z = w0 * a.z + w1 * b.z + w2 * c.z;
-                    int i = y * width + x;
+                    float w0 = a0 + b0 * px, w1 = a1 + b1 * px;
+                    float z = w0 * a.z + w1 * b.z + (1f - w0 - w1) * c.z;
+                    int i = row + x;
                     if (z <= depth[i]) continue;
                     depth[i] = z;
                     pixels[i] = color;
                 }
             }
+        }
+
+        // Narrows [lo, hi] to where offset + slope * x >= 0; false when nothing is left.
+        static bool Span(float offset, float slope, ref float lo, ref float hi)
+        {
+            if (Mathf.Abs(slope) < 1e-12f) return offset >= 0f;
+            float x = -offset / slope;
+            if (slope > 0f) lo = Mathf.Max(lo, x);
+            else hi = Mathf.Min(hi, x);
+            return lo <= hi;
         }
 
         // An IMGUI rect (screen pixels, origin top left) blended over the frame.
