@@ -16,8 +16,8 @@ namespace Sytedex.Dialogue
             cancellationToken.ThrowIfCancellationRequested();
             return Task.FromResult(new DialogueResponse
             {
-                spokenText = request?.authoredBaseline ?? string.Empty,
-                emotion = request?.currentEmotion ?? string.Empty,
+                spokenText = request.authoredBaseline ?? string.Empty,
+                emotion = request.currentEmotion ?? string.Empty,
                 intent = "authored",
                 providerId = "local",
                 modelId = string.Empty,
