@@ -414,7 +414,7 @@ namespace Sytedex.App
                 // no unsupported claim remains and the rubric score is at least 100; any lower
                 // score leaves it incomplete even though the response was accepted.
                 _structuredArgumentChallengeCompleted = !response.meaningChanged && string.IsNullOrWhiteSpace(response.unsupportedClaim) && response.rubricScore >= 100;
-                _reasoningTrace?.Record(CurrentPhase.ToString(), "structured-challenge-observed", "mock-structured-challenge-observer", "solution-workbench", "provider-observation", response.challengeQuestion + "\nQuality: " + response.rubricScore.ToString("P0"), structuredArgumentTraceSequence: _structuredArgumentTraceSequence);
+                _reasoningTrace?.Record(CurrentPhase.ToString(), "structured-challenge-observed", "mock-structured-challenge-observer", "solution-workbench", "provider-observation", response.challengeQuestion + "\nQuality: " + (response.rubricScore / 100f).ToString("P0"), structuredArgumentTraceSequence: _structuredArgumentTraceSequence);
             }
             else
             {
