@@ -14,7 +14,8 @@ namespace Sytedex.Player
         public static readonly string[] Names = { "CoolRankOperationsVR", "Stage02AppealQueue" };
 
         // Rooms stand in a row along x, 9 m apart, their nodes 1.6 m apart at z = -9; each door (but
-        // the hub's) stands in front of its room at z = -6.5. The player starts at (0, 0, -4.5).
+        // the hub's) stands in front of its room at z = -6.5. The player starts at (0, 0, -4.5)
+        // facing -z.
         static readonly (string door, (Kind kind, string id, string label)[] nodes)[] Rooms =
         {
             (null, new[]
@@ -133,7 +134,7 @@ namespace Sytedex.Player
             var camera = Root(new GameObject("Main Camera"), new Vector3(0f, 2.5f, -8f));
             camera.tag = "MainCamera";
             camera.AddComponent<Camera>();
-            Box(PrimitiveType.Cube, "Campus Floor", new Vector3(45f, -0.1f, -6f), new Vector3(110f, 0.2f, 30f), floor);
+            Box(PrimitiveType.Cube, "Campus Floor", new Vector3(35f, -0.1f, 2.5f), new Vector3(130f, 0.2f, 55f), floor);
 
             var simulation = Root(new GameObject("Sytedex Simulation"), Vector3.zero);
             simulation.AddComponent<SytedexBootstrap>();

@@ -43,14 +43,17 @@ namespace Sytedex.Player
                 dataDir = string.IsNullOrEmpty(local) ? "PlayerData" : Path.Combine(local, "Sytedex");
             }
 
+            bool automated = args.Any(AutomatedRunFlags.Contains);
             EngineHost.Initialize(dataDir);
+            // An input script gives the same run each time: each frame is 1/60 s of game time. The
+            // game's automated runs wait on the clock as in Unity's player, so they run on it.
+            if (automated) EngineHost.FixedDeltaTime = 0f;
             EngineHost.SceneBuilder = CampusScene.Build;
             EngineHost.ResourceProvider = CampusScene.Resource;
             EngineHost.LoadScene(args[0]);
             // The first frame is shown before any input, as a started game shows it.
             EngineHost.RunFrame();
 
-            bool automated = args.Any(AutomatedRunFlags.Contains);
             if (inputPath != null || !automated)
             {
                 using (var input = inputPath != null ? File.OpenText(inputPath) : Console.In)
