@@ -15,22 +15,16 @@ namespace UnityEngine.SceneManagement
         }
 
         public string name { get; }
-        public int handle { get; }
-        public bool isLoaded => handle != 0;
-
-        public bool IsValid() => handle != 0;
+        internal int handle { get; }
 
         public bool Equals(Scene other) => handle == other.handle;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => handle;
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
     }
 
     public enum LoadSceneMode
     {
-        Single = 0,
-        Additive = 1
+        Single = 0
     }
 
     public class SceneManager
@@ -89,13 +83,27 @@ namespace UnityEngine.SceneManagement
             {
                 Debug.LogError("Scene '" + name + "' couldn't be loaded because it has not been added to the build settings.");
             }
-            sceneLoaded?.Invoke(s_active, LoadSceneMode.Single);
+            // A failing handler is logged and the others still run, as in Unity.
+            foreach (var handler in sceneLoaded?.GetInvocationList() ?? Array.Empty<Delegate>())
+            {
+                try
+                {
+                    ((Action<Scene, LoadSceneMode>)handler)(s_active, LoadSceneMode.Single);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
             if (!s_firstLoadDone)
             {
                 s_firstLoadDone = true;
                 RunInitializeMethods(RuntimeInitializeLoadType.AfterSceneLoad);
             }
-            operation?.Complete();
+            if (operation != null)
+            {
+                operation.isDone = true;
+            }
         }
 
         // The game's [RuntimeInitializeOnLoadMethod] statics, found in every assembly that uses
