@@ -122,11 +122,7 @@ namespace Sytedex.Player
             GameObject Rounded(GameObject go)
             {
                 var filter = go.GetComponent<MeshFilter>();
-                if (rounded == null)
-                {
-                    rounded = Object.Instantiate(filter.sharedMesh);
-                    rounded.name = "RoundedBlock";
-                }
+                if (rounded == null) rounded = new Mesh { name = "RoundedBlock", bounds = filter.sharedMesh.bounds };
                 filter.sharedMesh = rounded;
                 return go;
             }
