@@ -117,7 +117,7 @@ namespace Sytedex.Player
                 return go;
             }
             // Consoles and door panels use the campus's rounded block mesh (the scripts look it up
-            // by name); here a copy of the plain cube.
+            // by name); here a mesh with the plain cube's bounds.
             Mesh rounded = null;
             GameObject Rounded(GameObject go)
             {
