@@ -134,6 +134,7 @@ namespace Sytedex.Player
             camera.tag = "MainCamera";
             camera.AddComponent<Camera>();
             Box(PrimitiveType.Cube, "Campus Floor", new Vector3(45f, -0.1f, -6f), new Vector3(110f, 0.2f, 30f), floor);
+            Box(PrimitiveType.Cube, "Learning Promenade", new Vector3(45f, -0.1f, -4f), new Vector3(110f, 0.2f, 4f), floor);
 
             var simulation = Root(new GameObject("Sytedex Simulation"), Vector3.zero);
             simulation.AddComponent<SytedexBootstrap>();
@@ -157,6 +158,8 @@ namespace Sytedex.Player
             body.center = new Vector3(0f, 0.9f, 0f);
             var avatar = Box(PrimitiveType.Capsule, "Player Avatar", new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 0.9f, 0.6f), white, player.transform);
             Object.DestroyImmediate(avatar.GetComponent<Collider>());
+            // The avatar's rig animator, which the controller drives (speed, gait, jump states).
+            avatar.AddComponent<Animator>();
             player.AddComponent<DesktopThirdPersonController>().Configure(camera.GetComponent<Camera>(), avatar);
 
             Root(new GameObject("Runtime Performance Probe"), Vector3.zero).AddComponent<RuntimePerformanceProbe>();
@@ -165,6 +168,10 @@ namespace Sytedex.Player
             for (int r = 0; r < Rooms.Length; r++)
             {
                 float x = 9f * r;
+                // Each room has its own floor slab, laid over the campus floor and under the
+                // promenade (the coplanar layers the campus floor repair trims).
+                Box(PrimitiveType.Cube, (Rooms[r].door?.Replace(" Sliding Door", "") ?? "01 Orientation Hub") + " Floor",
+                    new Vector3(x, -0.1f, -9f), new Vector3(8f, 0.2f, 8f), floor);
                 if (Rooms[r].door != null)
                 {
                     var door = Root(new GameObject(Rooms[r].door), new Vector3(x, 0f, -6.5f));
