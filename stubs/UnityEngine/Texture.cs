@@ -325,6 +325,6 @@ namespace UnityEngine
     {
         public static string graphicsDeviceName => "Sytedex stand-in flat renderer";
 
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.StandInFlatRenderer;
     }
 }

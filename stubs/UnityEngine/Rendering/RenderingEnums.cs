@@ -10,6 +10,9 @@ namespace UnityEngine.Rendering
 
     public enum GraphicsDeviceType
     {
-        Null
+        Null,
+        // The stand-in's own flat renderer (StandInRenderer), which draws the frames that are
+        // captured; Unity has no member for it, and it is not Null (no device, nothing drawn).
+        StandInFlatRenderer
     }
 }
