@@ -44,6 +44,9 @@ namespace Sytedex.Player
             }
 
             EngineHost.Initialize(dataDir);
+            // The performance tour measures wall-clock frames and refuses a fixed capture step, so
+            // it runs on the real clock, as Unity's player always does.
+            if (args.Contains("-sytedex-performance-test")) EngineHost.FixedDeltaTime = 0f;
             EngineHost.SceneBuilder = CampusScene.Build;
             EngineHost.ResourceProvider = CampusScene.Resource;
             EngineHost.LoadScene(args[0]);
