@@ -178,3 +178,58 @@ public sealed class WorldJobTests : IDisposable
 
     private ReasoningTraceEvent[] Trace() => _bootstrap.Telemetry.SessionEvents.OfType<ReasoningTraceEvent>().ToArray();
 }
+
+// The automated world runs, each started as a player process.
+public sealed class WorldRunTests
+{
+    // The four automated world runs start as their users start them; each is its own process, so
+    // they run side by side.
+    [Fact]
+    public async System.Threading.Tasks.Task AutomatedWorldRunsExitZeroAndWriteTheirFiles()
+    {
+        (string input, string[] flags)[] runs =
+        {
+            ("wait 270\nprint\n", new[] { "-sytedex-walkthrough", "-no-xr" }),
+            (null, new[] { "-sytedex-locomotion-test", "-sytedex-walk-cadence", "1.5", "-sytedex-gait-phase", "0.25" }),
+            (null, new[] { "-sytedex-input-floor-test" }),
+            (null, new[] { "-sytedex-performance-test", "-sytedex-performance-seconds", "30" }),
+        };
+        var done = runs.Select(run => System.Threading.Tasks.Task.Run(() =>
+        {
+            int code = Sytedex.Tests.PlayerProcess.Run("CoolRankOperationsVR", run.input, out string output, out string dataDir, run.flags);
+            return (code, output, dataDir);
+        })).ToArray();
+        var results = await System.Threading.Tasks.Task.WhenAll(done);
+        var (walk, locomotion, floor, performance) = (results[0], results[1], results[2], results[3]);
+
+        // Walkthrough: the tour's caption, and with -no-xr the runtime probe is skipped.
+        Assert.Equal(0, walk.code);
+        Assert.Contains("COMMONS  //  GENERATIVE AGENTS & SHARED EVIDENCE", walk.output);
+        Assert.Contains("[Sytedex][XR] No active OpenXR runtime; continuing in desktop preview mode.", walk.output);
+        Assert.DoesNotContain("OpenXR runtime registry", walk.output);
+        // The ambient campus dressed itself at load: gulls, horizon and the three robot kinds.
+        Assert.Contains("[Sytedex][Birds] READY birds=8", walk.output);
+        Assert.Contains("[Sytedex][Horizon] READY", walk.output);
+        Assert.Equal(3, walk.output.Split("[Sytedex][Robots] spawned").Length - 1);
+
+        // Locomotion: scripted walk and run distances, the given cadence and phase, and the trace.
+        Assert.Equal(0, locomotion.code);
+        Assert.Contains("walkDistance=12.80, runDistance=26.40", locomotion.output);
+        Assert.Contains("walkCadence=1.50", locomotion.output);
+        Assert.Contains("[Sytedex][ToyMotionProtocol] normalizedPhase=0.25", locomotion.output);
+        Assert.StartsWith("phase,seconds,rootX", File.ReadAllText(Path.Combine(locomotion.dataDir, "ToyMotionDiagnostic.csv")));
+
+        // Input and floors: four checks pass in each scene, with 7 + 8 captures.
+        Assert.Equal(0, floor.code);
+        Assert.Equal(8, floor.output.Split("[Sytedex][InputFloor] PASS").Length - 1);
+        Assert.Contains("[Sytedex][InputFloor] COMPLETE", floor.output);
+        Assert.Equal(15, Directory.GetFiles(Path.Combine(floor.dataDir, "InputFloorCaptures"), "*.png").Length);
+
+        // Performance: a completed wall-clock report on the stand-in's renderer.
+        Assert.Equal(0, performance.code);
+        var report = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(performance.dataDir, "performance.json")));
+        Assert.True((bool)report["completed"] && (bool)report["captureClockDisabled"]);
+        Assert.True((int)report["frames"] > 0 && (double)report["meanMs"] > 0);
+        Assert.Equal(4, (int)report["movingNpcs"]);
+    }
+}
