@@ -163,6 +163,23 @@ public sealed class WorldJobTests : IDisposable
         Assert.Contains(_bootstrap.Telemetry.SessionEvents.OfType<SocialEvent>(), e => e.dayPhase == "ambient-discussion-joined");
     }
 
+    [Fact]
+    public void AGullInspectsALearnerWhoStandsStill()
+    {
+        var flock = UnityEngine.Object.FindFirstObjectByType<CoastalBirdFlock>();
+        Assert.Equal(8, flock.Birds.Count);
+        var gull = flock.Birds.First(b => b.State == CoastalBirdFlock.BirdState.Rest || b.State == CoastalBirdFlock.BirdState.Peck);
+        // The learner stops 3.2 m from a grounded gull, facing it.
+        Vector3 at = gull.Root.position;
+        _player.SetVisualQaView(new Vector3(at.x, 0f, at.z - 3.2f), 0f);
+        Frames(90);
+        Assert.Equal(1, flock.InspectionsStarted);
+        Assert.Same(gull, flock.InspectingBird);
+        // The question icon turns into the approval nod after 3.4 s.
+        Frames(210);
+        Assert.Equal(1, flock.InspectionsCompleted);
+    }
+
     private static void Hold(Key key, int frames)
     {
         StandInInput.PressKey(key);
