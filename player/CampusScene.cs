@@ -3,8 +3,10 @@
 // hold the same campus; the Stage 2 wing, the menu and the dressing are built by the game itself.
 // Geometry is plain placeholder boxes, only where a script needs a collider or renderer.
 using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
 using Sytedex.App;
 using UnityEngine;
+using UnityEngine.Localization.Tables;
 using Kind = Sytedex.App.CoolRankInteractionKind;
 
 namespace Sytedex.Player
@@ -188,15 +190,34 @@ namespace Sytedex.Player
             return true;
         }
 
-        // The build's Resources asset that the scene start needs and whose art is not in the tree:
-        // the garden palette, as four placeholder meshes and one material.
+        // The build's Resources assets that the scene start needs: the locale tables, from the
+        // game's Resources/Sytedex/LocaleResources.json (English -> Korean), and the garden palette,
+        // whose art is not in the tree, as four placeholder meshes and one material.
         public static Object Resource(string path, System.Type type)
         {
+            if (path == "Sytedex/LocaleResources") return LocaleResources();
             if (path != "Sytedex/GardenBotanicalPalette") return null;
             var palette = ScriptableObject.CreateInstance<GardenBotanicalPalette>();
             palette.meshes = new[] { new Mesh(), new Mesh(), new Mesh(), new Mesh() };
             palette.materials = new[] { new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Garden foliage" } };
             return palette;
+        }
+
+        // Both tables share one key id per entry of the file, as a Unity string table collection does.
+        static Object LocaleResources()
+        {
+            string file = System.IO.Path.Combine(System.AppContext.BaseDirectory, "Resources", "Sytedex", "LocaleResources.json");
+            if (!System.IO.File.Exists(file)) return null;
+            var resources = ScriptableObject.CreateInstance<SytedexLocaleResources>();
+            resources.english = ScriptableObject.CreateInstance<StringTable>();
+            resources.korean = ScriptableObject.CreateInstance<StringTable>();
+            long id = 0;
+            foreach (var entry in JObject.Parse(System.IO.File.ReadAllText(file)).Properties())
+            {
+                EngineHost.SetTableEntry(resources.english, ++id, entry.Name);
+                EngineHost.SetTableEntry(resources.korean, id, (string)entry.Value);
+            }
+            return resources;
         }
     }
 }

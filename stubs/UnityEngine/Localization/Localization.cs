@@ -81,10 +81,12 @@ namespace UnityEngine.Localization.Tables
     public abstract class DetailedLocalizationTable<TEntry> : LocalizationTable, IEnumerable<KeyValuePair<long, TEntry>>
         where TEntry : TableEntry
     {
-        // The table asset's content in Unity; empty here, as no asset is loaded.
+        // The table asset's content in Unity; here what the host puts in (EngineHost.SetTableEntry).
         readonly SortedDictionary<long, TEntry> _entries = new SortedDictionary<long, TEntry>();
 
         public TEntry GetEntry(long keyId) => _entries.TryGetValue(keyId, out var entry) ? entry : null;
+
+        internal void SetEntry(long keyId, TEntry entry) => _entries[keyId] = entry;
 
         public IEnumerator<KeyValuePair<long, TEntry>> GetEnumerator() => _entries.GetEnumerator();
 
@@ -98,5 +100,15 @@ namespace UnityEngine.Localization.Tables
 
     public class StringTable : DetailedLocalizationTable<StringTableEntry>
     {
+    }
+}
+
+namespace UnityEngine
+{
+    // Host API: the player fills a table as the table asset's content fills it in Unity.
+    public static partial class EngineHost
+    {
+        public static void SetTableEntry(UnityEngine.Localization.Tables.StringTable table, long keyId, string value) =>
+            table.SetEntry(keyId, new UnityEngine.Localization.Tables.StringTableEntry { Value = value });
     }
 }
