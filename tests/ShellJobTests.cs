@@ -167,12 +167,10 @@ namespace Sytedex.Tests
             var scenario = ScriptableObject.CreateInstance<ScenarioDefinition>();
             scenario.scenarioId = "scenario.authored";
             scenario.phases.Add(new ScenarioPhaseDef { phaseId = "briefing" });
-            var system = ScriptableObject.CreateInstance<AISystemDefinition>();
-            var fields = typeof(AISystemDefinition).GetFields(BindingFlags.NonPublic | BindingFlags.Instance);
-            fields.Single(f => f.Name == "oversightPolicy").SetValue(system, ScriptableObject.CreateInstance<OversightPolicyDefinition>());
-            fields.Single(f => f.Name == "appealPolicy").SetValue(system, ScriptableObject.CreateInstance<AppealPolicyDefinition>());
-            Assert.NotNull(system.OversightPolicy);
-            Assert.NotNull(ScriptableObject.CreateInstance<MetaQuestFeature>());
+            // The AI-ethics assets and the Meta Quest feature feed nothing at run time; they must
+            // still be creatable as assets.
+            Assert.All(new ScriptableObject[] { ScriptableObject.CreateInstance<AISystemDefinition>(), ScriptableObject.CreateInstance<AppealPolicyDefinition>(),
+                ScriptableObject.CreateInstance<OversightPolicyDefinition>(), ScriptableObject.CreateInstance<MetaQuestFeature>() }, Assert.NotNull);
 
             string root = Path.Combine(Path.GetTempPath(), "sytedex-assets-" + Guid.NewGuid().ToString("N"));
             EpisodeSelectionMenu.HasLaunch = true;
