@@ -1,5 +1,5 @@
 // Stand-in for Unity's Localization package: two locales, English ("en") and Korean ("ko"), an
-// initialisation that is already done, and string tables as plain data.
+// initialisation that is already done, and string tables as plain data that the host fills.
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine.Localization.Settings;
