@@ -126,6 +126,7 @@ namespace Sytedex.Tests
                 Assert.Equal(bootstrap.Telemetry.SessionEvents.Count, lines.Length);
                 Assert.Contains(lines, l => (string)JObject.Parse(l)["action"] == "locale-changed");
 
+                Cursor.lockState = CursorLockMode.None;
                 bridge.SendMessage("FocusGameplay");
                 Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
             }
