@@ -88,7 +88,11 @@ namespace Sytedex.Tests
                 host.SetActive(true);
                 return true;
             };
-            EngineHost.LoadScene("CoolRankOperationsVR");
+            // Authored lines only: the bootstrap reads the mode once, in Awake.
+            string mode = Environment.GetEnvironmentVariable("SYTEDEX_DIALOGUE_MODE");
+            Environment.SetEnvironmentVariable("SYTEDEX_DIALOGUE_MODE", "offline");
+            try { EngineHost.LoadScene("CoolRankOperationsVR"); }
+            finally { Environment.SetEnvironmentVariable("SYTEDEX_DIALOGUE_MODE", mode); }
             for (int i = 0; i < 3; i++) EngineHost.RunFrame();
             return bootstrap;
         }
@@ -145,6 +149,7 @@ namespace Sytedex.Tests
             try
             {
                 LoadScene(root);
+                EngineHost.SceneBuilder = name => true;
                 SceneManager.LoadScene("CoolRankOperationsVR");
                 for (int i = 0; i < 3; i++) EngineHost.RunFrame();
 
