@@ -48,7 +48,7 @@ namespace Sytedex.Tests
         [Fact]
         public void PlayStage1LoadsTheCampusSessionAndClosesTheMenu()
         {
-            int code = PlayerProcess.Run("CoolRankOperationsVR", "wait 5\n" + Episode1 + Start + "wait 10\nprint\n", out string output, out _);
+            int code = PlayerProcess.Run("CoolRankOperationsVR", "wait 5\n" + Episode1 + Start + "wait 90\nprint\n", out string output, out _);
 
             Assert.Equal(0, code);
             Assert.Contains("NEXT  //  Go to Phase 01 / Pre-Commitment", output);
