@@ -7,7 +7,7 @@ namespace Sytedex.Tests
 {
     // Stage 1 jobs as the player runs them: the game's own QA playtest and checkpoint round-trip
     // (jobs 7-17, 29, 30, 36, 37, 47), and a person at the keyboard from the episode menu to the
-    // pre-commitment card, the first autosave and a restart (jobs 1, 7, 18, 29, 30).
+    // pre-commitment card, a design idea, the first autosave and a restart (jobs 1, 7, 16, 18, 29, 30).
     public class Stage1JobTests
     {
         [Fact]
@@ -46,12 +46,13 @@ namespace Sytedex.Tests
         }
 
         [Fact]
-        public void PersonCommitsAtTheCardTheSessionAutosavesAndRestartShowsItsCard()
+        public void PersonCommitsFindsAnIdeaAutosavesAndRestarts()
         {
-            // Menu: COOL-RANK, then start; walk to the accountability card, E, 31 s of play, then
-            // Esc and RESTART.
+            // Menu: COOL-RANK, then start; walk to the accountability card, E, then along the rooms
+            // to the Case Archive's idea, E; 31 s after the card, Esc and RESTART.
             const string input = "wait 30\nclick 504 379\nwait 5\nclick 1281 904\nwait 60\n"
-                + "hold w 60\nwait 10\nprint\nkey e\nwait 30\nprint\nwait 1800\n"
+                + "hold w 60\nwait 10\nprint\nkey e\nwait 30\nprint\n"
+                + "wait 60\nhold w 12\nhold a 506\nkey e\nwait 10\nprint\nwait 1300\n"
                 + "key escape\nwait 5\nclick 260 263\nwait 8\nprint\nwait 120\nprint\n";
 
             int code = PlayerProcess.Run("CoolRankOperationsVR", input, out string output, out string dataDir);
@@ -59,6 +60,7 @@ namespace Sytedex.Tests
             Assert.True(code == 0, output);
             Assert.Contains("[ E ]   PRIORITIZE  ACCOUNTABILITY", output);
             Assert.Contains("BRIEFING  /  STEP 01 OF 06", output);
+            Assert.Contains("IDEA FOUND  1/4  //  UNCERTAINTY IDEA", output);
             var save = JObject.Parse(File.ReadAllText(Path.Combine(dataDir, "Saves", "scenario.cool-rank.01.json")));
             Assert.Equal("AdvanceScenarioPhaseCommand", (string)save["commands"].Single()["kind"]);
             // The restart card, then the reloaded incident back at pre-commitment.
