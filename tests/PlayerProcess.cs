@@ -25,7 +25,7 @@ namespace Sytedex.Tests
             return process.ExitCode;
         }
 
-        static string PlayerDll()
+        internal static string PlayerDll()
         {
             // tests/bin/<Configuration>/net10.0 -> player/bin/<Configuration>/net10.0
             var testOutput = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));

@@ -1,0 +1,239 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Sytedex.App;
+using Sytedex.Scenario;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Sytedex.Tests
+{
+    // Stage 2 as a person plays it: the player's campus scene on the engine stand-in, and only
+    // keys, mouse moves, clicks on the text the screen shows, and typed text.
+    public sealed class Stage2JobTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "sytedex-stage2-" + Guid.NewGuid().ToString("N"));
+        private readonly ITestOutputHelper _log;
+        private float _mouseX = 960f;
+
+        public Stage2JobTests(ITestOutputHelper log)
+        {
+            _log = log;
+            // The player's scene contents (player/CampusScene.cs), loaded from the built player.
+            var scene = Assembly.LoadFrom(PlayerProcess.PlayerDll()).GetType("Sytedex.Player.CampusScene");
+            EngineHost.Initialize(_root);
+            EngineHost.SceneBuilder = name => (bool)scene.GetMethod("Build").Invoke(null, new object[] { name });
+            EngineHost.ResourceProvider = (path, type) => (UnityEngine.Object)scene.GetMethod("Resource").Invoke(null, new object[] { path, type });
+        }
+
+        public void Dispose()
+        {
+            EngineHost.SceneBuilder = null;
+            EngineHost.ResourceProvider = null;
+            try { Directory.Delete(_root, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public void MenuClicksStartTheAppealQueueAndTheShiftIsPlayedByHandToCompletion()
+        {
+            EngineHost.LoadScene("CoolRankOperationsVR");
+            Frames(5);
+            Click("02 / Appeal queue");
+            Click("Start episode 2");
+            Frames(60);
+            Assert.Equal("Stage02AppealQueue", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            Assert.True(Shows("Begin the review shift"));
+            var controller = UnityEngine.Object.FindFirstObjectByType<AppealQueueController>();
+            var game = controller.Game;
+
+            Press(Key.Tab);
+            Click("Begin shift");
+            Assert.Equal(AppealPhase.ProblemFrame, game.Phase);
+            Write("Who may be excluded, what context is missing, and which two values are in tension? Your own explanation is required.",
+                "Shelter moves leave gaps; speed and fairness pull apart.");
+            Click("Save & explore");
+            Assert.Equal(AppealPhase.Investigation, game.Phase);
+            Press(Key.Tab);
+            for (int i = 0; i < game.RequiredEvidence; i++) WalkAndPressE("appeal-record-" + i);
+            Assert.Equal(game.RequiredEvidence, game.Evidence.Count);
+            // A click goes through to a terminal under the pointer, so turn away from it first.
+            TurnAround();
+            Press(Key.Tab);
+            // The MISSION tab is the first icon of the casebook's tab row.
+            ClickCanvas(106, 241);
+            Click("Meet people");
+            Assert.Equal(AppealPhase.Perspectives, game.Phase);
+            Press(Key.Tab);
+            WalkAndPressE(AppealQueueContent.AgentIds[0]);
+            Assert.True(controller.InConversation);
+            // Another person's concern is refused; the journal does not move.
+            int commands = game.Journal.Count;
+            Click(AppealQueueContent.Summaries[1]);
+            Assert.True(controller.InConversation);
+            Assert.Equal(commands, game.Journal.Count);
+            Click(AppealQueueContent.Summaries[0]);
+            Assert.False(controller.InConversation);
+            for (int agent = 1; agent < game.RequiredPerspectives; agent++)
+            {
+                WalkAndPressE(AppealQueueContent.AgentIds[agent]);
+                Click(AppealQueueContent.Summaries[agent]);
+            }
+            Assert.Equal(game.RequiredPerspectives, game.Perspectives.Count);
+            TurnAround();
+            Press(Key.Tab);
+            Click("Compare cases");
+            Assert.Equal(AppealPhase.Workbench, game.Phase);
+            // A route for each of the three cases, left to right: 2 + 1 + 2 of the 5 units.
+            Click("REVIEW / 2", 0);
+            Click("AUTO / 1", 1);
+            Click("REVIEW / 2", 2);
+            Assert.Equal(5, game.UsedCapacity);
+            StandInInput.Scroll(10);
+            Frames(2);
+            Write("Why this plan? Name your evidence and remaining risk.", "Lee's gaps are shelter moves; Morgan's flag is unproven.");
+            StandInInput.Scroll(10);
+            Frames(2);
+            Click("Commit plan");
+            Assert.Equal(AppealPhase.Consequence, game.Phase);
+            StandInInput.Scroll(30);
+            Frames(2);
+            Write("Keep or change your plan? Explain why.", "Morgan is two residents, so I keep review for Morgan.");
+            StandInInput.Scroll(10);
+            Frames(2);
+            Click("Save revision");
+            Assert.Equal(AppealPhase.Redress, game.Phase);
+            Click("OMBUDS REVIEW TEAM");
+            Click("ONLINE FORM ONLY");
+            Click("24 HOURS");
+            // Lee has no stable address: the online-only route fails the access test.
+            Click("Test access");
+            Assert.False(game.AppealTested);
+            Click("WEB + PHONE + IN-PERSON");
+            Click("Test access");
+            Assert.True(game.AppealTested);
+            Click("Reflect");
+            Assert.Equal(AppealPhase.Debrief, game.Phase);
+            Write("Which evidence changed your view? What uncertainty remains? Name one situation where this approach may not transfer.",
+                "The caseworker note changed my view; shared addresses may still hide duplicates.");
+            StandInInput.Scroll(10);
+            Frames(2);
+            Click("Complete shift");
+            Assert.True(game.Complete);
+            Assert.True(File.Exists(Path.Combine(_root, "Saves", "appeal-queue-v2.json")));
+
+            // CHOOSE ANOTHER EPISODE, then the menu's Continue restores the saved shift.
+            var journal = game.Journal.Select(c => c.action + c.index + c.text).ToArray();
+            Click("Episodes");
+            Click("Continue");
+            Frames(120);
+            Assert.NotSame(game, controller.Game);
+            Assert.True(controller.Game.Complete);
+            Assert.Equal(journal, controller.Game.Journal.Select(c => c.action + c.index + c.text).ToArray());
+        }
+
+        // A point on the game's 1600x900 IMGUI canvas, as the screen shows it.
+        private static void ClickCanvas(float x, float y)
+        {
+            float scale = EngineHost.ScreenHeight / 900f;
+            StandInInput.Click(new Vector2(x * scale, y * scale));
+            Frames(2);
+        }
+
+        // Turns toward the node with the mouse and walks to it with W until the game offers it
+        // for E, as the on-screen marker shows; then presses E.
+        private void WalkAndPressE(string id)
+        {
+            var desktop = UnityEngine.Object.FindFirstObjectByType<DesktopThirdPersonController>();
+            var node = UnityEngine.Object.FindObjectsByType<CoolRankInteractionNode>(FindObjectsSortMode.None).Single(n => n.InteractionId == id);
+            StandInInput.PressKey(Key.W);
+            var last = desktop.transform.position;
+            Key side = Key.None;
+            for (int frame = 0; frame < 3600 && desktop.CurrentInteractionId != id; frame++)
+            {
+                // Held up by something in the way: side-step for half a second, then go on.
+                if (frame % 30 == 29)
+                {
+                    if (side != Key.None) { StandInInput.ReleaseKey(side); side = Key.None; }
+                    else if ((desktop.transform.position - last).magnitude < 0.5f)
+                    {
+                        side = frame % 60 == 29 ? Key.D : Key.A;
+                        StandInInput.PressKey(side);
+                    }
+                    last = desktop.transform.position;
+                }
+                var forward = desktop.GameplayCamera.transform.forward;
+                var to = node.transform.position - desktop.transform.position;
+                float turn = Vector3.SignedAngle(new Vector3(forward.x, 0f, forward.z), new Vector3(to.x, 0f, to.z), Vector3.up);
+                _mouseX += Mathf.Clamp(turn, -30f, 30f) / 0.12f;
+                StandInInput.MoveMouse(new Vector2(_mouseX, 540f));
+                Frames(1);
+            }
+            StandInInput.ReleaseKey(Key.W);
+            if (side != Key.None) StandInInput.ReleaseKey(side);
+            _log.WriteLine(id + " reached: " + desktop.CurrentInteractionId + " at " + desktop.transform.position);
+            Press(Key.E);
+        }
+
+        // Turns away and looks down at the floor, so the casebook's clicks don't reach a person or a
+        // terminal behind it.
+        private void TurnAround()
+        {
+            _mouseX += 180f / 0.12f;
+            StandInInput.MoveMouse(new Vector2(_mouseX, 540f + 60f / 0.12f));
+            Frames(2);
+        }
+
+        // Clicks into the text area under a prompt and types.
+        private static void Write(string prompt, string text)
+        {
+            var label = EngineHost.ScreenText().Last(t => t.text == prompt).rect;
+            StandInInput.Click(new Vector2(label.x + 200f, label.y + 110f * EngineHost.ScreenHeight / 900f));
+            Frames(1);
+            StandInInput.Type(text);
+            Frames(2);
+        }
+
+        private void Print()
+        {
+            foreach (var (rect, text) in EngineHost.ScreenText())
+                _log.WriteLine($"{rect.x:0},{rect.y:0} {rect.width:0}x{rect.height:0} | {text.Replace("\n", " / ")}");
+        }
+
+        private static bool Shows(string text) => EngineHost.ScreenText().Any(t => t.text == text);
+
+        // The nth of the places that show the text, top to bottom and left to right. A click also
+        // reaches a person walking by behind the casebook (OnMouseDown); then LEAVE, Tab, again.
+        private static void Click(string text, int nth = -1)
+        {
+            var controller = UnityEngine.Object.FindFirstObjectByType<AppealQueueController>();
+            for (int attempt = 0; attempt < 5; attempt++)
+            {
+                bool casebook = controller != null && controller.NotebookVisible && !controller.InConversation;
+                var found = EngineHost.ScreenText().Where(t => t.text == text).OrderBy(t => t.rect.y).ThenBy(t => t.rect.x).ToList();
+                var target = nth < 0 ? found.Last() : found[nth];
+                StandInInput.Click(target.rect.center);
+                Frames(2);
+                if (!casebook || !controller.InConversation) return;
+                Click("LEAVE");
+                Frames(60);
+                Press(Key.Tab);
+            }
+        }
+
+        private static void Press(Key key)
+        {
+            StandInInput.PressKey(key);
+            Frames(1);
+            StandInInput.ReleaseKey(key);
+            Frames(1);
+        }
+
+        private static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) EngineHost.RunFrame();
+        }
+    }
+}
