@@ -11,6 +11,12 @@ namespace Sytedex.Tests
         public static int Run(string scene, string input, out string output, out string dataDir, params string[] flags)
         {
             dataDir = Path.Combine(Path.GetTempPath(), "sytedex-test-" + Guid.NewGuid().ToString("N"));
+            return Run(scene, input, dataDir, out output, flags);
+        }
+
+        // A run in a given data folder, e.g. one that reads what an earlier run left there.
+        public static int Run(string scene, string input, string dataDir, out string output, params string[] flags)
+        {
             Directory.CreateDirectory(dataDir);
             string inputPath = Path.Combine(dataDir, "input.txt");
             File.WriteAllText(inputPath, input ?? string.Empty);

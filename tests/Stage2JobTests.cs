@@ -196,6 +196,36 @@ namespace Sytedex.Tests
             Frames(2);
         }
 
+        [Fact]
+        public void AutomatedStage2RunsEndWithExitZeroAndTheirReports()
+        {
+            // Two chains side by side: the full playtest then the resume test in its data folder, and
+            // the arcade and guidance tests.
+            var story = System.Threading.Tasks.Task.Run(() =>
+            {
+                int playtest = PlayerProcess.Run("Stage02AppealQueue", null, out string output, out string dataDir, "-sytedex-stage2-playtest");
+                int resume = PlayerProcess.Run("Stage02AppealQueue", null, dataDir, out string resumed, "-sytedex-stage2-resume");
+                return (playtest, resume, output + resumed, dataDir);
+            });
+            var arcade = PlayerProcess.Run("Stage02AppealQueue", null, out string arcadeOutput, out string arcadeDir, "-sytedex-stage2-arcade");
+            var guidance = PlayerProcess.Run("Stage02AppealQueue", null, out string guidanceOutput, out string guidanceDir, "-sytedex-stage2-guidance");
+            var (playtestCode, resumeCode, storyOutput, storyDir) = story.Result;
+
+            Assert.True(playtestCode == 0 && resumeCode == 0, storyOutput);
+            Assert.True(arcade == 0, arcadeOutput);
+            Assert.True(guidance == 0, guidanceOutput);
+            string Captures(string dir) => Directory.GetDirectories(Path.Combine(dir, "Stage2Captures")).Single();
+            var report = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(Captures(storyDir), "playtest.json")));
+            Assert.True((bool)report["passed"] && (bool)report["complete"]);
+            Assert.Equal(25, Directory.GetFiles(Captures(storyDir), "*.png").Length);
+            Assert.True(File.Exists(Path.Combine(storyDir, "DiagnosticSaves", "appeal-queue-v2.json")));
+            Assert.True((bool)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(Captures(storyDir), "resume.json")))["resumed"]);
+            Assert.True((bool)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(Captures(arcadeDir), "arcade.json")))["passed"]);
+            Assert.True((bool)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(Captures(guidanceDir), "guidance.json")))["passed"]);
+            foreach (var dir in new[] { storyDir, arcadeDir, guidanceDir })
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+
         private void Print()
         {
             foreach (var (rect, text) in EngineHost.ScreenText())
