@@ -57,6 +57,18 @@ namespace Sytedex.Tests
             Click("Save & explore");
             Assert.Equal(AppealPhase.Investigation, game.Phase);
             Press(Key.Tab);
+            // Guidance keys: H hint, M map, Q quick mission; none of them moves the shift on.
+            int journal = game.Journal.Count;
+            Press(Key.H);
+            Assert.True(Shows("Press E at a lit terminal in the south wing. Press Q when enough records are in."));
+            Press(Key.M);
+            Click("Track destination", closesCasebook: true);
+            Frames(30);
+            Assert.True(Shows("PINNED ROUTE"));
+            Press(Key.Q);
+            Assert.True(Shows("KEEP EXPLORING"));
+            Press(Key.Q);
+            Assert.Equal(journal, game.Journal.Count);
             for (int i = 0; i < game.RequiredEvidence; i++) WalkAndPressE("appeal-record-" + i);
             Assert.Equal(game.RequiredEvidence, game.Evidence.Count);
             // A click goes through to a terminal under the pointer, so turn away from it first.
@@ -70,10 +82,10 @@ namespace Sytedex.Tests
             WalkAndPressE(AppealQueueContent.AgentIds[0]);
             Assert.True(controller.InConversation);
             // Another person's concern is refused; the journal does not move.
-            int commands = game.Journal.Count;
+            journal = game.Journal.Count;
             Click(AppealQueueContent.Summaries[1]);
             Assert.True(controller.InConversation);
-            Assert.Equal(commands, game.Journal.Count);
+            Assert.Equal(journal, game.Journal.Count);
             Click(AppealQueueContent.Summaries[0]);
             Assert.False(controller.InConversation);
             for (int agent = 1; agent < game.RequiredPerspectives; agent++)
@@ -82,6 +94,9 @@ namespace Sytedex.Tests
                 Click(AppealQueueContent.Summaries[agent]);
             }
             Assert.Equal(game.RequiredPerspectives, game.Perspectives.Count);
+            // The casebook work is done at the review lab's bench in the south wing, away from the
+            // people on their rounds.
+            WalkAndPressE("appeal-workbench-1", press: false);
             TurnAround();
             Press(Key.Tab);
             Click("Compare cases");
@@ -125,13 +140,29 @@ namespace Sytedex.Tests
             Assert.True(File.Exists(Path.Combine(_root, "Saves", "appeal-queue-v2.json")));
 
             // CHOOSE ANOTHER EPISODE, then the menu's Continue restores the saved shift.
-            var journal = game.Journal.Select(c => c.action + c.index + c.text).ToArray();
-            Click("Episodes");
+            var commands = game.Journal.Select(c => c.action + c.index + c.text).ToArray();
+            Click("Episodes", closesCasebook: true);
             Click("Continue");
             Frames(120);
             Assert.NotSame(game, controller.Game);
             Assert.True(controller.Game.Complete);
-            Assert.Equal(journal, controller.Game.Journal.Select(c => c.action + c.index + c.text).ToArray());
+            Assert.Equal(commands, controller.Game.Journal.Select(c => c.action + c.index + c.text).ToArray());
+
+            // Signal Sort from the quick mission drawer.
+            Press(Key.Q);
+            Click("Arcade");
+            Click("START ROUND");
+            // Send each packet to the desk its card names, until the round ends.
+            string[] desks = { "RECORDS", "CONTEXT", "APPEALS" };
+            for (int frame = 0; frame < 3000 && !Shows("PLAY AGAIN"); frame += 10)
+            {
+                var card = EngineHost.ScreenText().FirstOrDefault(t => desks.Contains(t.text) && t.rect.y > 400f && t.rect.y < 740f);
+                if (card.text != null) Click(card.text);
+                Frames(8);
+            }
+            Assert.True(PlayerPrefs.GetInt("sytedex.arcade.Standard", 0) > 1000);
+            Assert.Equal(commands.Length, controller.Game.Journal.Count);
+            Assert.Equal(5, controller.Game.UsedCapacity);
         }
 
         // A point on the game's 1600x900 IMGUI canvas, as the screen shows it.
@@ -144,7 +175,7 @@ namespace Sytedex.Tests
 
         // Turns toward the node with the mouse and walks to it with W until the game offers it
         // for E, as the on-screen marker shows; then presses E.
-        private void WalkAndPressE(string id)
+        private void WalkAndPressE(string id, bool press = true)
         {
             var desktop = UnityEngine.Object.FindFirstObjectByType<DesktopThirdPersonController>();
             var node = UnityEngine.Object.FindObjectsByType<CoolRankInteractionNode>(FindObjectsSortMode.None).Single(n => n.InteractionId == id);
@@ -174,7 +205,7 @@ namespace Sytedex.Tests
             StandInInput.ReleaseKey(Key.W);
             if (side != Key.None) StandInInput.ReleaseKey(side);
             _log.WriteLine(id + " reached: " + desktop.CurrentInteractionId + " at " + desktop.transform.position);
-            Press(Key.E);
+            if (press) Press(Key.E);
         }
 
         // Turns away and looks down at the floor, so the casebook's clicks don't reach a person or a
@@ -189,9 +220,11 @@ namespace Sytedex.Tests
         // Clicks into the text area under a prompt and types.
         private static void Write(string prompt, string text)
         {
-            var label = EngineHost.ScreenText().Last(t => t.text == prompt).rect;
-            StandInInput.Click(new Vector2(label.x + 200f, label.y + 110f * EngineHost.ScreenHeight / 900f));
-            Frames(1);
+            ClickAt(() =>
+            {
+                var label = EngineHost.ScreenText().Last(t => t.text == prompt).rect;
+                return new Vector2(label.x + 200f, label.y + 110f * EngineHost.ScreenHeight / 900f);
+            });
             StandInInput.Type(text);
             Frames(2);
         }
@@ -226,28 +259,27 @@ namespace Sytedex.Tests
                 try { Directory.Delete(dir, true); } catch (IOException) { }
         }
 
-        private void Print()
-        {
-            foreach (var (rect, text) in EngineHost.ScreenText())
-                _log.WriteLine($"{rect.x:0},{rect.y:0} {rect.width:0}x{rect.height:0} | {text.Replace("\n", " / ")}");
-        }
-
         private static bool Shows(string text) => EngineHost.ScreenText().Any(t => t.text == text);
 
-        // The nth of the places that show the text, top to bottom and left to right. A click also
-        // reaches a person walking by behind the casebook (OnMouseDown); then LEAVE, Tab, again.
-        private static void Click(string text, int nth = -1)
+        // The nth of the places that show the text, top to bottom and left to right.
+        private static void Click(string text, int nth = -1, bool closesCasebook = false) => ClickAt(() =>
+        {
+            var found = EngineHost.ScreenText().Where(t => t.text == text).OrderBy(t => t.rect.y).ThenBy(t => t.rect.x).ToList();
+            return (nth < 0 ? found.Last() : found[nth]).rect.center;
+        }, closesCasebook);
+
+        // A click also reaches a person walking by behind the casebook (OnMouseDown), whose
+        // conversation then takes the click or stays open; then LEAVE, Tab, and click again.
+        private static void ClickAt(Func<Vector2> point, bool closesCasebook = false)
         {
             var controller = UnityEngine.Object.FindFirstObjectByType<AppealQueueController>();
             for (int attempt = 0; attempt < 5; attempt++)
             {
                 bool casebook = controller != null && controller.NotebookVisible && !controller.InConversation;
-                var found = EngineHost.ScreenText().Where(t => t.text == text).OrderBy(t => t.rect.y).ThenBy(t => t.rect.x).ToList();
-                var target = nth < 0 ? found.Last() : found[nth];
-                StandInInput.Click(target.rect.center);
+                StandInInput.Click(point());
                 Frames(2);
-                if (!casebook || !controller.InConversation) return;
-                Click("LEAVE");
+                if (!casebook || closesCasebook || (controller.NotebookVisible && !controller.InConversation)) return;
+                if (controller.InConversation) Click("LEAVE");
                 Frames(60);
                 Press(Key.Tab);
             }
