@@ -163,6 +163,8 @@ namespace Sytedex.Player
             player.AddComponent<DesktopThirdPersonController>().Configure(camera.GetComponent<Camera>(), avatar);
 
             Root(new GameObject("Runtime Performance Probe"), Vector3.zero).AddComponent<RuntimePerformanceProbe>();
+            // MILO, the cleaning robot that patrols the campus (its brushes and beacon are art).
+            Root(new GameObject("MILO Cleaning Robot"), new Vector3(0f, 0f, -10.7f)).AddComponent<OfficeCleaningRobot>();
             Root(new GameObject("Desktop XR Runtime"), Vector3.zero).AddComponent<DesktopXrRuntimeInitializer>();
 
             for (int r = 0; r < Rooms.Length; r++)
