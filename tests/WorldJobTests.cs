@@ -62,6 +62,7 @@ public sealed class WorldJobTests : IDisposable
             _player = body.AddComponent<DesktopThirdPersonController>();
             _player.Configure(camera, avatar);
             new GameObject("Desktop XR Runtime").AddComponent<DesktopXrRuntimeInitializer>();
+            new GameObject("MILO Cleaning Robot").AddComponent<OfficeCleaningRobot>();
             return true;
         };
         // The garden palette is art from the build's Resources; placeholders stand in for it.
@@ -164,7 +165,7 @@ public sealed class WorldJobTests : IDisposable
     }
 
     [Fact]
-    public void AGullInspectsALearnerWhoStandsStill()
+    public void AGullInspectsALearnerWhoStandsStillWhileMiloPatrols()
     {
         var flock = UnityEngine.Object.FindFirstObjectByType<CoastalBirdFlock>();
         Assert.Equal(8, flock.Birds.Count);
@@ -178,6 +179,8 @@ public sealed class WorldJobTests : IDisposable
         // The question icon turns into the approval nod after 3.4 s.
         Frames(210);
         Assert.Equal(1, flock.InspectionsCompleted);
+        // Meanwhile MILO set off on its patrol.
+        Assert.True(UnityEngine.Object.FindFirstObjectByType<OfficeCleaningRobot>().IsNavigating);
     }
 
     private static void Hold(Key key, int frames)
