@@ -112,7 +112,7 @@ public sealed class WorldJobTests : IDisposable
         Assert.InRange(ran, 5.5f, 6.7f);
 
         Frames(10);
-        Assert.Contains(EngineHost.ScreenText(), t => t.text.StartsWith("[ E ]"));
+        Assert.Contains(EngineHost.ScreenText(), t => t.text == "[ E ]   PRIORITIZE  ACCOUNTABILITY");
         Hold(Key.E, 1);
         Assert.Contains(Trace(), e => e.action == "pre-commitment");
         Frames(90);
