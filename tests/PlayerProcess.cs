@@ -20,8 +20,10 @@ namespace Sytedex.Tests
             start.Environment["SYTEDEX_DIALOGUE_MODE"] = "offline";
             using var process = Process.Start(start);
             var error = process.StandardError.ReadToEndAsync();
-            output = process.StandardOutput.ReadToEnd() + error.Result;
-            process.WaitForExit();
+            var standard = process.StandardOutput.ReadToEndAsync();
+            // A fault in a QA coroutine does not quit the game, so a run that hangs is stopped.
+            if (!process.WaitForExit(TimeSpan.FromMinutes(10))) process.Kill(true);
+            output = standard.Result + error.Result;
             return process.ExitCode;
         }
 
