@@ -250,6 +250,8 @@ public sealed class WorldRunTests
         var report = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(performance.dataDir, "performance.json")));
         Assert.True((bool)report["completed"] && (bool)report["captureClockDisabled"]);
         Assert.True((int)report["frames"] > 0 && (double)report["meanMs"] > 0);
+        // Frame times vary, as wall-clock frames do; a fixed step would make them all equal.
+        Assert.True((double)report["maxMs"] > (double)report["medianMs"]);
         Assert.Equal(4, (int)report["movingNpcs"]);
     }
 }
