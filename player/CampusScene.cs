@@ -3,8 +3,10 @@
 // hold the same campus; the Stage 2 wing, the menu and the dressing are built by the game itself.
 // Geometry is plain placeholder boxes, only where a script needs a collider or renderer.
 using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
 using Sytedex.App;
 using UnityEngine;
+using UnityEngine.Localization.Tables;
 using Kind = Sytedex.App.CoolRankInteractionKind;
 
 namespace Sytedex.Player
@@ -14,7 +16,8 @@ namespace Sytedex.Player
         public static readonly string[] Names = { "CoolRankOperationsVR", "Stage02AppealQueue" };
 
         // Rooms stand in a row along x, 9 m apart, their nodes 1.6 m apart at z = -9; each door (but
-        // the hub's) stands in front of its room at z = -6.5. The player starts at (0, 0, -4.5).
+        // the hub's) stands in front of its room at z = -6.5. The player starts at (0, 0, -4.5)
+        // facing -z.
         static readonly (string door, (Kind kind, string id, string label)[] nodes)[] Rooms =
         {
             (null, new[]
@@ -116,16 +119,12 @@ namespace Sytedex.Player
                 return go;
             }
             // Consoles and door panels use the campus's rounded block mesh (the scripts look it up
-            // by name); here a copy of the plain cube.
+            // by name); here a mesh with the plain cube's bounds.
             Mesh rounded = null;
             GameObject Rounded(GameObject go)
             {
                 var filter = go.GetComponent<MeshFilter>();
-                if (rounded == null)
-                {
-                    rounded = Object.Instantiate(filter.sharedMesh, null);
-                    rounded.name = "RoundedBlock";
-                }
+                if (rounded == null) rounded = new Mesh { name = "RoundedBlock", bounds = filter.sharedMesh.bounds };
                 filter.sharedMesh = rounded;
                 return go;
             }
@@ -133,7 +132,8 @@ namespace Sytedex.Player
             var camera = Root(new GameObject("Main Camera"), new Vector3(0f, 2.5f, -8f));
             camera.tag = "MainCamera";
             camera.AddComponent<Camera>();
-            Box(PrimitiveType.Cube, "Campus Floor", new Vector3(45f, -0.1f, -6f), new Vector3(110f, 0.2f, 30f), floor);
+            Box(PrimitiveType.Cube, "Campus Floor", new Vector3(35f, -0.1f, 2.5f), new Vector3(130f, 0.2f, 55f), floor);
+            Box(PrimitiveType.Cube, "Learning Promenade", new Vector3(45f, -0.1f, -4f), new Vector3(110f, 0.2f, 4f), floor);
 
             var simulation = Root(new GameObject("Sytedex Simulation"), Vector3.zero);
             simulation.AddComponent<SytedexBootstrap>();
@@ -149,6 +149,14 @@ namespace Sytedex.Player
                 texts[i] = text.AddComponent<TextMesh>();
             }
             scenario.ConfigureDisplay(texts[0], texts[1], texts[2], texts[3], texts[4]);
+            // The spatial interaction line is a serialized field with no setter: set as the scene
+            // file sets it.
+            var interaction = new GameObject("Spatial Interaction Text");
+            interaction.transform.SetParent(display.transform, false);
+            interaction.transform.localPosition = new Vector3(0f, -1.5f, 0f);
+            typeof(CoolRankVerticalSliceController).GetField("spatialInteractionText",
+                    System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(scenario, interaction.AddComponent<TextMesh>());
 
             // The grounds around the rooms, where the NPC routes and the robots' rounds go (x -23..24,
             // z -15..27); not a floor slab, so the floor repair leaves it alone.
@@ -161,14 +169,22 @@ namespace Sytedex.Player
             body.center = new Vector3(0f, 0.9f, 0f);
             var avatar = Box(PrimitiveType.Capsule, "Player Avatar", new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 0.9f, 0.6f), white, player.transform);
             Object.DestroyImmediate(avatar.GetComponent<Collider>());
+            // The avatar's rig animator, which the controller drives (speed, gait, jump states).
+            avatar.AddComponent<Animator>();
             player.AddComponent<DesktopThirdPersonController>().Configure(camera.GetComponent<Camera>(), avatar);
 
             Root(new GameObject("Runtime Performance Probe"), Vector3.zero).AddComponent<RuntimePerformanceProbe>();
+            // MILO, the cleaning robot that patrols the campus (its brushes and beacon are art).
+            Root(new GameObject("MILO Cleaning Robot"), new Vector3(0f, 0f, -10.7f)).AddComponent<OfficeCleaningRobot>();
             Root(new GameObject("Desktop XR Runtime"), Vector3.zero).AddComponent<DesktopXrRuntimeInitializer>();
 
             for (int r = 0; r < Rooms.Length; r++)
             {
                 float x = 9f * r;
+                // Each room has its own floor slab, laid over the campus floor and under the
+                // promenade (the coplanar layers the campus floor repair trims).
+                Box(PrimitiveType.Cube, (Rooms[r].door?.Replace(" Sliding Door", "") ?? "01 Orientation Hub") + " Floor",
+                    new Vector3(x, -0.1f, -9f), new Vector3(8f, 0.2f, 8f), floor);
                 if (Rooms[r].door != null)
                 {
                     var door = Root(new GameObject(Rooms[r].door), new Vector3(x, 0f, -6.5f));
@@ -192,15 +208,34 @@ namespace Sytedex.Player
             return true;
         }
 
-        // The build's Resources asset that the scene start needs and whose art is not in the tree:
-        // the garden palette, as four placeholder meshes and one material.
+        // The build's Resources assets that the scene start needs: the locale tables, from the
+        // game's Resources/Sytedex/LocaleResources.json (English -> Korean), and the garden palette,
+        // whose art is not in the tree, as four placeholder meshes and one material.
         public static Object Resource(string path, System.Type type)
         {
+            if (path == "Sytedex/LocaleResources") return LocaleResources();
             if (path != "Sytedex/GardenBotanicalPalette") return null;
             var palette = ScriptableObject.CreateInstance<GardenBotanicalPalette>();
             palette.meshes = new[] { new Mesh(), new Mesh(), new Mesh(), new Mesh() };
             palette.materials = new[] { new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Garden foliage" } };
             return palette;
+        }
+
+        // Both tables share one key id per entry of the file, as a Unity string table collection does.
+        static Object LocaleResources()
+        {
+            string file = System.IO.Path.Combine(System.AppContext.BaseDirectory, "Resources", "Sytedex", "LocaleResources.json");
+            if (!System.IO.File.Exists(file)) return null;
+            var resources = ScriptableObject.CreateInstance<SytedexLocaleResources>();
+            resources.english = ScriptableObject.CreateInstance<StringTable>();
+            resources.korean = ScriptableObject.CreateInstance<StringTable>();
+            long id = 0;
+            foreach (var entry in JObject.Parse(System.IO.File.ReadAllText(file)).Properties())
+            {
+                EngineHost.SetTableEntry(resources.english, ++id, entry.Name);
+                EngineHost.SetTableEntry(resources.korean, id, (string)entry.Value);
+            }
+            return resources;
         }
     }
 }
