@@ -158,10 +158,6 @@ namespace Sytedex.Player
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .SetValue(scenario, interaction.AddComponent<TextMesh>());
 
-            // The grounds around the rooms, where the NPC routes and the robots' rounds go (x -23..24,
-            // z -15..27); not a floor slab, so the floor repair leaves it alone.
-            Box(PrimitiveType.Cube, "Campus grounds", new Vector3(0f, -0.1f, 3f), new Vector3(60f, 0.2f, 60f), floor);
-
             var player = Root(new GameObject("Desktop Player"), new Vector3(0f, 0f, -4.5f));
             var body = player.AddComponent<CharacterController>();
             body.height = 1.8f;

@@ -37,7 +37,7 @@ namespace Sytedex.Tests
         }
 
         [Fact]
-        public void MenuClicksStartTheAppealQueueAndTheShiftIsPlayedByHandToCompletion()
+        public void ShiftStartedFromTheMenuIsPlayedByHandToCompletionSavedAndContinued()
         {
             EngineHost.LoadScene("CoolRankOperationsVR");
             Frames(5);
