@@ -137,6 +137,7 @@ namespace Sytedex.Tests
             Frames(2);
             Click("Complete shift");
             Assert.True(game.Complete);
+            Assert.True(Shows("CHOOSE ANOTHER EPISODE"));
             Assert.True(File.Exists(Path.Combine(_root, "Saves", "appeal-queue-v2.json")));
 
             // CHOOSE ANOTHER EPISODE, then the menu's Continue restores the saved shift.
