@@ -11,6 +11,12 @@ namespace Sytedex.Tests
         public static int Run(string scene, string input, out string output, out string dataDir, params string[] flags)
         {
             dataDir = Path.Combine(Path.GetTempPath(), "sytedex-test-" + Guid.NewGuid().ToString("N"));
+            return Run(scene, input, dataDir, out output, flags);
+        }
+
+        // A run in a given data folder, e.g. one that reads what an earlier run left there.
+        public static int Run(string scene, string input, string dataDir, out string output, params string[] flags)
+        {
             Directory.CreateDirectory(dataDir);
             string inputPath = Path.Combine(dataDir, "input.txt");
             File.WriteAllText(inputPath, input ?? string.Empty);
@@ -20,12 +26,14 @@ namespace Sytedex.Tests
             start.Environment["SYTEDEX_DIALOGUE_MODE"] = "offline";
             using var process = Process.Start(start);
             var error = process.StandardError.ReadToEndAsync();
-            output = process.StandardOutput.ReadToEnd() + error.Result;
-            process.WaitForExit();
+            var standard = process.StandardOutput.ReadToEndAsync();
+            // A fault in a QA coroutine does not quit the game, so a run that hangs is stopped.
+            if (!process.WaitForExit(TimeSpan.FromMinutes(10))) process.Kill(true);
+            output = standard.Result + error.Result;
             return process.ExitCode;
         }
 
-        static string PlayerDll()
+        internal static string PlayerDll()
         {
             // tests/bin/<Configuration>/net10.0 -> player/bin/<Configuration>/net10.0
             var testOutput = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));

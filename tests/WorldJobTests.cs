@@ -62,6 +62,7 @@ public sealed class WorldJobTests : IDisposable
             _player = body.AddComponent<DesktopThirdPersonController>();
             _player.Configure(camera, avatar);
             new GameObject("Desktop XR Runtime").AddComponent<DesktopXrRuntimeInitializer>();
+            new GameObject("MILO Cleaning Robot").AddComponent<OfficeCleaningRobot>();
             return true;
         };
         // The garden palette is art from the build's Resources; placeholders stand in for it.
@@ -111,7 +112,7 @@ public sealed class WorldJobTests : IDisposable
         Assert.InRange(ran, 5.5f, 6.7f);
 
         Frames(10);
-        Assert.Contains(EngineHost.ScreenText(), t => t.text.StartsWith("[ E ]"));
+        Assert.Contains(EngineHost.ScreenText(), t => t.text == "[ E ]   PRIORITIZE  ACCOUNTABILITY");
         Hold(Key.E, 1);
         Assert.Contains(Trace(), e => e.action == "pre-commitment");
         Frames(90);
@@ -164,7 +165,7 @@ public sealed class WorldJobTests : IDisposable
     }
 
     [Fact]
-    public void AGullInspectsALearnerWhoStandsStill()
+    public void AGullInspectsALearnerWhoStandsStillWhileMiloPatrols()
     {
         var flock = UnityEngine.Object.FindFirstObjectByType<CoastalBirdFlock>();
         Assert.Equal(8, flock.Birds.Count);
@@ -178,6 +179,8 @@ public sealed class WorldJobTests : IDisposable
         // The question icon turns into the approval nod after 3.4 s.
         Frames(210);
         Assert.Equal(1, flock.InspectionsCompleted);
+        // Meanwhile MILO set off on its patrol.
+        Assert.True(UnityEngine.Object.FindFirstObjectByType<OfficeCleaningRobot>().IsNavigating);
     }
 
     private static void Hold(Key key, int frames)
@@ -247,6 +250,8 @@ public sealed class WorldRunTests
         var report = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(performance.dataDir, "performance.json")));
         Assert.True((bool)report["completed"] && (bool)report["captureClockDisabled"]);
         Assert.True((int)report["frames"] > 0 && (double)report["meanMs"] > 0);
+        // Frame times vary, as wall-clock frames do; a fixed step would make them all equal.
+        Assert.True((double)report["maxMs"] > (double)report["medianMs"]);
         Assert.Equal(4, (int)report["movingNpcs"]);
     }
 }
