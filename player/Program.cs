@@ -45,9 +45,9 @@ namespace Sytedex.Player
 
             bool automated = args.Any(AutomatedRunFlags.Contains);
             EngineHost.Initialize(dataDir);
-            // An input script gives the same run each time: each frame is 1/60 s of game time. The
-            // game's automated runs wait on the clock as in Unity's player, so they run on it.
-            if (automated) EngineHost.FixedDeltaTime = 0f;
+            // Each frame is 1/60 s of game time, so a run repeats exactly and load can't stretch it.
+            // The performance tour measures wall-clock frames, so it runs on the real clock.
+            if (args.Contains("-sytedex-performance-test")) EngineHost.FixedDeltaTime = 0f;
             EngineHost.SceneBuilder = CampusScene.Build;
             EngineHost.ResourceProvider = CampusScene.Resource;
             EngineHost.LoadScene(args[0]);
