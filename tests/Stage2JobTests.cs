@@ -138,6 +138,9 @@ namespace Sytedex.Tests
             Click("Complete shift");
             Assert.True(game.Complete);
             Assert.True(Shows("CHOOSE ANOTHER EPISODE"));
+            Press(Key.Tab);
+            Assert.True(Shows("EPISODE COMPLETE"));
+            Press(Key.Tab);
             Assert.True(File.Exists(Path.Combine(_root, "Saves", "appeal-queue-v2.json")));
 
             // CHOOSE ANOTHER EPISODE, then the menu's Continue restores the saved shift.

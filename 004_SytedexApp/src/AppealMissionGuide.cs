@@ -62,7 +62,7 @@ namespace Sytedex.App
                     Targets = new[] { Workbenches[1] };
                     break;
                 default:
-                    Title = game.Complete ? "Shift complete" : "Reflect and transfer";
+                    Title = game.Complete ? "EPISODE COMPLETE" : "Reflect and transfer";
                     Hint = game.Complete ? "Your reasoning is saved. The Signal Sort arcade is open." : "Which evidence changed your view? Press Q to write your reflection.";
                     Count = game.Complete ? 1 : 0;
                     if (game.Complete) Targets = new[] { "appeal-arcade" };
