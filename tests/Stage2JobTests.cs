@@ -79,7 +79,7 @@ namespace Sytedex.Tests
             Click("Meet people");
             Assert.Equal(AppealPhase.Perspectives, game.Phase);
             Press(Key.Tab);
-            WalkAndPressE(AppealQueueContent.AgentIds[0]);
+            Meet(controller, AppealQueueContent.AgentIds[0]);
             Assert.True(controller.InConversation);
             // Another person's concern is refused; the journal does not move.
             journal = game.Journal.Count;
@@ -90,7 +90,7 @@ namespace Sytedex.Tests
             Assert.False(controller.InConversation);
             for (int agent = 1; agent < game.RequiredPerspectives; agent++)
             {
-                WalkAndPressE(AppealQueueContent.AgentIds[agent]);
+                Meet(controller, AppealQueueContent.AgentIds[agent]);
                 Click(AppealQueueContent.Summaries[agent]);
             }
             Assert.Equal(game.RequiredPerspectives, game.Perspectives.Count);
@@ -175,6 +175,17 @@ namespace Sytedex.Tests
             float scale = EngineHost.ScreenHeight / 900f;
             StandInInput.Click(new Vector2(x * scale, y * scale));
             Frames(2);
+        }
+
+        // People walk their rounds and may be talking to each other: a person who doesn't answer
+        // E is followed and asked again.
+        private void Meet(AppealQueueController controller, string id)
+        {
+            for (int tries = 0; tries < 6 && !controller.InConversation; tries++)
+            {
+                WalkAndPressE(id);
+                Frames(30);
+            }
         }
 
         // Turns toward the node with the mouse and walks to it with W until the game offers it
