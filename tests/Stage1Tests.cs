@@ -8,6 +8,7 @@ using Sytedex.Telemetry;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static Sytedex.Tests.Play;
 
 // Stage 1 through the controller as the scene holds it: SytedexBootstrap and the controller on
 // one object, its five display meshes, and the interaction nodes of the rooms the walk visits.
@@ -143,18 +144,7 @@ public sealed class Stage1Tests : IDisposable
         Frames(90);
     }
 
-    private static void Press(Key key)
-    {
-        StandInInput.PressKey(key);
-        Frames(1);
-        StandInInput.ReleaseKey(key);
-        Frames(1);
-    }
 
-    private static void Frames(int count)
-    {
-        for (int i = 0; i < count; i++) EngineHost.RunFrame();
-    }
 
     private ReasoningTraceEvent[] Trace() => _bootstrap.Telemetry.SessionEvents.OfType<ReasoningTraceEvent>().ToArray();
 }

@@ -7,6 +7,7 @@ using Sytedex.Scenario;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static Sytedex.Tests.Play;
 using Xunit.Abstractions;
 
 namespace Sytedex.Tests
@@ -300,17 +301,6 @@ namespace Sytedex.Tests
             }
         }
 
-        private static void Press(Key key)
-        {
-            StandInInput.PressKey(key);
-            Frames(1);
-            StandInInput.ReleaseKey(key);
-            Frames(1);
-        }
 
-        private static void Frames(int count)
-        {
-            for (int i = 0; i < count; i++) EngineHost.RunFrame();
-        }
     }
 }

@@ -6,6 +6,7 @@ using Sytedex.Telemetry;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static Sytedex.Tests.Play;
 
 // The campus as a learner walks it: the scenario host with its bootstrap, the four NPC stations,
 // a principle card, an unlocked sliding door and the desktop player, on the stand-in's frames.
@@ -191,10 +192,6 @@ public sealed class WorldJobTests : IDisposable
         Frames(1);
     }
 
-    private static void Frames(int count)
-    {
-        for (int i = 0; i < count; i++) EngineHost.RunFrame();
-    }
 
     private ReasoningTraceEvent[] Trace() => _bootstrap.Telemetry.SessionEvents.OfType<ReasoningTraceEvent>().ToArray();
 }
