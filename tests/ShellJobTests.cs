@@ -48,11 +48,27 @@ namespace Sytedex.Tests
         [Fact]
         public void PlayStage1LoadsTheCampusSessionAndClosesTheMenu()
         {
-            int code = PlayerProcess.Run("CoolRankOperationsVR", "wait 5\n" + Episode1 + Start + "wait 90\nprint\n", out string output, out _);
+            // Then Tab opens the mission HUD over the campus (job 17).
+            int code = PlayerProcess.Run("CoolRankOperationsVR", "wait 5\n" + Episode1 + Start + "wait 90\nprint\nkey Tab\nwait 5\nprint\n", out string output, out _);
 
             Assert.Equal(0, code);
             Assert.Contains("NEXT  //  Go to Phase 01 / Pre-Commitment", output);
+            Assert.Contains("| MISSION 01  /  COOL-RANK", output);
+            Assert.Contains("| TAB  CLOSE", output);
             Assert.DoesNotContain("EPISODES", output);
+        }
+
+        // The manual diagnostic session jumps to the Appeal Queue's scene with the menu open, and
+        // what it logs is marked diagnostic (job 44).
+        [Fact]
+        public void Stage2ManualFlagOpensTheAppealQueueSceneAndLogsDiagnosticData()
+        {
+            int code = PlayerProcess.Run("CoolRankOperationsVR", "wait 60\n" + Start + "wait 30\nprint\n", out string output, out string dataDir, "-sytedex-stage2-manual");
+
+            Assert.Equal(0, code);
+            Assert.Contains("[Sytedex][Signage] mounted=13", output);
+            Assert.Contains("| Begin the review shift", output);
+            Assert.Equal("diagnostic", (string)Events(dataDir).Single(e => (string)e["action"] == "episode-started")["ecd"]["origin"]);
         }
 
         // Any -sytedex- flag keeps the menu shut; the language, scaffold and roaming seed come from
