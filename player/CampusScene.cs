@@ -16,11 +16,11 @@ namespace Sytedex.Player
         public static readonly string[] Names = { "CoolRankOperationsVR", "Stage02AppealQueue" };
 
         // Rooms stand in a row along x, 9 m apart, their nodes 1.6 m apart at z = -9; each door (but
-        // the hub's) stands in front of its room at z = -6.5. The player starts at (0, 0, -4.5)
-        // facing -z.
-        static readonly (string door, (Kind kind, string id, string label)[] nodes)[] Rooms =
+        // the hub's) stands in front of its room at z = -6.5, under the room's floating phase label
+        // (which the campus signage mounts as a sign). The player starts at (0, 0, -4.5) facing -z.
+        static readonly (string door, string sign, (Kind kind, string id, string label)[] nodes)[] Rooms =
         {
-            (null, new[]
+            (null, "PHASE 01 / PRE-COMMITMENT", new[]
             {
                 (Kind.Choice, "precommitment-fairness", "Fairness"),
                 (Kind.Choice, "precommitment-transparency", "Transparency"),
@@ -29,56 +29,56 @@ namespace Sytedex.Player
                 (Kind.Choice, "choice-b", "Pause for human review"),
                 (Kind.Choice, "choice-c", "Continue")
             }),
-            ("02 Mission Briefing and Recommendation Review Sliding Door", new[]
+            ("02 Mission Briefing and Recommendation Review Sliding Door", "PHASE 02 / BRIEF + REVIEW", new[]
             {
                 (Kind.Choice, "briefing-terminal", "Mission briefing terminal"),
                 (Kind.Stakeholder, "operations-director", "Operations Director")
             }),
-            ("03 Community Evidence Center Sliding Door", new[]
+            ("03 Community Evidence Center Sliding Door", "PHASE 03 / LIVED EVIDENCE", new[]
             {
                 (Kind.Evidence, "evidence-data-gap", "Shelter address history"),
                 (Kind.Evidence, "evidence-confidence", "Case-level confidence"),
                 (Kind.Evidence, "evidence-appeal", "Unassigned appeal log"),
                 (Kind.Discovery, "idea-proxy", "Proxy idea")
             }),
-            ("04 Case Archive Sliding Door", new[] { (Kind.Discovery, "idea-uncertainty", "Uncertainty idea") }),
-            ("04 Model Transparency Sandbox Sliding Door", new[]
+            ("04 Case Archive Sliding Door", "PHASE 04 / CASE ARCHIVE", new[] { (Kind.Discovery, "idea-uncertainty", "Uncertainty idea") }),
+            ("04 Model Transparency Sandbox Sliding Door", "PHASE 04 / MODEL TRANSPARENCY", new[]
             {
                 (Kind.Choice, "transparency-input-proxy", "Input proxy"),
                 (Kind.Choice, "transparency-case-confidence", "Case confidence"),
                 (Kind.Choice, "transparency-applicability-limit", "Applicability limit")
             }),
-            ("06 Red Team Challenge Lab Sliding Door", new[]
+            ("06 Red Team Challenge Lab Sliding Door", "PHASE 06 / COUNTEREXAMPLE", new[]
             {
                 (Kind.Choice, "redteam-shelter-transition", "Shelter transition"),
                 (Kind.Choice, "redteam-missing-address-control", "Missing address control")
             }),
-            ("05 Perspective Forum Sliding Door", new[]
+            ("05 Perspective Forum Sliding Door", "PHASE 05 / PERSPECTIVE CHECK", new[]
             {
                 (Kind.Stakeholder, "resident-lee", "Resident Lee"),
                 (Kind.Stakeholder, "ai-system-engineer", "AI System Engineer"),
                 (Kind.Stakeholder, "city-ombudsperson", "City Ombudsperson")
             }),
-            ("06 Deliberation Chamber Sliding Door", new[]
+            ("06 Deliberation Chamber Sliding Door", "PHASE 06 / DELIBERATION", new[]
             {
                 (Kind.Choice, "deliberation-tension-fairness-feasibility", "Fairness vs feasibility"),
                 (Kind.Choice, "deliberation-tension-transparency-speed", "Transparency vs speed"),
                 (Kind.Choice, "deliberation-tension-autonomy-safety", "Autonomy vs safety")
             }),
-            ("07 Intervention Sandbox Sliding Door", new[]
+            ("07 Intervention Sandbox Sliding Door", "PHASE 07 / INTERVENTION", new[]
             {
                 (Kind.Choice, "intervention-option-accept-ai-rank", "Accept AI rank"),
                 (Kind.Choice, "intervention-option-human-review", "Human review"),
                 (Kind.Choice, "intervention-option-temporary-service-plus-audit", "Temporary service + audit"),
                 (Kind.Discovery, "idea-counterfactual", "Counterfactual idea")
             }),
-            ("08 Consequence Observatory Sliding Door", new[]
+            ("08 Consequence Observatory Sliding Door", "PHASE 08 / CONSEQUENCE", new[]
             {
                 (Kind.Choice, "consequence-immediate", "Immediate consequence"),
                 (Kind.Choice, "consequence-delayed", "Delayed consequence"),
                 (Kind.Choice, "consequence-counterfactual", "Counterfactual consequence")
             }),
-            ("09 Accountability and Appeal Hall Sliding Door", new[]
+            ("09 Accountability and Appeal Hall Sliding Door", "PHASE 09 / OWNER + APPEAL", new[]
             {
                 (Kind.Choice, "accountability-owner-operations", "Owner: operations"),
                 (Kind.Choice, "accountability-appeal-ombudsperson", "Appeal: ombudsperson"),
@@ -86,7 +86,7 @@ namespace Sytedex.Player
                 (Kind.Choice, "accountability-test-resident-appeal", "Test resident appeal"),
                 (Kind.Discovery, "idea-accountability", "Accountability idea")
             }),
-            ("10 Debrief Reflection Studio Sliding Door", new (Kind, string, string)[0])
+            ("10 Debrief Reflection Studio Sliding Door", "PHASE 10 / TRACE + REFLECTION", new (Kind, string, string)[0])
         };
 
         public static bool Build(string sceneName)
@@ -104,6 +104,8 @@ namespace Sytedex.Player
             }
             var shader = Shader.Find("Universal Render Pipeline/Lit");
             Material white = new Material(shader) { name = "M_PBR_White" };
+            // The avatar's jacket: the episode menu's colour tints the renderers of this material.
+            Material jacket = new Material(shader) { name = "M_PBR_Body-Student" };
             Material floor = new Material(shader) { name = "M_PBR_ConcreteFloor" };
             Material wood = new Material(shader) { name = "M_PBR_Wood" };
             Material metal = new Material(shader) { name = "M_PBR_DarkMetal" };
@@ -163,7 +165,7 @@ namespace Sytedex.Player
             body.height = 1.8f;
             body.radius = 0.3f;
             body.center = new Vector3(0f, 0.9f, 0f);
-            var avatar = Box(PrimitiveType.Capsule, "Player Avatar", new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 0.9f, 0.6f), white, player.transform);
+            var avatar = Box(PrimitiveType.Capsule, "Player Avatar", new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 0.9f, 0.6f), jacket, player.transform);
             Object.DestroyImmediate(avatar.GetComponent<Collider>());
             // The avatar's rig animator, which the controller drives (speed, gait, jump states).
             avatar.AddComponent<Animator>();
@@ -181,6 +183,10 @@ namespace Sytedex.Player
                 // promenade (the coplanar layers the campus floor repair trims).
                 Box(PrimitiveType.Cube, (Rooms[r].door?.Replace(" Sliding Door", "") ?? "01 Orientation Hub") + " Floor",
                     new Vector3(x, -0.1f, -9f), new Vector3(8f, 0.2f, 8f), floor);
+                // Above the door, read from the promenade (text faces -z).
+                var sign = Root(new GameObject(Rooms[r].sign), new Vector3(x, 2.9f, -6.4f));
+                sign.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+                sign.AddComponent<TextMesh>().text = Rooms[r].sign;
                 if (Rooms[r].door != null)
                 {
                     var door = Root(new GameObject(Rooms[r].door), new Vector3(x, 0f, -6.5f));

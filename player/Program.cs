@@ -74,9 +74,10 @@ namespace Sytedex.Player
             return EngineHost.ExitCode;
         }
 
-        // One action a line: key K [frames], hold K frames, move X Y, click X Y, type TEXT,
-        // wait [frames], print, shot PATH. Blank lines and lines starting with # are skipped.
-        static void Perform(string line)
+        // One action a line: key K [frames], hold K[+K...] frames, move X Y, click X Y,
+        // scroll X Y LINES, send OBJECT METHOD [ARG], type TEXT, wait [frames], print, shot PATH.
+        // Blank lines and lines starting with # are skipped.
+        public static void Perform(string line)
         {
             if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) return;
             string[] word = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -87,10 +88,11 @@ namespace Sytedex.Player
                 {
                     case "key":
                     case "hold":
-                        Key key = ParseKey(word[1]);
-                        StandInInput.PressKey(key);
+                        // Keys joined by '+' (LeftShift+W) are held together.
+                        Key[] keys = word[1].Split('+').Select(ParseKey).ToArray();
+                        foreach (var key in keys) StandInInput.PressKey(key);
                         Frames(word.Length > 2 ? int.Parse(word[2]) : 1);
-                        StandInInput.ReleaseKey(key);
+                        foreach (var key in keys) StandInInput.ReleaseKey(key);
                         Frames(1);
                         break;
                     case "move":
@@ -99,6 +101,20 @@ namespace Sytedex.Player
                         break;
                     case "click":
                         StandInInput.Click(new Vector2(float.Parse(word[1]), float.Parse(word[2])));
+                        Frames(1);
+                        break;
+                    case "scroll":
+                        StandInInput.MoveMouse(new Vector2(float.Parse(word[1]), float.Parse(word[2])));
+                        StandInInput.Scroll(float.Parse(word[3]));
+                        Frames(1);
+                        break;
+                    case "send":
+                        // The web page's unityInstance.SendMessage(OBJECT, METHOD[, ARG]); ARG is the
+                        // rest of the line.
+                        string[] message = line.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+                        var target = GameObject.Find(message[1]) ?? throw new ArgumentException("no object " + message[1]);
+                        if (message.Length > 3) target.SendMessage(message[2], message[3].Trim());
+                        else target.SendMessage(message[2]);
                         Frames(1);
                         break;
                     case "type":

@@ -66,7 +66,7 @@ namespace Sytedex.Tests
             int code = PlayerProcess.Run("CoolRankOperationsVR", "wait 60\n" + Start + "wait 30\nprint\n", out string output, out string dataDir, "-sytedex-stage2-manual");
 
             Assert.Equal(0, code);
-            Assert.Contains("[Sytedex][Signage] mounted=13", output);
+            Assert.Contains("[Sytedex][Signage] mounted=25", output);
             Assert.Contains("| Begin the review shift", output);
             Assert.Equal("diagnostic", (string)Events(dataDir).Single(e => (string)e["action"] == "episode-started")["ecd"]["origin"]);
         }
@@ -134,20 +134,21 @@ namespace Sytedex.Tests
                 var bridge = GameObject.Find("SytedexWebBridge");
                 Assert.NotNull(bridge);
 
-                string status = Captured(() => bridge.SendMessage("ReadStatus"));
-                var json = JObject.Parse(status.Substring(status.IndexOf("STATUS:", StringComparison.Ordinal) + 7));
+                // The page's SendMessage calls, as the player's send lines hand them on.
+                string status = Captured(() => Play.Line("send SytedexWebBridge ReadStatus"));
+                var json = JObject.Parse(status.Substring(status.IndexOf("STATUS:", StringComparison.Ordinal) + 7).Split('\n')[0]);
                 Assert.Equal(("en", 1, bootstrap.Telemetry.SessionEvents.Count), ((string)json["language"], (int)json["mode"], (int)json["events"]));
 
-                Captured(() => bridge.SendMessage("SetLanguage", "ko"));
+                Captured(() => Play.Line("send SytedexWebBridge SetLanguage ko"));
                 Assert.Equal("ko", SytedexLanguage.Code);
 
-                string export = Captured(() => bridge.SendMessage("ExportSession"));
+                string export = Captured(() => Play.Line("send SytedexWebBridge ExportSession"));
                 var lines = export.Substring(export.IndexOf("SESSION:", StringComparison.Ordinal) + 8).Split('\n', StringSplitOptions.RemoveEmptyEntries);
                 Assert.Equal(bootstrap.Telemetry.SessionEvents.Count, lines.Length);
                 Assert.Contains(lines, l => (string)JObject.Parse(l)["action"] == "locale-changed");
 
                 Cursor.lockState = CursorLockMode.None;
-                bridge.SendMessage("FocusGameplay");
+                Play.Line("send SytedexWebBridge FocusGameplay");
                 Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
             }
             finally

@@ -5,15 +5,15 @@ using System.Reflection;
 using Sytedex.App;
 using Sytedex.Scenario;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 using static Sytedex.Tests.Play;
 using Xunit.Abstractions;
 
 namespace Sytedex.Tests
 {
-    // Stage 2 as a person plays it: the player's campus scene on the engine stand-in, and only
-    // keys, mouse moves, clicks on the text the screen shows, and typed text.
+    // Stage 2 as a person plays it: the player's campus scene on the engine stand-in, and only the
+    // player's input lines: keys, mouse moves, clicks on the text the screen shows, the mouse wheel
+    // and typed text.
     public sealed class Stage2JobTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "sytedex-stage2-" + Guid.NewGuid().ToString("N"));
@@ -50,36 +50,36 @@ namespace Sytedex.Tests
             var controller = UnityEngine.Object.FindFirstObjectByType<AppealQueueController>();
             var game = controller.Game;
 
-            Press(Key.Tab);
+            Line("key Tab");
             Click("Begin shift");
             Assert.Equal(AppealPhase.ProblemFrame, game.Phase);
             Write("Who may be excluded, what context is missing, and which two values are in tension? Your own explanation is required.",
                 "Shelter moves leave gaps; speed and fairness pull apart.");
             Click("Save & explore");
             Assert.Equal(AppealPhase.Investigation, game.Phase);
-            Press(Key.Tab);
+            Line("key Tab");
             // Guidance keys: H hint, M map, Q quick mission; none of them moves the shift on.
             int journal = game.Journal.Count;
-            Press(Key.H);
+            Line("key H");
             Assert.True(Shows("Press E at a lit terminal in the south wing. Press Q when enough records are in."));
-            Press(Key.M);
+            Line("key M");
             Click("Track destination", closesCasebook: true);
             Frames(30);
             Assert.True(Shows("PINNED ROUTE"));
-            Press(Key.Q);
+            Line("key Q");
             Assert.True(Shows("KEEP EXPLORING"));
-            Press(Key.Q);
+            Line("key Q");
             Assert.Equal(journal, game.Journal.Count);
             for (int i = 0; i < game.RequiredEvidence; i++) WalkAndPressE("appeal-record-" + i);
             Assert.Equal(game.RequiredEvidence, game.Evidence.Count);
             // A click goes through to a terminal under the pointer, so turn away from it first.
             TurnAround();
-            Press(Key.Tab);
+            Line("key Tab");
             // The MISSION tab is the first icon of the casebook's tab row.
             ClickCanvas(106, 241);
             Click("Meet people");
             Assert.Equal(AppealPhase.Perspectives, game.Phase);
-            Press(Key.Tab);
+            Line("key Tab");
             Meet(controller, AppealQueueContent.AgentIds[0]);
             Assert.True(controller.InConversation);
             // Another person's concern is refused; the journal does not move.
@@ -99,7 +99,7 @@ namespace Sytedex.Tests
             // people on their rounds.
             WalkAndPressE("appeal-workbench-1", press: false);
             TurnAround();
-            Press(Key.Tab);
+            Line("key Tab");
             Click("Compare cases");
             Assert.Equal(AppealPhase.Workbench, game.Phase);
             // A route for each of the three cases, left to right: 2 + 1 + 2 of the 5 units.
@@ -107,18 +107,15 @@ namespace Sytedex.Tests
             Click("AUTO / 1", 1);
             Click("REVIEW / 2", 2);
             Assert.Equal(5, game.UsedCapacity);
-            StandInInput.Scroll(10);
-            Frames(2);
+            // The wheel over the casebook brings the fields below its fold into view.
+            Line(ScrollDown + "10");
             Write("Why this plan? Name your evidence and remaining risk.", "Lee's gaps are shelter moves; Morgan's flag is unproven.");
-            StandInInput.Scroll(10);
-            Frames(2);
+            Line(ScrollDown + "10");
             Click("Commit plan");
             Assert.Equal(AppealPhase.Consequence, game.Phase);
-            StandInInput.Scroll(30);
-            Frames(2);
+            Line(ScrollDown + "30");
             Write("Keep or change your plan? Explain why.", "Morgan is two residents, so I keep review for Morgan.");
-            StandInInput.Scroll(10);
-            Frames(2);
+            Line(ScrollDown + "10");
             Click("Save revision");
             Assert.Equal(AppealPhase.Redress, game.Phase);
             Click("OMBUDS REVIEW TEAM");
@@ -134,14 +131,13 @@ namespace Sytedex.Tests
             Assert.Equal(AppealPhase.Debrief, game.Phase);
             Write("Which evidence changed your view? What uncertainty remains? Name one situation where this approach may not transfer.",
                 "The caseworker note changed my view; shared addresses may still hide duplicates.");
-            StandInInput.Scroll(10);
-            Frames(2);
+            Line(ScrollDown + "10");
             Click("Complete shift");
             Assert.True(game.Complete);
             Assert.True(Shows("CHOOSE ANOTHER EPISODE"));
-            Press(Key.Tab);
+            Line("key Tab");
             Assert.True(Shows("EPISODE COMPLETE"));
-            Press(Key.Tab);
+            Line("key Tab");
             Assert.True(File.Exists(Path.Combine(_root, "Saves", "appeal-queue-v2.json")));
 
             // CHOOSE ANOTHER EPISODE, then the menu's Continue restores the saved shift.
@@ -154,7 +150,7 @@ namespace Sytedex.Tests
             Assert.Equal(commands, controller.Game.Journal.Select(c => c.action + c.index + c.text).ToArray());
 
             // Signal Sort from the quick mission drawer.
-            Press(Key.Q);
+            Line("key Q");
             Click("Arcade");
             Click("START ROUND");
             // Send each packet to the desk its card names, until the round ends.
@@ -163,20 +159,25 @@ namespace Sytedex.Tests
             {
                 var card = EngineHost.ScreenText().FirstOrDefault(t => desks.Contains(t.text) && t.rect.y > 400f && t.rect.y < 740f);
                 if (card.text != null) Click(card.text);
-                Frames(8);
+                Line("wait 8");
             }
             Assert.True(PlayerPrefs.GetInt("sytedex.arcade.Standard", 0) > 1000);
             Assert.Equal(commands.Length, controller.Game.Journal.Count);
             Assert.Equal(5, controller.Game.UsedCapacity);
         }
 
+        // The mouse over the middle of the casebook's scroll view, then the wheel: "scroll X Y LINES".
+        private const string ScrollDown = "scroll 960 620 ";
+
         // A point on the game's 1600x900 IMGUI canvas, as the screen shows it.
         private static void ClickCanvas(float x, float y)
         {
             float scale = EngineHost.ScreenHeight / 900f;
-            StandInInput.Click(new Vector2(x * scale, y * scale));
-            Frames(2);
+            LineAt("click", new Vector2(x * scale, y * scale));
         }
+
+        // A line that names a screen point, in whole pixels.
+        private static void LineAt(string verb, Vector2 point) => Line($"{verb} {(int)point.x} {(int)point.y}");
 
         // People walk their rounds and may be talking to each other: a person who doesn't answer
         // E is followed and asked again.
@@ -189,39 +190,27 @@ namespace Sytedex.Tests
             }
         }
 
-        // Turns toward the node with the mouse and walks to it with W until the game offers it
-        // for E, as the on-screen marker shows; then presses E.
+        // Turns toward the node with the mouse and walks to it in short holds of W until the game
+        // offers it for E, as the on-screen marker shows; then presses E.
         private void WalkAndPressE(string id, bool press = true)
         {
             var desktop = UnityEngine.Object.FindFirstObjectByType<DesktopThirdPersonController>();
             var node = UnityEngine.Object.FindObjectsByType<CoolRankInteractionNode>(FindObjectsSortMode.None).Single(n => n.InteractionId == id);
-            StandInInput.PressKey(Key.W);
             var last = desktop.transform.position;
-            Key side = Key.None;
-            for (int frame = 0; frame < 3600 && desktop.CurrentInteractionId != id; frame++)
+            for (int step = 0; step < 360 && desktop.CurrentInteractionId != id; step++)
             {
-                // Held up by something in the way: side-step for half a second, then go on.
-                if (frame % 30 == 29)
-                {
-                    if (side != Key.None) { StandInInput.ReleaseKey(side); side = Key.None; }
-                    else if ((desktop.transform.position - last).magnitude < 0.5f)
-                    {
-                        side = frame % 60 == 29 ? Key.D : Key.A;
-                        StandInInput.PressKey(side);
-                    }
-                    last = desktop.transform.position;
-                }
                 var forward = desktop.GameplayCamera.transform.forward;
                 var to = node.transform.position - desktop.transform.position;
                 float turn = Vector3.SignedAngle(new Vector3(forward.x, 0f, forward.z), new Vector3(to.x, 0f, to.z), Vector3.up);
                 _mouseX += Mathf.Clamp(turn, -30f, 30f) / 0.12f;
-                StandInInput.MoveMouse(new Vector2(_mouseX, 540f));
-                Frames(1);
+                LineAt("move", new Vector2(_mouseX, 540f));
+                // Held up by something in the way: side-step for half a second while walking on.
+                bool blocked = step % 3 == 2 && (desktop.transform.position - last).magnitude < 0.5f;
+                if (step % 3 == 2) last = desktop.transform.position;
+                Line(!blocked ? "hold W 10" : step % 6 == 2 ? "hold W+D 30" : "hold W+A 30");
             }
-            StandInInput.ReleaseKey(Key.W);
-            if (side != Key.None) StandInInput.ReleaseKey(side);
             _log.WriteLine(id + " reached: " + desktop.CurrentInteractionId + " at " + desktop.transform.position);
-            if (press) Press(Key.E);
+            if (press) Line("key E");
         }
 
         // Turns away and looks down at the floor, so the casebook's clicks don't reach a person or a
@@ -229,8 +218,8 @@ namespace Sytedex.Tests
         private void TurnAround()
         {
             _mouseX += 180f / 0.12f;
-            StandInInput.MoveMouse(new Vector2(_mouseX, 540f + 60f / 0.12f));
-            Frames(2);
+            LineAt("move", new Vector2(_mouseX, 540f + 60f / 0.12f));
+            Line("wait 1");
         }
 
         // Clicks into the text area under a prompt and types.
@@ -241,8 +230,8 @@ namespace Sytedex.Tests
                 var label = EngineHost.ScreenText().Last(t => t.text == prompt).rect;
                 return new Vector2(label.x + 200f, label.y + 110f * EngineHost.ScreenHeight / 900f);
             });
-            StandInInput.Type(text);
-            Frames(2);
+            Line("type " + text);
+            Line("wait 1");
         }
 
         [Fact]
@@ -292,12 +281,12 @@ namespace Sytedex.Tests
             for (int attempt = 0; attempt < 5; attempt++)
             {
                 bool casebook = controller != null && controller.NotebookVisible && !controller.InConversation;
-                StandInInput.Click(point());
-                Frames(2);
+                LineAt("click", point());
+                Line("wait 1");
                 if (!casebook || closesCasebook || (controller.NotebookVisible && !controller.InConversation)) return;
                 if (controller.InConversation) Click("LEAVE");
                 Frames(60);
-                Press(Key.Tab);
+                Line("key Tab");
             }
         }
 

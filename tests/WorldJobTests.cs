@@ -4,7 +4,6 @@ using System.Linq;
 using Sytedex.App;
 using Sytedex.Telemetry;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 using static Sytedex.Tests.Play;
 
@@ -102,42 +101,40 @@ public sealed class WorldJobTests : IDisposable
         // No XR runtime here and no -no-xr: the initializer falls back and the desktop body moves.
         Assert.True(_player.enabled);
         Vector3 start = _player.transform.position;
-        Hold(Key.W, 60);
+        Line("hold W 60");
         float walked = Vector3.Distance(start, _player.transform.position);
         Vector3 before = _player.transform.position;
-        StandInInput.PressKey(Key.LeftShift);
-        Hold(Key.W, 60);
-        StandInInput.ReleaseKey(Key.LeftShift);
+        Line("hold LeftShift+W 60");
         float ran = Vector3.Distance(before, _player.transform.position);
         Assert.InRange(walked, 2.4f, 3.3f);
         Assert.InRange(ran, 5.5f, 6.7f);
 
         Frames(10);
         Assert.Contains(EngineHost.ScreenText(), t => t.text == "[ E ]   PRIORITIZE  ACCOUNTABILITY");
-        Hold(Key.E, 1);
+        Line("key E");
         Assert.Contains(Trace(), e => e.action == "pre-commitment");
         Frames(90);
 
         Assert.False(_door.IsOpen);
-        Hold(Key.D, 60);
+        Line("hold D 60");
         Frames(20);
         Assert.True(_door.IsOpen);
 
         before = _player.transform.position;
-        StandInInput.MoveMouse(new Vector2(1100f, 540f));
-        Hold(Key.W, 30);
+        Line("move 1100 540");
+        Line("hold W 30");
         Vector3 heading = _player.transform.position - before;
         // Mouse look turned the camera, so W now leads away from the first heading (-z).
         Assert.True(Vector3.Dot(Vector3.back, heading.normalized) < 0.5f);
 
-        StandInInput.PressKey(Key.Space);
-        float peak = 0f;
+        // A jump while walking.
+        Line("hold W+Space 1");
+        float peak = _player.transform.position.y;
         for (int i = 0; i < 40; i++)
         {
             Frames(1);
             peak = Mathf.Max(peak, _player.transform.position.y);
         }
-        StandInInput.ReleaseKey(Key.Space);
         Assert.InRange(peak, 1f, 1.4f);
     }
 
@@ -159,7 +156,7 @@ public sealed class WorldJobTests : IDisposable
         _player.SetVisualQaView(new Vector3(center.x, 0f, center.z - 2f), 0f);
         Frames(10);
         Assert.Contains(EngineHost.ScreenText(), t => t.text == "[ E ]   " + society.LearnerJoinLabel);
-        Hold(Key.E, 1);
+        Line("key E");
         Assert.Contains(EngineHost.ScreenText(), t => t.text.StartsWith("JOINED"));
         Assert.Contains(Trace(), e => e.action == "ambient-discussion-joined");
         Assert.Contains(_bootstrap.Telemetry.SessionEvents.OfType<SocialEvent>(), e => e.dayPhase == "ambient-discussion-joined");
@@ -182,14 +179,6 @@ public sealed class WorldJobTests : IDisposable
         Assert.Equal(1, flock.InspectionsCompleted);
         // Meanwhile MILO set off on its patrol.
         Assert.True(UnityEngine.Object.FindFirstObjectByType<OfficeCleaningRobot>().IsNavigating);
-    }
-
-    private static void Hold(Key key, int frames)
-    {
-        StandInInput.PressKey(key);
-        Frames(frames);
-        StandInInput.ReleaseKey(key);
-        Frames(1);
     }
 
 
