@@ -306,7 +306,13 @@ namespace Sytedex.App
             LocalizedGUI.Label(new Rect(composerRect.x + 16f * scale, composerRect.y + 8f * scale, composerRect.width - 180f * scale, 26f * scale), "DELIBERATION RATIONALE  //  " + DeliberationTensionLabel(_selectedDeliberationTension).ToUpperInvariant(), _hudProgressStyle);
             GUI.SetNextControlName("SytedexDeliberationRationale");
             _deliberationRationaleDraft = LocalizedGUI.TextArea(new Rect(composerRect.x + 16f * scale, composerRect.y + 38f * scale, composerRect.width - 190f * scale, 92f * scale), _deliberationRationaleDraft ?? string.Empty, 420, _hudInputStyle);
-            if (LocalizedGUI.Button(new Rect(composerRect.xMax - 160f * scale, composerRect.y + 58f * scale, 138f * scale, 58f * scale), "SUBMIT", _hudPrimaryStyle)) SubmitDeliberationRationale(_deliberationRationaleDraft);
+            if (LocalizedGUI.Button(new Rect(composerRect.xMax - 160f * scale, composerRect.y + 58f * scale, 138f * scale, 58f * scale), "SUBMIT", _hudPrimaryStyle))
+            {
+                SubmitDeliberationRationale(_deliberationRationaleDraft);
+                // The text area keeps the focus through the click, and the composer is not drawn
+                // again to clear the flag below, so the focus is dropped here.
+                GUI.FocusControl(string.Empty);
+            }
             // Shares the editing flag with the question composer, so whichever composer is drawn
             // last in a frame decides its value.
             _isEditingUtterance = GUI.GetNameOfFocusedControl() == "SytedexDeliberationRationale";
