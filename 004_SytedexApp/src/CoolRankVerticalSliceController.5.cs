@@ -369,9 +369,10 @@ namespace Sytedex.App
             // The sequence ties the later challenge and influence attribution to this argument;
             // with no trace recorder it is 0.
             _structuredArgumentTraceSequence = traceEvent?.sequence ?? 0;
-            // The call is not awaited: the argument is submitted and redrawn at once, and the
+            // The calls are not awaited: the argument is submitted and redrawn at once, and each
             // challenge updates the view when it returns.
             RequestArgumentChallengeAsync(_commands.Learning.StructuredArgument);
+            RunArgumentChallengeAsync(_commands.Learning.StructuredArgument);
             ShowCurrentPhase();
             return true;
         }
