@@ -153,6 +153,14 @@ namespace Sytedex.App
                 }
                 else { ResumeLaunch = true; SceneManager.LoadScene("Stage02AppealQueue"); }
             }
+            // Stage 1's checkpoint is read here and restored by the controller when the scene it
+            // names starts. A failure reopens the menu with the message, because Close ran first.
+            if (_episode == 0 && _ui.Action(135, 520, 570, "CONTINUE STAGE 1 CHECKPOINT", false, CoolRankVerticalSliceController.HasCheckpoint))
+            {
+                Close();
+                if (CoolRankVerticalSliceController.PrepareCheckpointLoad(out var message)) { ResumeLaunch = true; SceneManager.LoadScene(CoolRankVerticalSliceController.PendingCheckpointScene); }
+                else ShowLoadError(message);
+            }
             _ui.Label(135, 583, 570, 30, "PLAYER / JACKET COLOR", _ui.Heading);
             var names = new[] { "OCEAN", "CORAL", "AMBER" };
             Color[] colors = { new Color(0.08f, 0.57f, 0.66f), new Color(.91f, .31f, .27f), new Color(.94f, .65f, .14f) };

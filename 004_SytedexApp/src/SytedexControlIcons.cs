@@ -88,6 +88,7 @@ namespace Sytedex.App
             ["ISSUE PLAN / OPEN REFLECTION"] = ("Reflect", SytedexControlIcon.Check),
             ["PASS THE TEST TO ISSUE PLAN"] = ("Reflect", SytedexControlIcon.Check),
             ["CONTINUE STAGE 2 CHECKPOINT"] = ("Continue", SytedexControlIcon.History),
+            ["CONTINUE STAGE 1 CHECKPOINT"] = ("Continue", SytedexControlIcon.History),
             ["BACK TO CURRENT SESSION"] = ("Back", SytedexControlIcon.Back),
             ["START STAGE 2   >"] = ("Start episode 2", SytedexControlIcon.Play),
             ["PLAY STAGE 1   >"] = ("Start episode 1", SytedexControlIcon.Play),
