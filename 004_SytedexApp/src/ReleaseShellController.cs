@@ -14,10 +14,9 @@ namespace Sytedex.App
     {
         private static readonly string[] Items =
         {
-            "RESUME SESSION", "RESTART", "HELP", "DATA", "ABOUT", "AUDIO", "GRAPHICS", "DISPLAY", "QUIT TO DESKTOP"
+            "RESUME SESSION", "RESTART", "HELP", "DATA", "ABOUT", "GRAPHICS", "QUIT TO DESKTOP"
         };
-        private const int GraphicsItem = 6;
-        private const int DisplayItem = 7;
+        private const int GraphicsItem = 5;
 
         private GameObject _canvasObject;
         private Text _pageText;
@@ -139,13 +138,12 @@ namespace Sytedex.App
         public void ShowCredits() => SetPage(
             "ABOUT\nSYTEDEX\nMission 01  Cool-Rank  |  Mission 02  Appeal Queue\nAn ethics investigation simulation.");
 
-        /// <summary>Writes the current quality level and screen size into the setting rows.</summary>
+        /// <summary>Writes the current quality level into the GRAPHICS row.</summary>
         public void UpdateSettingLabels()
         {
             var names = QualitySettings.names;
             int level = QualitySettings.GetQualityLevel();
             SetText(_itemTexts[GraphicsItem], level >= 0 && level < names.Length ? "GRAPHICS  " + names[level].ToUpperInvariant() : "GRAPHICS");
-            SetText(_itemTexts[DisplayItem], "DISPLAY  " + Screen.width + " x " + Screen.height);
         }
 
         private void Choose(int item)
