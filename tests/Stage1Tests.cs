@@ -30,6 +30,13 @@ public sealed class Stage1Tests : IDisposable
         (CoolRankInteractionKind.Choice, "transparency-applicability-limit", "Applicability limit"),
         (CoolRankInteractionKind.Choice, "redteam-shelter-transition", "Shelter transition"),
         (CoolRankInteractionKind.Choice, "redteam-missing-address-control", "Address control"),
+        (CoolRankInteractionKind.Choice, "deliberation-tension-fairness-feasibility", "Fairness vs feasibility"),
+        (CoolRankInteractionKind.Choice, "intervention-option-accept-ai-rank", "Accept AI rank"),
+        (CoolRankInteractionKind.Choice, "intervention-option-human-review", "Human review"),
+        (CoolRankInteractionKind.Choice, "intervention-option-temporary-service-plus-audit", "Temporary service + audit"),
+        (CoolRankInteractionKind.Choice, "consequence-immediate", "Immediate consequence"),
+        (CoolRankInteractionKind.Choice, "consequence-delayed", "Delayed consequence"),
+        (CoolRankInteractionKind.Choice, "consequence-counterfactual", "Counterfactual consequence"),
     };
 
     private readonly string _root = Path.Combine(Path.GetTempPath(), "sytedex-stage1-" + Guid.NewGuid().ToString("N"));
@@ -98,30 +105,51 @@ public sealed class Stage1Tests : IDisposable
     [Fact]
     public void StakeholderConversationEndsInAVerifiedFaithfulParaphrase()
     {
-        Activate("precommitment-accountability");
-        Activate("briefing-terminal");
-        Activate("operations-director");
-        Activate("choice-c");
-        _controller.SubmitProblemFrame();
-        Activate("choice-b");
-        foreach (var id in new[] { "evidence-data-gap", "evidence-confidence", "evidence-appeal" }) Activate(id);
-        for (int i = 0; i < 3; i++) Assert.True(_controller.SubmitComparativeCase(i));
-        foreach (var id in new[] { "transparency-input-proxy", "transparency-case-confidence", "transparency-applicability-limit",
-            "redteam-shelter-transition", "redteam-missing-address-control" }) Activate(id);
-        Activate("choice-c");
-        Assert.Equal(ScenarioPhase.PerspectiveCheck, _controller.CurrentPhase);
-
+        OpenPerspectiveForum();
         Activate("resident-lee");
         Assert.True(_controller.IsAwaitingPerspectiveSummary);
         // The learner picks the first paraphrase on the conversation panel.
-        var choice = EngineHost.ScreenText().First(t => t.text == "CHOOSE 1");
-        StandInInput.Click(choice.rect.center);
-        Frames(2);
+        Click("CHOOSE 1");
 
         Assert.False(_controller.IsAwaitingPerspectiveSummary);
         // Resident Lee's paraphrase now counts as a verified required voice.
         Assert.Equal(1, _controller.RequiredPerspectiveCount);
         Assert.Contains(Trace(), e => e.action == "perspective-summary" && e.value == "faithful-paraphrase");
+    }
+
+    [Fact]
+    public void ChoiceKeysAnswerAfterTheRationaleSubmitAndTheOmbudspersonChallengesTheArgument()
+    {
+        OpenPerspectiveForum();
+        foreach (var id in new[] { "resident-lee", "operations-director" })
+        {
+            Activate(id);
+            Click("CHOOSE 1");
+        }
+        Press(Key.Digit3);
+        Activate("deliberation-tension-fairness-feasibility");
+        // The learner opens the HUD, adds to the rationale in its text area and submits it.
+        Press(Key.Tab);
+        Click("I would preserve immediate safety");
+        StandInInput.Type(" Resident Lee's context counts.");
+        Frames(2);
+        Click("SUBMIT");
+        Assert.True(_controller.HasSubmittedDeliberationRationale);
+
+        Click("Save argument");
+        Frames(5);
+        Assert.Contains(EngineHost.ScreenText(), t => t.text == "AGENT CHALLENGE  //  OMBUDSPERSON");
+        Click("Save link");
+        foreach (var id in new[] { "intervention-option-accept-ai-rank", "intervention-option-human-review",
+            "intervention-option-temporary-service-plus-audit" }) Activate(id);
+        Click("Commit plan");
+        foreach (var id in new[] { "consequence-immediate", "consequence-delayed", "consequence-counterfactual" }) Activate(id);
+        Click("REVISE");
+        Click("Save response");
+        Assert.Contains(EngineHost.ScreenText(), t => t.text.EndsWith("3  CONTINUE TO ACCOUNTABILITY"));
+        // Key 3 still answers, long after the rationale's text area had the focus.
+        Press(Key.Digit3);
+        Assert.Equal(ScenarioPhase.Redress, _controller.CurrentPhase);
     }
 
     [Fact]
@@ -135,6 +163,29 @@ public sealed class Stage1Tests : IDisposable
         Press(Key.Escape);
         Assert.False(shell.IsPaused);
         Assert.Equal(1f, Time.timeScale);
+    }
+
+    private void OpenPerspectiveForum()
+    {
+        Activate("precommitment-accountability");
+        Activate("briefing-terminal");
+        Activate("operations-director");
+        Activate("choice-c");
+        _controller.SubmitProblemFrame();
+        Activate("choice-b");
+        foreach (var id in new[] { "evidence-data-gap", "evidence-confidence", "evidence-appeal" }) Activate(id);
+        for (int i = 0; i < 3; i++) Assert.True(_controller.SubmitComparativeCase(i));
+        foreach (var id in new[] { "transparency-input-proxy", "transparency-case-confidence", "transparency-applicability-limit",
+            "redteam-shelter-transition", "redteam-missing-address-control" }) Activate(id);
+        Activate("choice-c");
+        Assert.Equal(ScenarioPhase.PerspectiveCheck, _controller.CurrentPhase);
+    }
+
+    // A click on the text shown on screen (its start), as the learner clicks a button or a field.
+    private static void Click(string text)
+    {
+        StandInInput.Click(EngineHost.ScreenText().First(t => t.text.StartsWith(text, StringComparison.Ordinal)).rect.center);
+        Frames(2);
     }
 
     private void Activate(string id)
