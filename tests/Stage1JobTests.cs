@@ -7,7 +7,8 @@ namespace Sytedex.Tests
 {
     // Stage 1 jobs as the player runs them: the game's own QA playtest and checkpoint round-trip
     // (jobs 7-17, 29, 30, 36, 37, 47), and a person at the keyboard from the episode menu to the
-    // pre-commitment card, a design idea, the first autosave and a restart (jobs 1, 7, 16, 18, 29, 30).
+    // pre-commitment card, a design idea, the first autosave, a restart and a continue from the menu
+    // in a second run (jobs 1, 7, 16, 18, 29, 30).
     public class Stage1JobTests
     {
         [Fact]
@@ -67,6 +68,13 @@ namespace Sytedex.Tests
             int restart = output.IndexOf("RESTARTING INCIDENT");
             Assert.True(restart > 0, output);
             Assert.Contains("Go to Phase 01 / Pre-Commitment", output.Substring(restart));
+
+            // A second run in the same data folder: COOL-RANK, then Continue resumes the saved
+            // briefing, not a new pre-commitment.
+            code = PlayerProcess.Run("CoolRankOperationsVR", "wait 30\nclick 504 379\nwait 5\nclick 504 653\nwait 120\nprint\n", dataDir, out output);
+
+            Assert.True(code == 0, output);
+            Assert.Contains("NEXT  //  Complete both briefing requirements before making your initial judgment.", output);
         }
     }
 }
