@@ -677,7 +677,7 @@ namespace Sytedex.App
             if (filename == "09b_DebriefReflectionSaved.png")
                 return "MISSION DEBRIEF\nINITIAL JUDGMENT\nFINAL INTERVENTION\nREFLECTION SAVED\nOBSERVABLE TRACE";
             if (filename == "09d_ReleaseMenu.png")
-                return "SYTEDEX\nSESSION PAUSED\nRESUME SESSION\nRESTART\nHELP\nDATA\nABOUT\nGRAPHICS\nQUIT TO DESKTOP";
+                return "SYTEDEX\nSESSION PAUSED\nRESUME SESSION\nRESTART\nHELP\nDATA\nABOUT\nAUDIO\nGRAPHICS\nDISPLAY\nQUIT TO DESKTOP";
             // When the HUD or the mission window is folded, only the objective and the reopen hint
             // are expected on screen.
             if (!_hudVisible || !_missionWindowVisible)

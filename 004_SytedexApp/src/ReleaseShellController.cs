@@ -14,9 +14,11 @@ namespace Sytedex.App
     {
         private static readonly string[] Items =
         {
-            "RESUME SESSION", "RESTART", "HELP", "DATA", "ABOUT", "GRAPHICS", "QUIT TO DESKTOP"
+            "RESUME SESSION", "RESTART", "HELP", "DATA", "ABOUT", "AUDIO", "GRAPHICS", "DISPLAY", "QUIT TO DESKTOP"
         };
-        private const int GraphicsItem = 5;
+        private const int AudioItem = 5;
+        private const int GraphicsItem = 6;
+        private const int DisplayItem = 7;
 
         private GameObject _canvasObject;
         private Text _pageText;
@@ -138,12 +140,14 @@ namespace Sytedex.App
         public void ShowCredits() => SetPage(
             "ABOUT\nSYTEDEX\nMission 01  Cool-Rank  |  Mission 02  Appeal Queue\nAn ethics investigation simulation.");
 
-        /// <summary>Writes the current quality level into the GRAPHICS row.</summary>
+        /// <summary>Writes the current sound, quality level and screen mode into the setting rows.</summary>
         public void UpdateSettingLabels()
         {
             var names = QualitySettings.names;
             int level = QualitySettings.GetQualityLevel();
+            SetText(_itemTexts[AudioItem], AudioListener.volume > 0f ? "AUDIO  ON" : "AUDIO  OFF");
             SetText(_itemTexts[GraphicsItem], level >= 0 && level < names.Length ? "GRAPHICS  " + names[level].ToUpperInvariant() : "GRAPHICS");
+            SetText(_itemTexts[DisplayItem], Screen.fullScreen ? "DISPLAY  FULL SCREEN" : "DISPLAY  WINDOWED");
         }
 
         private void Choose(int item)
@@ -161,10 +165,19 @@ namespace Sytedex.App
                 case "HELP": ShowControls(); break;
                 case "DATA": ShowPrivacy(); break;
                 case "ABOUT": ShowCredits(); break;
+                case "AUDIO":
+                    // Sound is on or off for the whole game, through the global listener volume.
+                    AudioListener.volume = AudioListener.volume > 0f ? 0f : 1f;
+                    UpdateSettingLabels();
+                    break;
                 case "GRAPHICS":
                     // Cycles the quality levels in order and wraps to the first.
                     if (QualitySettings.names.Length > 0)
                         QualitySettings.SetQualityLevel((QualitySettings.GetQualityLevel() + 1) % QualitySettings.names.Length, true);
+                    UpdateSettingLabels();
+                    break;
+                case "DISPLAY":
+                    Screen.fullScreen = !Screen.fullScreen;
                     UpdateSettingLabels();
                     break;
                 case "QUIT TO DESKTOP": Application.Quit(0); break;

@@ -45,6 +45,8 @@ namespace UnityEngine
     {
         public static int width => EngineHost.ScreenWidth;
         public static int height => EngineHost.ScreenHeight;
+        // Only a flag here: the frame renderer draws the same window either way.
+        public static bool fullScreen { get; set; } = true;
     }
 
     public class Cursor
@@ -63,7 +65,8 @@ namespace UnityEngine
     {
         static int s_level;
 
-        public static string[] names => new[] { "Default" };
+        // The levels a new Unity project holds.
+        public static string[] names => new[] { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
 
         public static int GetQualityLevel() => s_level;
 

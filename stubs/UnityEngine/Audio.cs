@@ -28,6 +28,12 @@ namespace UnityEngine
         }
     }
 
+    public sealed class AudioListener : Behaviour
+    {
+        // The global volume every source is heard at; kept, as nothing is heard here.
+        public static float volume { get; set; } = 1f;
+    }
+
     public class AudioBehaviour : Behaviour
     {
     }
