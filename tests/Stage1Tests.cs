@@ -153,14 +153,35 @@ public sealed class Stage1Tests : IDisposable
     }
 
     [Fact]
-    public void EscapePausesAndResumesTheSession()
+    public void EscapeShowsTheMenuRowsWhoseSettingsChangeOnAClickAndResumeResumes()
     {
         var shell = UnityEngine.Object.FindFirstObjectByType<ReleaseShellController>();
-        Press(Key.Escape);
+        string[] Rows() => EngineHost.ScreenText().Where(t => t.rect.x == 80f).Select(t => t.text).ToArray();
+        string Row(string name) => Rows().Single(r => r.StartsWith(name));
+        Line("key escape");
         Assert.True(shell.IsPaused);
         Assert.Equal(0f, Time.timeScale);
-        Assert.Contains(EngineHost.ScreenText(), t => t.text == "RESUME SESSION");
-        Press(Key.Escape);
+        // The rows the first commit's 09d_ReleaseMenu text names, the settings with their state.
+        Assert.Equal(new[] { "SYTEDEX", "SESSION PAUSED", "RESUME SESSION", "RESTART", "HELP", "DATA", "ABOUT",
+            "AUDIO  ON", "GRAPHICS  VERY LOW", "DISPLAY  FULL SCREEN", "QUIT TO DESKTOP" }, Rows());
+
+        Line("click 260 439");
+        Assert.Equal("AUDIO  OFF", Row("AUDIO"));
+        Assert.Equal(0f, AudioListener.volume);
+        Line("click 260 439");
+        Assert.Equal("AUDIO  ON", Row("AUDIO"));
+        Assert.Equal(1f, AudioListener.volume);
+        Line("click 260 527");
+        Assert.Equal("DISPLAY  WINDOWED", Row("DISPLAY"));
+        Assert.False(Screen.fullScreen);
+        // Six clicks walk the quality levels and wrap to the first.
+        foreach (var level in new[] { "LOW", "MEDIUM", "HIGH", "VERY HIGH", "ULTRA", "VERY LOW" })
+        {
+            Line("click 260 483");
+            Assert.Equal("GRAPHICS  " + level, Row("GRAPHICS"));
+        }
+
+        Line("click 260 219");
         Assert.False(shell.IsPaused);
         Assert.Equal(1f, Time.timeScale);
     }

@@ -241,7 +241,7 @@ namespace Sytedex.Tests
             // the arcade and guidance tests.
             var story = System.Threading.Tasks.Task.Run(() =>
             {
-                int playtest = PlayerProcess.Run("Stage02AppealQueue", null, out string output, out string dataDir, "-sytedex-stage2-playtest");
+                int playtest = PlayerProcess.Run("Stage02AppealQueue", null, out string output, out string dataDir, "-sytedex-stage2-playtest", "-sytedex-locale-audit");
                 int resume = PlayerProcess.Run("Stage02AppealQueue", null, dataDir, out string resumed, "-sytedex-stage2-resume");
                 return (playtest, resume, output + resumed, dataDir);
             });
@@ -256,6 +256,8 @@ namespace Sytedex.Tests
             var report = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(Captures(storyDir), "playtest.json")));
             Assert.True((bool)report["passed"] && (bool)report["complete"]);
             Assert.Equal(25, Directory.GetFiles(Captures(storyDir), "*.png").Length);
+            // The menu audit takes one capture per quality level.
+            Assert.Equal(6, Directory.GetFiles(Path.Combine(Captures(storyDir), "language-audit"), "Menu-Quality-*-en-0.json").Length);
             Assert.True(File.Exists(Path.Combine(storyDir, "DiagnosticSaves", "appeal-queue-v2.json")));
             Assert.True((bool)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(Captures(storyDir), "resume.json")))["resumed"]);
             Assert.True((bool)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(Captures(arcadeDir), "arcade.json")))["passed"]);
