@@ -75,6 +75,12 @@ namespace Sytedex.Tests
 
             Assert.True(code == 0, output);
             Assert.Contains("NEXT  //  Complete both briefing requirements before making your initial judgment.", output);
+
+            // The same Continue from the episode menu that Stage 2's scene opens with.
+            code = PlayerProcess.Run("Stage02AppealQueue", "wait 30\nclick 504 379\nwait 5\nclick 504 653\nwait 120\nprint\n", dataDir, out output);
+
+            Assert.True(code == 0, output);
+            Assert.Contains("[Sytedex][Checkpoint] RESTORED phase=Briefing", output);
         }
     }
 }

@@ -188,17 +188,19 @@ public sealed class WorldJobTests : IDisposable
 // The automated world runs, each started as a player process.
 public sealed class WorldRunTests
 {
-    // The four automated world runs start as their users start them; each is its own process, so
-    // they run side by side.
+    // The automated world runs start as their users start them; each is its own process, so they
+    // run side by side.
     [Fact]
     public async System.Threading.Tasks.Task AutomatedWorldRunsExitZeroAndWriteTheirFiles()
     {
+        string refusedReport = Path.Combine(Path.GetTempPath(), "sytedex-performance-" + System.Guid.NewGuid().ToString("N") + ".json");
         (string input, string[] flags)[] runs =
         {
             ("wait 270\nprint\n", new[] { "-sytedex-walkthrough", "-no-xr" }),
             (null, new[] { "-sytedex-locomotion-test", "-sytedex-walk-cadence", "1.5", "-sytedex-gait-phase", "0.25" }),
             (null, new[] { "-sytedex-input-floor-test" }),
             (null, new[] { "-sytedex-performance-test", "-sytedex-performance-seconds", "30" }),
+            (null, new[] { "-sytedex-performance-test", "-sytedex-locomotion-test", "-sytedex-performance-output", refusedReport }),
         };
         var done = runs.Select(run => System.Threading.Tasks.Task.Run(() =>
         {
@@ -206,7 +208,7 @@ public sealed class WorldRunTests
             return (code, output, dataDir);
         })).ToArray();
         var results = await System.Threading.Tasks.Task.WhenAll(done);
-        var (walk, locomotion, floor, performance) = (results[0], results[1], results[2], results[3]);
+        var (walk, locomotion, floor, performance, fixedStep) = (results[0], results[1], results[2], results[3], results[4]);
 
         // Walkthrough: the tour's caption, and with -no-xr the runtime probe is skipped.
         Assert.Equal(0, walk.code);
@@ -239,5 +241,8 @@ public sealed class WorldRunTests
         // Frame times vary, as wall-clock frames do; a fixed step would make them all equal.
         Assert.True((double)report["maxMs"] > (double)report["medianMs"]);
         Assert.Equal(4, (int)report["movingNpcs"]);
+        // Under the locomotion test's fixed step the tour refuses with 2 and writes no report.
+        Assert.Equal(2, fixedStep.code);
+        Assert.False(File.Exists(refusedReport), fixedStep.output);
     }
 }

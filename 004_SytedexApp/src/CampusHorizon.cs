@@ -11,6 +11,7 @@ namespace Sytedex.App
     public sealed class CampusHorizon : MonoBehaviour
     {
         private readonly List<Object> _owned = new List<Object>();
+        private Material _originalSky;
         private readonly List<WindMesh> _wind = new List<WindMesh>();
         private float _nextCameraCheck;
         private float _nextWind;
@@ -100,7 +101,8 @@ namespace Sytedex.App
             if (RenderSettings.skybox != null)
             {
                 // The skybox is copied before tinting so the shared skybox asset is not modified;
-                // the copy is freed on destroy.
+                // the copy is freed on destroy, after the original is put back.
+                _originalSky = RenderSettings.skybox;
                 var sky = new Material(RenderSettings.skybox);
                 sky.name = "California coastal sky";
                 if (sky.HasProperty("_SkyTint")) sky.SetColor("_SkyTint", new Color(.48f, .62f, .73f));
@@ -357,6 +359,7 @@ namespace Sytedex.App
 
         private void OnDestroy()
         {
+            if (_originalSky != null) RenderSettings.skybox = _originalSky;
             // Only meshes and materials are created by this component; the child GameObjects are
             // destroyed with their parent.
             foreach (var owned in _owned)

@@ -118,9 +118,10 @@ namespace Sytedex.App
 
         private void CommitInitial(string positionId, string rationale, float confidence)
         {
-            // The command is executed and checked before logging, so the decision log and trace
-            // follow an accepted or reported command.
-            Execute(_commands.Execute(new CommitInitialPositionCommand(NextCommandId("initial"), "player", ScenarioId, Now, positionId, rationale, confidence)));
+            // The command is executed and checked before logging; a rejected one is reported and
+            // nothing is logged, traced or unlocked.
+            var result = _commands.Execute(new CommitInitialPositionCommand(NextCommandId("initial"), "player", ScenarioId, Now, positionId, rationale, confidence));
+            if (result == null || !result.Accepted) { Execute(result); return; }
             LogDecision("initial-position", positionId, rationale, confidence, new[] { "transparency", "fairness", "accountability" });
             _reasoningTrace.Record(CurrentPhase.ToString(), "initial-position", "player", "cool-rank-system", "selection", rationale, positionId, "", "", confidence);
             // Investigation rooms unlock only after an initial position is committed.
@@ -158,14 +159,14 @@ namespace Sytedex.App
             // Without a provider loader in the scene, or when it returns null, the built-in mock
             // provider is used, so a request is always sent.
             var provider = FindFirstObjectByType<ProviderConfigurationLoader>()?.CreateProvider() ?? new Sytedex.AIAdapters.SystemMockStructuredDialogueProvider();
-            _dialogueCancellation = new CancellationTokenSource();
+            var cancellation = _dialogueCancellation = new CancellationTokenSource();
             spatialInteractionText.text = "Learning with " + agentName + "...";
             _spatialConversation?.Show("Generating a grounded response from the narrative state...", ComposeAgentHistory(agentId, agentName, DialogueHistory(agentId)));
-            var response = await _dialogue.RequestAsync(provider, request, _dialogueCancellation.Token);
+            var response = await _dialogue.RequestAsync(provider, request, cancellation.Token);
             // The await may finish after the learner cancelled, started another conversation or
             // left the scene; the response is then dropped so it cannot overwrite the newer state
             // or the UI.
-            if (_dialogueCancellation.IsCancellationRequested || _currentScene != LoadedScene.CoolRank) return;
+            if (cancellation.IsCancellationRequested || _currentScene != LoadedScene.CoolRank) return;
             var record = _dialogue.LastRecord ?? new DialogueExchangeRecord { response = response };
             _telemetry.Log(new DialogueExchangeEvent { scenarioId = ScenarioId, locationId = agentId, dialogue = record });
             var readableResponse = StudentFacingText(response.Utterance);
@@ -401,11 +402,11 @@ namespace Sytedex.App
             Cancel();
             var request = new ArgumentChallengeRequest(ScenarioId, CurrentPhase.ToString(), BuildSnapshot(), string.Empty, string.Empty, NextCommandId("argument-challenge"), argument);
             var provider = FindFirstObjectByType<ProviderConfigurationLoader>()?.CreateProvider() ?? new Sytedex.AIAdapters.SystemMockStructuredDialogueProvider();
-            _dialogueCancellation = new CancellationTokenSource();
-            var response = await _argumentChallenge.ChallengeAsync(provider, request, _dialogueCancellation.Token);
+            var cancellation = _dialogueCancellation = new CancellationTokenSource();
+            var response = await _argumentChallenge.ChallengeAsync(provider, request, cancellation.Token);
             // A newer request or a phase change after the await discards this response, so a late
             // reply cannot overwrite the packet for a different argument or phase.
-            if (_dialogueCancellation.IsCancellationRequested || CurrentPhase != ScenarioPhase.Intervention) return;
+            if (cancellation.IsCancellationRequested || CurrentPhase != ScenarioPhase.Intervention) return;
             _argumentChallenge.Status = response.status;
             if (response.status == ArgumentChallengeStatus.Accepted)
             {

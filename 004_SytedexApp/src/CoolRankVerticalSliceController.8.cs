@@ -542,7 +542,7 @@ namespace Sytedex.App
             foreach (var word in words)
             {
                 // A word longer than the width is never broken and sits on its own over-long line.
-                if (line.Length + word.Length + 1 > width) { lines.Add(line); line = word; }
+                if (line.Length > 0 && line.Length + word.Length + 1 > width) { lines.Add(line); line = word; }
                 else line = string.IsNullOrEmpty(line) ? word : line + " " + word;
             }
             if (!string.IsNullOrEmpty(line)) lines.Add(line);

@@ -32,9 +32,12 @@ namespace Sytedex.App
                 ? "DiagnosticSaves" : "Saves", ScenarioId + (System.Linq.Enumerable.Contains(System.Environment.GetCommandLineArgs(), "-sytedex-checkpoint-investigation") ? ".investigation" : "") + ".json");
         /// <summary>
         /// A lone ".bak" file still counts as a checkpoint, because loading may recover from the
-        /// backup when the main file is unusable.
+        /// backup when the main file is unusable. Normal saves count either mission's file, as
+        /// PrepareCheckpointLoad tries both.
         /// </summary>
-        public static bool HasCheckpoint => System.IO.File.Exists(CheckpointPath) || System.IO.File.Exists(CheckpointPath + ".bak");
+        public static bool HasCheckpoint => System.Linq.Enumerable.Any(CheckpointPath.Contains("DiagnosticSaves") ? new[] { CheckpointPath } : new[]
+            { System.IO.Path.Combine(System.IO.Path.GetDirectoryName(CheckpointPath), DefaultScenarioId + ".json"), System.IO.Path.Combine(System.IO.Path.GetDirectoryName(CheckpointPath), Stage02ScenarioId + ".json") },
+            path => System.IO.File.Exists(path) || System.IO.File.Exists(path + ".bak"));
         public static string PendingCheckpointScene => _pendingCheckpoint?.scene;
         /// <summary>
         /// Rejects a presentation blob before it is restored. TypeNameHandling.None stops the JSON

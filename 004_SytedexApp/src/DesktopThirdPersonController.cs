@@ -360,7 +360,7 @@ namespace Sytedex.App
             bool briefingVisible = FindFirstObjectByType<
                     EpisodeSelectionMenu>()?.Visible == true;
             if (!briefingVisible
-                && _scenario?.IsHudVisible == false)
+                && _scenario?.IsHudVisible != true)
             {
                 Cursor.lockState = CursorLockMode.Locked;
                 Cursor.visible = false;

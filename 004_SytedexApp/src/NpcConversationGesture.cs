@@ -103,7 +103,9 @@ namespace Sytedex.App
 
         private void Awake()
         {
-            Initialize(GetComponent<Animator>() ?? GetComponentInParent<Animator>());
+            // Unity's null test, not ??, so a missing component falls back to the parent's.
+            var animator = GetComponent<Animator>();
+            Initialize(animator != null ? animator : GetComponentInParent<Animator>());
         }
 
         private void Update()

@@ -33,7 +33,7 @@ namespace Sytedex.App
             // stops sampling a stale texture.
             if(source.stereoEnabled){ClearReflection();return;}
             if(SystemInfo.graphicsDeviceType==GraphicsDeviceType.Null)return;
-            if(Vector3.Distance(source.transform.position,transform.position)>45f)return;
+            if(Vector3.Distance(source.transform.position,transform.position)>45f){ClearReflection();return;}
             Renderer surface=_surface!=null?_surface:(_surface=GetComponent<Renderer>());
             if(surface==null||!surface.enabled)return;
             if(Application.isPlaying)

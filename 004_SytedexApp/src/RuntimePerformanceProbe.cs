@@ -68,6 +68,8 @@ namespace Sytedex.App
                 SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null)
             {
                 Debug.LogError("[Sytedex][Performance] Requires a real graphics device and wall-frame timing.");
+                // No output path, so Update and OnApplicationQuit write no report.
+                _output = null;
                 Application.Quit(2);
                 return;
             }

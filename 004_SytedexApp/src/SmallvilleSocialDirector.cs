@@ -1756,14 +1756,15 @@ namespace Sytedex.App
                 float target = moving && agent.Navigation != null
                     ? Mathf.Clamp01(agent.Navigation.velocity.magnitude / Mathf.Max(0.1f, agent.Navigation.speed))
                     : 0f;
+                // SetWalking runs once per 0.2 s tick, so smoothing and damping step by the tick.
                 agent.SmoothedLocomotion = Mathf.MoveTowards(
                     agent.SmoothedLocomotion,
                     target,
-                    (moving ? 4.8f : 7.5f) * Time.deltaTime);
+                    (moving ? 4.8f : 7.5f) * 0.2f);
                 agent.Animator.speed = moving
                     ? Mathf.Lerp(1f, 1.45f, agent.SmoothedLocomotion)
                     : 1f;
-                agent.Animator.SetFloat("Speed", agent.SmoothedLocomotion, 0.06f, Time.deltaTime);
+                agent.Animator.SetFloat("Speed", agent.SmoothedLocomotion, 0.06f, 0.2f);
                 if (moving && changed)
                 {
                     agent.Animator.CrossFadeInFixedTime("Base Layer.Walk", 0.1f, 0);

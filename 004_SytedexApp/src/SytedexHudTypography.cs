@@ -24,6 +24,8 @@ namespace Sytedex.App
         private const string HudCharacters =
             "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789 .,:;!?/\\|+-_=()[]{}<>#%&'\"@*$^~`×·—’→←–…";
 
+        private static Font _osFont;
+
         public static Font CreateDynamicFont(string embeddedName = "NotoSansUI-Regular")
         {
             // Language initialization owns the project's embedded font.
@@ -36,11 +38,13 @@ namespace Sytedex.App
             // Resource fonts are returned as-is and are not marked HideAndDontSave.
             if (embedded != null) return embedded;
 
+            // One OS font is made and shared for the process, as ReleaseRuntimeFont expects.
+            if (_osFont != null) return _osFont;
             // The first installed name in PreferredFonts is used, with Korean-capable faces tried
             // before Latin ones.
             Font font = Font.CreateDynamicFontFromOSFont(PreferredFonts, 24);
             if (font != null) font.hideFlags = HideFlags.HideAndDontSave;
-            return font;
+            return _osFont = font;
         }
 
         /// <summary>
