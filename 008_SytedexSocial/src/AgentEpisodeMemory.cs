@@ -120,7 +120,7 @@ namespace Sytedex.Social
                 // Keeps the archived sequence instead of the one Observe assigned, so a capture
                 // after a restore gives the same ordering.
                 stored[stored.Count - 1] = new EpisodeObservation(item.sequence, item.eventId,
-                    item.speakerId, item.topicId, item.content, item.seconds, item.importance);
+                    item.speakerId, item.topicId, item.content, item.seconds, stored[stored.Count - 1].Importance);
                 memory._sequence = item.sequence;
             }
             memory._timelineOffset = snapshot.elapsedSeconds;
@@ -157,9 +157,9 @@ namespace Sytedex.Social
                 ++_sequence, eventId, speakerId, topicId ?? string.Empty,
                 content.Length > 1200 ? content.Substring (0, 1200) : content, seconds,
                 Math.Max(0f, Math.Min(1f, importance))));
-            // At capacity, evicts the lowest-importance entry, with the oldest losing ties. The
-            // new entry itself can be the one evicted.
-            if (agentMemory.Count > _capacity)
+            // Over capacity (as after a restore into a smaller instance), evicts the lowest-importance
+            // entries, with the oldest losing ties. The new entry itself can be evicted.
+            while (agentMemory.Count > _capacity)
                 agentMemory.Remove(agentMemory.OrderBy(entry => entry.Importance)
                     .ThenBy(entry => entry.Sequence).First());
         }

@@ -13,7 +13,7 @@ namespace Sytedex.Social
             new Dictionary<string, Dictionary<string, BeliefHolding>>(StringComparer.Ordinal);
         public void ClearForCheckpointRestore() => _byAgent.Clear();
 
-        private Action<string, BeliefHolding> BeliefAcquired;
+        public event Action<string, BeliefHolding> BeliefAcquired;
 
         public void Grant(string agentId, BeliefHolding holding)
         {
