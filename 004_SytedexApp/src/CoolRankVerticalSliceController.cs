@@ -32,12 +32,15 @@ namespace Sytedex.App
                 ? "DiagnosticSaves" : "Saves", ScenarioId + (System.Linq.Enumerable.Contains(System.Environment.GetCommandLineArgs(), "-sytedex-checkpoint-investigation") ? ".investigation" : "") + ".json");
         /// <summary>
         /// A lone ".bak" file still counts as a checkpoint, because loading may recover from the
-        /// backup when the main file is unusable. Normal saves count either mission's file, as
-        /// PrepareCheckpointLoad tries both.
+        /// backup when the main file is unusable. The files are those PrepareCheckpointLoad tries.
         /// </summary>
-        public static bool HasCheckpoint => System.Linq.Enumerable.Any(CheckpointPath.Contains("DiagnosticSaves") ? new[] { CheckpointPath } : new[]
-            { System.IO.Path.Combine(System.IO.Path.GetDirectoryName(CheckpointPath), DefaultScenarioId + ".json"), System.IO.Path.Combine(System.IO.Path.GetDirectoryName(CheckpointPath), Stage02ScenarioId + ".json") },
-            path => System.IO.File.Exists(path) || System.IO.File.Exists(path + ".bak"));
+        public static bool HasCheckpoint => System.Linq.Enumerable.Any(CheckpointCandidates, c => System.IO.File.Exists(c.path) || System.IO.File.Exists(c.path + ".bak"));
+        /// <summary>
+        /// The files a load tries: a diagnostic run's own path, else both missions' normal saves.
+        /// </summary>
+        static System.Collections.Generic.IEnumerable<(string id, string path)> CheckpointCandidates =>
+            System.Linq.Enumerable.Select(CheckpointPath.Contains("DiagnosticSaves") ? new[] { ScenarioId } : new[] { DefaultScenarioId, Stage02ScenarioId },
+            id => (id, CheckpointPath.Contains("DiagnosticSaves") ? CheckpointPath : System.IO.Path.Combine(System.IO.Path.GetDirectoryName(CheckpointPath), id + ".json")));
         public static string PendingCheckpointScene => _pendingCheckpoint?.scene;
         /// <summary>
         /// Rejects a presentation blob before it is restored. TypeNameHandling.None stops the JSON
@@ -244,9 +247,7 @@ namespace Sytedex.App
                 // whichever mission was saved last. The timestamp of the main file wins when it
                 // exists; otherwise the backup's timestamp is used, and a candidate with neither
                 // sorts last with DateTime.MinValue.
-                foreach (var candidate in System.Linq.Enumerable.OrderByDescending(
-                    System.Linq.Enumerable.Select(CheckpointPath.Contains("DiagnosticSaves") ? new[] { ScenarioId } : new[] { DefaultScenarioId, Stage02ScenarioId },
-                    id => new { id, path = CheckpointPath.Contains("DiagnosticSaves") ? CheckpointPath : System.IO.Path.Combine(System.IO.Path.GetDirectoryName(CheckpointPath), id + ".json") }),
+                foreach (var candidate in System.Linq.Enumerable.OrderByDescending(CheckpointCandidates,
                     c => System.IO.File.Exists(c.path) ? System.IO.File.GetLastWriteTimeUtc(c.path) : System.IO.File.Exists(c.path + ".bak") ? System.IO.File.GetLastWriteTimeUtc(c.path + ".bak") : System.DateTime.MinValue))
                 {
                     // The first candidate that loads wins and the search stops. The recovered flag
